@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Flies in a straight line like PlainBullet.
+/// </summary>
+public class Shuriken : PlainBullet
+{
+}
