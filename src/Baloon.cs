@@ -178,7 +178,7 @@ public class Baloon: MonoBehaviour
 	/// <summary>
 	/// Also switches the content to Icon: the tick when true, the watch when false.
 	/// </summary>
-	public void SetMovePerformedInfo( bool movePerformed)
+	public void SetMovePerformedInfo( bool movePerformed = true)
 	{
 		this.movePerformed = movePerformed;
 		contentType = BaloonContentType.Icon;

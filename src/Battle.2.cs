@@ -556,6 +556,17 @@ public partial class Battle : SingletonMonoBehaviour<Battle>
     }
 
     /// <summary>
+    /// The target lists the effects still active on the person; the others are dropped.
+    /// </summary>
+    void RemoveEffects(JObject jTarget)
+    {
+        Person person = persons[jTarget["token"].Value<string>()];
+        person.ReturnPermanentBuffEffectsToPool();
+        person.RemoveAllBuffs();
+        AddEffects(jTarget);
+    }
+
+    /// <summary>
     /// With no animations, the use-item callback runs at once. Otherwise it fires on the Spine
     /// "UseItem" event of the first animation, where onUseItemMoment must then be non-null. Each
     /// queued animation raises importantSpineAnimationsCount, and that animation's End lowers it

@@ -405,7 +405,7 @@ public partial class Battle : SingletonMonoBehaviour<Battle>
 			JObject jPlayer = (JObject)jPersons.SelectToken(jPath);
 			if (jPlayer != null)
 			{
-				jPersons.RemoveItem(jPlayer);
+				jPersons.Remove(jPlayer);
 				jPersons.Insert(0, jPlayer);
 			}
 		}

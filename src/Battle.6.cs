@@ -530,7 +530,7 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 					// Only targets listed by the server are applied; a fighter standing in the
 					// wall but missing from jTargets gets the visual effect only. A token that
 					// appears more than once is applied once per entry.
-					foreach (var jTarget in influenceEpicenter.jTargets)
+					foreach (JObject jTarget in influenceEpicenter.jTargets)
 					{
 						var tk = (jTarget["token"]).Value<string>();
 						if (tk == attachedPerson.token)
@@ -597,7 +597,7 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 					var attachedPerson = cell.GetAttachedPerson(0);
 					attachedPerson.PutEffectOver(explosionEffect);
 					bool situationOk = false;
-					foreach (var jTarget in influenceEpicenter.jTargets)
+					foreach (JObject jTarget in influenceEpicenter.jTargets)
 					{
 						var tk = (jTarget["token"]).Value<string>();
 						if (tk == attachedPerson.token)

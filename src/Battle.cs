@@ -187,28 +187,6 @@ public partial class Battle : SingletonMonoBehaviour<Battle> {
 		return persons.ContainsKey(enemyToken) ? persons[enemyToken] : null;
     }
 
-    class TutorialReplica {
-        public enum Type {
-            OutTimeOrSkipped,
-            Manual
-        }
-
-        public string replicaKey;
-        public Type replicaType;
-        /// <summary>
-        /// -1 if not multichoice
-        /// </summary>
-        public int totalChoices;
-        public float replicaTime;
-
-        public TutorialReplica(string replicaKey, Type replicaType, int totalChoices, float replicaTime) {
-            this.replicaKey = replicaKey;
-            this.replicaType = replicaType;
-            this.totalChoices = totalChoices;
-            this.replicaTime = replicaTime;
-        }
-    }
-
     /// <summary>
     /// Maps each enemy tutorial hint to its localization key, type and display time.
     /// </summary>

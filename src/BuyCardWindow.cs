@@ -99,11 +99,11 @@ public class BuyCardWindow : Window {
 
 			buyButton.interactable = false;
 
-			// Only the ad-error callback restores the button and hides the spinner.
+			// Only OnCallback, which runs when the request ends, restores the button and hides the spinner.
 			GameService.Instance.Shop_BuyCard(cardToBuy.state.id, OnSuccessBuyCard,
-				errorCallback: null,
-				exceptionCallback: null,
-				aderrorCallback: (httpReq) =>
+				OnResponseError: null,
+				OnResponseHttpError: null,
+				OnCallback: (httpReq) =>
 				{
 					requestInProgressIndicator.gameObject.SetActive(false);
 					buyButton.interactable = true;

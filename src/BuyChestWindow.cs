@@ -60,9 +60,9 @@ public class BuyChestWindow : Window {
 			buyButton.interactable = false;
 			
 			GameService.Instance.Shop_BuyChest(currentOffer.offerInfo.offerIndex, OnSuccessfulBuychest,
-				errorCallback: null, 
-				exceptionCallback: null, 
-				aderrorCallback: (httpReq) =>
+				OnResponseError: null, 
+				OnResponseHttpError: null, 
+				OnCallback: (httpReq) =>
 				{
 					requestInProgressIndicator.gameObject.SetActive(false);
 					buyButton.interactable = true;

@@ -89,9 +89,9 @@ public class BuyGoldWindow : Window
 			buyButton.interactable = false;
 			
 			GameService.Instance.Shop_BuyGold(shopOffer.offerInfo.offerIndex, OnSuccessfulBoughtGold, 
-				errorCallback: null, 
-				exceptionCallback: null, 
-				aderrorCallback: (httpReq) =>
+				OnResponseError: null, 
+				OnResponseHttpError: null, 
+				OnCallback: (httpReq) =>
 				{
 					requestInProgressIndicator.gameObject.SetActive(false);
 					buyButton.interactable = true;

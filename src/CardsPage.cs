@@ -367,7 +367,7 @@ public class CardsPage : SingletonMonoBehaviour<CardsPage>, IPage
     /// The swap is shown at once and sent to the server; oldDeckCards keeps the previous list so
     /// OnErrorChangeDeck can roll back.
     /// </summary>
-    public void UseCard(int cardIdReplacing, int cardIdToReplace)
+    public void UseCard(int cardIdReplacing, int cardIdToReplace = 0)
     {
         this.cardIdReplacing = cardIdReplacing;
         this.cardIdToReplace = cardIdToReplace;

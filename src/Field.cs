@@ -344,6 +344,7 @@ public class Field : SingletonMonoBehaviour<Field>
     public enum AddItemStage
     {
         OnCreate,
+        OnAdd = OnCreate,
         OnShift,
         OnAddHidden,
         OnShowHidden
@@ -523,7 +524,7 @@ public class Field : SingletonMonoBehaviour<Field>
     }
 
     /// We just examine border cells
-    public List<Cell> GetCellsAtRadius(int x, int y, int radius, bool checkBounds)
+    public List<Cell> GetCellsAtRadius(int x, int y, int radius, bool checkBounds = true)
     {
         var _points = new List<PointXY>();
         for (int i = -radius; i <= radius; i++)

@@ -24,7 +24,7 @@ public class Item : MonoBehaviour
 
     public Cell GetCellUnder()
     {
-        var _result = SingletonMonoBehaviour<Field>.Instance.GetCellUnderPosition(spriteRenderer.GetPositionOnSprite(0.5f, 0.5f));
+        var _result = SingletonMonoBehaviour<Field>.Instance.GetCellUnderPosition(Utils.GetPositionOnSprite(spriteRenderer, 0.5f, 0.5f));
         return _result;
     }
 

@@ -239,6 +239,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 			GameObject newPref = (ResourcesLoader.IgnorePooling(prefConfig.name)) ? Instantiate(prefabObj) : PoolingManager.Instantiate (prefabObj, false, prefConfig.name);
 			currentLiveObjects.Add(newPref);
 			currentLiveObjectsConfigs.Add(newPref, prefConfig);
+			FireEvent(LoadingEvent.PrefabInstantiated, newPref);
 		}
 
 		//Execute $URL commands
@@ -264,7 +265,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 				}
 
 
-				HttpRequest webRequest = new HttpRequest(sceneConfig.name + "_url:" + urlConfig.urlSuffix);
+				HttpRequest webRequest = new HttpRequest(InsertActionedParamsValuesIntoString(path1));
 				executedHttpRequests.Add(webRequest, new ExecutedUrlConfig {name = urlConfig.name, depositWeight = urlConfig.depositWeight});
 				Action<HttpRequest, JsonResponse> onHttpResponse = (httpReq, jsonResponse) => {
 					ExecutedUrlConfig executedUrlConfig = executedHttpRequests[httpReq];
@@ -287,7 +288,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 				});
 			} else {
 				string path1 = urlConfig.urlRoot + "/" + urlConfig.urlSuffix; 
-				WebSocketPipe webSocketPipe = new WebSocketPipe(urlConfig.urlSuffix);
+				WebSocketPipe webSocketPipe = new WebSocketPipe(InsertActionedParamsValuesIntoString(urlConfig.urlRoot) + "/", urlConfig.urlSuffix, urlConfig.jsonParams.ToDictionary(p => p.key, p => InsertActionedParamsValuesIntoString(p.value)));
 				executedWebSocketsPipes.Add(webSocketPipe, new ExecutedUrlConfig {name = urlConfig.name, depositWeight = urlConfig.depositWeight});
 				Action<WebSocketPipe, JsonResponse> onWebSocketResponse = (wsp, jsonResponse) => {
 					ExecutedUrlConfig executedUrlConfig = executedWebSocketsPipes[wsp];
@@ -362,6 +363,65 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 		FireEvent(LoadingEvent.AfterLoadScene);
 
 		yield break;
+	}
+
+	/// <summary>
+	/// Sends the url's params (urlParams as strings, jsonParams as JSON values) and hands the answer to
+	/// the callbacks with httpRequest, the job's handle; DestroyThis on the handle aborts the request.
+	/// </summary>
+	private void jsonUrlJobCoroutine (HttpRequest httpRequest, string path, Dictionary<string, string> urlParams, List<JsonParam> jsonParams, RequestType requestType, Action<HttpRequest, JObject> onSuccess, Func<HttpRequest, JObject, bool> onError) {
+		JObject jRequest = new JObject();
+		foreach (var kv in urlParams) {
+			jRequest[kv.Key] = kv.Value;
+		}
+		foreach (JsonParam jsonParam in jsonParams) {
+			jRequest[jsonParam.key] = IsActionedParameterValue(jsonParam.value) ? JToken.FromObject(actionedParams[GetActionedParameterValueKey(jsonParam.value)]()) : InsertActionedParamsValuesIntoString(jsonParam.value);
+		}
+		string url = InsertActionedParamsValuesIntoString(path);
+		HttpRequest request = requestType == RequestType.Post ? new HttpRequest(url, string.Empty, jRequest) : new HttpRequest(url);
+		request.OnResponseSuccess = (r, j) => onSuccess(httpRequest, j);
+		request.OnResponseError = (r, j) => onError(httpRequest, j);
+		httpRequest.bestRequest = request.bestRequest;
+		request.Send();
+	}
+
+	/// <summary>
+	/// Opens the pipe and drives its timeout until its first message, which goes to onSuccess or onError;
+	/// onOpen is told of the first opening. Later messages are left to whoever takes the pipe.
+	/// </summary>
+	private Coroutine webSocketUrlJobCoroutine (WebSocketPipe webSocketPipe, string path, List<JsonParam> jsonParams, Action<WebSocketPipe, JObject> onSuccess, Func<WebSocketPipe, JObject, bool> onError, Action<WebSocketPipe> onOpen) {
+		return StartCoroutine(WebSocketUrlJob(webSocketPipe, onSuccess, onError, onOpen));
+	}
+
+	private IEnumerator WebSocketUrlJob (WebSocketPipe webSocketPipe, Action<WebSocketPipe, JObject> onSuccess, Func<WebSocketPipe, JObject, bool> onError, Action<WebSocketPipe> onOpen) {
+		bool answered = false;
+		webSocketPipe.OnOpen = wsp => {
+			wsp.OnOpen = null;
+			onOpen(wsp);
+		};
+		webSocketPipe.OnMessageSuccess = (wsp, j) => {
+			answered = true;
+			wsp.OnMessageSuccess = null;
+			wsp.OnMessageError = null;
+			onSuccess(wsp, j);
+		};
+		webSocketPipe.OnMessageError = (wsp, j) => {
+			answered = true;
+			wsp.OnMessageSuccess = null;
+			wsp.OnMessageError = null;
+			return onError(wsp, j);
+		};
+		webSocketPipe.CreateAndOpen();
+		while (!answered) {
+			webSocketPipe.Process();
+			yield return null;
+		}
+	}
+
+	private IEnumerator WaitFor (int frames) {
+		for (int i = 0; i < frames; i++) {
+			yield return null;
+		}
 	}
 
 	private class ExecutedUrlConfig {

@@ -72,6 +72,17 @@ public class LoadingWindow : SingletonMonoBehaviour<LoadingWindow> {
 		}
 	}
 
+	public string Message {
+		set { 
+			message.text = value;
+		}
+	}
+
+	/// <summary>
+	/// Set while the loader has no measurable progress; cleared by the next frame with no async operation running.
+	/// </summary>
+	public bool IndeterminateProgress { get; set; }
+
 	void OnEnable () {
 		sceneName = SceneManager.GetActiveScene ().name;
 		// 7 phrases for login, 9 for battle
@@ -90,6 +101,8 @@ public class LoadingWindow : SingletonMonoBehaviour<LoadingWindow> {
 				normalAmount = 1f;
 				MessageIndex ++;
 			}
+		} else {
+			IndeterminateProgress = false;
 		}
 	}
 		

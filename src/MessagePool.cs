@@ -44,7 +44,7 @@ public class MessagePool : Pool
 		canvasGo = GameObject.FindWithTag("UICanvas");
 	}
 
-	public Message GetMessage(string messageName, string messageText, string stateName, bool restartIfAlreadyActive, Transform parent = null) 
+	public Message GetMessage(string messageName, string messageText, string stateName = "Show", bool restartIfAlreadyActive = true, Transform parent = null) 
 	{
 		Message message = null;
 

@@ -1,0 +1,8 @@
+public enum CardPlace {
+	NotFound,
+	Collection,
+	Deck,
+	InDeck,
+	MenuOffer,
+	Shop
+}

@@ -1,0 +1,5 @@
+public enum ChestSource {
+	Battle,
+	Bought,
+	Quest
+}

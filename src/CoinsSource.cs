@@ -1,0 +1,6 @@
+public enum CoinsSource {
+	BattleReward,
+	QuestReward,
+	BoughtInShop,
+	CrystalsExchangedIfNotEnough
+}

@@ -1,0 +1,4 @@
+public enum CoinsSpendingTarget {
+	UpgradeCard,
+	BuyCard
+}

@@ -1,0 +1,9 @@
+public enum CrystalsSpendingTarget {
+	BuyCard,
+	BuyChest,
+	BuyCoinsPack,
+	ChangeAvatar,
+	ExchangeIfNotEnoughCoins,
+	RefreshQuest,
+	UnlockChest
+}

@@ -1,0 +1,5 @@
+public enum ExpSource {
+	UpgradeCard,
+	CardUpgarde = UpgradeCard,
+	FinishQuest
+}

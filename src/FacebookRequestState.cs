@@ -1,0 +1,8 @@
+public enum FacebookRequestState {
+	INIT,
+	PROCESS,
+	DONE_SUCCESS,
+	DONE_FAIL,
+	CANCELED,
+	FINISH
+}

@@ -1,0 +1,5 @@
+public enum Gender {
+	Unknown,
+	Male,
+	Female
+}

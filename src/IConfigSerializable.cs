@@ -1,0 +1,4 @@
+public interface IConfigSerializable<T> {
+	T Deserialize(Config configSource);
+	Config Serialize(Config configTarget = null);
+}

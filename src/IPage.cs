@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IPage {
+	void Init();
+	Transform GetScalableBack();
+}

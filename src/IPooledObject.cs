@@ -1,0 +1,5 @@
+public interface IPooledObject {
+	void OnCreatedInPool();
+	void OnTakedOutFromPool();
+	void OnWillBeReturnedToPool();
+}

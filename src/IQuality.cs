@@ -1,0 +1,4 @@
+public interface IQuality {
+	int GetLevel { get; }
+	void Apply(int level);
+}

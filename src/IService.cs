@@ -1,0 +1,6 @@
+/// <summary>
+/// A Service prefab's component; Loader waits until IsLoaded.
+/// </summary>
+public interface IService {
+	bool IsLoaded { get; }
+}

@@ -1,0 +1,5 @@
+public enum PlayBackBehaviour {
+	StealOldest,
+	StealNewest,
+	StealQuetest
+}

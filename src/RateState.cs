@@ -1,0 +1,8 @@
+public enum RateState {
+	NotRated,
+	NotDiscarded = NotRated,
+	DiscardFirstTime,
+	DiscardSecondTime,
+	DiscardForever,
+	Rated
+}

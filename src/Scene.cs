@@ -1,0 +1,5 @@
+public enum Scene {
+	Login,
+	MetaGame,
+	Battle
+}

@@ -1,0 +1,7 @@
+public enum SendReportContent {
+	None,
+	NoLogs,
+	CurrentLogs,
+	AlreadySavedLogs,
+	All
+}

@@ -1,0 +1,8 @@
+public enum SendReportSource {
+	None,
+	ConsoleWindow,
+	LongTouch,
+	NoSuchPlayerWindow,
+	RateWindow,
+	SettingsWindow
+}

@@ -1,0 +1,6 @@
+public enum ShopOfferType {
+	Card,
+	Chest,
+	Gems,
+	Gold
+}

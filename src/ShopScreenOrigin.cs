@@ -1,0 +1,10 @@
+public enum ShopScreenOrigin {
+	Undefined,
+	MapScreen,
+	CardScreen,
+	LeaderboardScreen,
+	ClanScreen,
+	NotEnoughGemsForUnlockChest,
+	NotEnoughGemsToBuyCoins,
+	NotEnoughtGemsForBuyingChest
+}

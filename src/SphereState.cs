@@ -1,0 +1,5 @@
+public enum SphereState {
+	Locked,
+	Unlocking,
+	Opened
+}

@@ -1,0 +1,2 @@
+namespace Stores.Api {
+}

@@ -1,0 +1,5 @@
+public enum SubItemPlayBehaviour {
+	Sequence,
+	Random,
+	RandomNoRepeat
+}

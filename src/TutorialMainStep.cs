@@ -1,0 +1,6 @@
+/// <summary>
+/// MainStepId of the tutorial analytics steps.
+/// </summary>
+public enum TutorialMainStep {
+	OpenChest = 4
+}

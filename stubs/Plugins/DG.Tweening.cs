@@ -1,0 +1,5 @@
+// Stand-in for the DG.Tweening plug-in: the game only imports the namespace.
+namespace DG.Tweening
+{
+	internal class Placeholder { }
+}

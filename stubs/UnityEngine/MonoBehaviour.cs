@@ -1,0 +1,28 @@
+// Stand-in for UnityEngine's MonoBehaviour (the engine can't be had here): the scripted component, with
+// coroutines and delayed calls run by EngineLoop.
+using System.Collections;
+using System.Reflection;
+
+namespace UnityEngine
+{
+	public class MonoBehaviour : Behaviour
+	{
+		internal bool awoken, started, onEnabled;
+
+		public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine, null);
+		public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
+		public Coroutine StartCoroutine(string methodName, object value)
+		{
+			var m = Messages.Find(GetType(), methodName);
+			var routine = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value });
+			return Coroutines.Start(this, routine, methodName);
+		}
+
+		public void StopCoroutine(Coroutine routine) => Coroutines.Stop(c => c == routine);
+		public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(c => c.owner == this && c.root == routine);
+		public void StopCoroutine(string methodName) => Coroutines.Stop(c => c.owner == this && c.method == methodName);
+		public void StopAllCoroutines() => Coroutines.Stop(c => c.owner == this);
+
+		public void Invoke(string methodName, float time) => Coroutines.Invoke(this, methodName, time);
+	}
+}

@@ -1,0 +1,236 @@
+// Stand-in for Unity's prefabs and scene files (the engine can't be had here): a GameObject built from the
+// settings file (GAME_SETTINGS): named after the prefab, holding the component of that class name, its
+// serialized fields set from the entry, and every still-null Component/GameObject field given a child.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+	public static class PrefabBuilder
+	{
+		const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+		static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
+		static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+		static Dictionary<string, JsonElement> settings;
+		static readonly HashSet<(Component, string)> setToNull = new HashSet<(Component, string)>();
+
+		static Dictionary<string, JsonElement> Settings
+		{
+			get
+			{
+				if (settings != null) return settings;
+				var file = Resources.EnvPath("GAME_SETTINGS", "Settings.json");
+				var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+				settings = new Dictionary<string, JsonElement>();
+				if (File.Exists(file))
+					foreach (var p in JsonDocument.Parse(File.ReadAllText(file), options).RootElement.EnumerateObject()) settings[p.Name] = p.Value;
+				return settings;
+			}
+		}
+
+		// The prefab template (inactive, outside the scene) for a Resources path, or null if nothing describes it.
+		public static GameObject Get(string path)
+		{
+			string name = path.Split('/').Last();
+			if (prefabs.TryGetValue(path, out var go)) return go;
+			bool known = Settings.TryGetValue(path, out var entry) || Settings.TryGetValue(name, out entry);
+			var type = FindType(name);
+			if (!known && type == null) return null;
+			go = new GameObject(name) { isPrefab = true };
+			prefabs[path] = go;
+			if (type != null && type != typeof(Transform) && type != typeof(RectTransform)) go.AddComponent(type);
+			if (known) Apply(go, entry);
+			foreach (var c in go.components.ToList()) FillObjects(c, 0);
+			return go;
+		}
+
+		// Creates the named scene objects together (references among them point at each other), then wakes them.
+		public static GameObject[] Spawn(params string[] names)
+		{
+			var templates = names.Select(n => Get(n) ?? new GameObject(n) { isPrefab = true }).ToList();
+			return Cloner.Instantiate(templates, false);
+		}
+
+		// Creates the settings' "Scene" list: prefab names, or {"name", "tag", "parent", "components", fields...}.
+		public static GameObject[] SpawnScene()
+		{
+			var items = Settings["Scene"].EnumerateArray().ToList();
+			foreach (var item in items.Where(i => i.ValueKind == JsonValueKind.Object))
+				prefabs[item.GetProperty("name").GetString()] = new GameObject(item.GetProperty("name").GetString()) { isPrefab = true };
+			var templates = new List<GameObject>();
+			foreach (var item in items)
+			{
+				if (item.ValueKind == JsonValueKind.String) { templates.Add(Get(item.GetString())); continue; }
+				var go = prefabs[item.GetProperty("name").GetString()];
+				Apply(go, item);
+				if (Settings.TryGetValue(go.name, out var entry)) Apply(go, entry);
+				foreach (var c in go.components.ToList()) FillObjects(c, 0);
+				if (item.TryGetProperty("parent", out var parent)) go.transform.SetParent(prefabs[parent.GetString()].transform, false);
+				templates.Add(go);
+			}
+			var map = new Dictionary<Object, Object>();
+			Cloner.Instantiate(templates.Where(t => t.transform.parent == null).ToList(), false, map);
+			return templates.Select(t => (GameObject)map[t]).ToArray();
+		}
+
+		internal static Type FindType(string name)
+		{
+			if (types.TryGetValue(name, out var t)) return t;
+			t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } })
+				.Where(x => typeof(Component).IsAssignableFrom(x) && !x.IsAbstract && !x.IsGenericTypeDefinition && (x.FullName == name || x.Name == name || x.FullName.Replace('+', '.') == name))
+				.OrderBy(x => x.Namespace != null).FirstOrDefault();
+			return types[name] = t;
+		}
+
+		static void Apply(GameObject go, JsonElement entry)
+		{
+			foreach (var p in entry.EnumerateObject())
+			{
+				var v = p.Value;
+				switch (p.Name)
+				{
+					case "name": case "parent": continue;
+					case "components":
+						foreach (var n in v.EnumerateArray())
+						{
+							var type = FindType(n.GetString()) ?? throw new ArgumentException("Settings: no component class " + n.GetString());
+							if (!typeof(Transform).IsAssignableFrom(type)) go.AddComponent(type);
+						}
+						continue;
+					case "tag": go.tag = v.GetString(); continue;
+					case "layer": go.layer = v.GetInt32(); continue;
+					case "active": go.active = v.GetBoolean(); continue;
+					case "children":
+						foreach (var n in v.EnumerateArray()) Child(go, n.GetString());
+						continue;
+				}
+				int dot = p.Name.LastIndexOf('.');
+				Component target;
+				string member = p.Name.Substring(dot + 1);
+				if (dot > 0)
+				{
+					var type = FindType(p.Name.Substring(0, dot)) ?? throw new ArgumentException("Settings: no component class " + p.Name);
+					target = go.GetComponent(type) ?? go.AddComponent(type);
+				}
+				else target = go.components.LastOrDefault(c => Field(c.GetType(), member) != null || Property(c.GetType(), member) != null) ?? throw new ArgumentException("Settings: no field " + p.Name + " on " + go.name);
+				var f = Field(target.GetType(), member);
+				var memberType = f?.FieldType ?? Property(target.GetType(), member)?.PropertyType;
+				if (typeof(Events.UnityEventBase).IsAssignableFrom(memberType))
+				{
+					var calls = go.GetComponent<PersistentCalls>() ?? go.AddComponent<PersistentCalls>();
+					foreach (var call in v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Select(e => e.GetString()) : new[] { v.GetString() })
+						calls.calls.Add(new PersistentCalls.Call { source = target, member = member, target = call });
+				}
+				else if (f != null) f.SetValue(target, Convert(v, f.FieldType));
+				if (v.ValueKind == JsonValueKind.Null) setToNull.Add((target, member));
+				else { var pr = Property(target.GetType(), member); pr.SetValue(target, Convert(v, pr.PropertyType)); }
+			}
+		}
+
+		static GameObject Child(GameObject parent, string name)
+		{
+			var child = new GameObject(name) { isPrefab = true };
+			child.transform.SetParent(parent.transform, false);
+			var type = FindType(name);
+			if (type != null && !typeof(Transform).IsAssignableFrom(type)) child.AddComponent(type);
+			if (Settings.TryGetValue(name, out var entry)) Apply(child, entry);
+			foreach (var c in child.components.ToList()) FillObjects(c, 1);
+			return child;
+		}
+
+		static FieldInfo Field(Type type, string name)
+		{
+			for (var t = type; t != null; t = t.BaseType)
+			{
+				var f = t.GetField(name, Members | BindingFlags.DeclaredOnly);
+				if (f != null) return f;
+			}
+			return null;
+		}
+
+		static PropertyInfo Property(Type type, string name)
+		{
+			var p = type.GetProperty(name, Members);
+			return p != null && p.CanWrite ? p : null;
+		}
+
+		static object Convert(JsonElement v, Type t)
+		{
+			if (v.ValueKind == JsonValueKind.Null) return t.IsValueType ? Activator.CreateInstance(t) : null;
+			t = Nullable.GetUnderlyingType(t) ?? t;
+			if (t == typeof(string)) return v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
+			if (t == typeof(bool)) return v.GetBoolean();
+			if (t.IsEnum) return v.ValueKind == JsonValueKind.String ? Enum.Parse(t, v.GetString(), true) : Enum.ToObject(t, v.GetInt64());
+			if (t.IsPrimitive || t == typeof(decimal)) return System.Convert.ChangeType(v.GetDouble(), t);
+			if (typeof(Object).IsAssignableFrom(t)) return Resolve(v.GetString(), t);
+			if (t.IsArray)
+			{
+				var items = v.EnumerateArray().Select(e => Convert(e, t.GetElementType())).ToArray();
+				var arr = Array.CreateInstance(t.GetElementType(), items.Length);
+				Array.Copy(items, arr, items.Length);
+				return arr;
+			}
+			if (typeof(IList).IsAssignableFrom(t) && t.IsGenericType)
+			{
+				var list = (IList)Activator.CreateInstance(t);
+				foreach (var e in v.EnumerateArray()) list.Add(Convert(e, t.GetGenericArguments()[0]));
+				return list;
+			}
+			if (typeof(IDictionary).IsAssignableFrom(t) && t.IsGenericType)
+			{
+				var dict = (IDictionary)Activator.CreateInstance(t);
+				var args = t.GetGenericArguments();
+				foreach (var p in v.EnumerateObject()) dict[System.Convert.ChangeType(p.Name, args[0])] = Convert(p.Value, args[1]);
+				return dict;
+			}
+			object o = Cloner.New(t);
+			if (v.ValueKind == JsonValueKind.Array)
+			{
+				var fields = t.GetFields(BindingFlags.Instance | BindingFlags.Public);
+				int i = 0;
+				foreach (var e in v.EnumerateArray()) fields[i].SetValue(o, Convert(e, fields[i++].FieldType));
+				return o;
+			}
+			foreach (var p in v.EnumerateObject())
+			{
+				var f = Field(t, p.Name);
+				if (f != null) f.SetValue(o, Convert(p.Value, f.FieldType));
+				else Property(t, p.Name)?.SetValue(o, Convert(p.Value, Property(t, p.Name).PropertyType));
+			}
+			if (!t.IsValueType) Cloner.FillDefaults(o);
+			return o;
+		}
+
+		static Object Resolve(string name, Type t)
+		{
+			if (!typeof(GameObject).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t)) return Resources.Load(name, t);
+			var go = GameObject.all.FirstOrDefault(g => g.name == name && !g.isPrefab && !g.destroyed) ?? Get(name)
+				?? throw new ArgumentException("Settings: nothing named " + name);
+			if (t.IsAssignableFrom(typeof(GameObject))) return go;
+			return go.GetComponent(t) ?? go.GetComponentsInChildren<Component>(true).FirstOrDefault(t.IsInstanceOfType);
+		}
+
+		static void FillObjects(Component c, int depth)
+		{
+			if (depth > 2 || c.GetType().Assembly == typeof(Object).Assembly) return;
+			foreach (var f in Cloner.SerializedFields(c.GetType()))
+			{
+				var t = f.FieldType;
+				if (f.GetValue(c) as Object != null || setToNull.Contains((c, f.Name)) || !(t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))) continue;
+				if (t.IsAbstract && !typeof(Transform).IsAssignableFrom(t)) continue;
+				var child = new GameObject(f.Name) { isPrefab = true };
+				child.transform.SetParent(c.transform, false);
+				if (t == typeof(GameObject)) { f.SetValue(c, child); continue; }
+				if (typeof(Transform).IsAssignableFrom(t)) { f.SetValue(c, child.transform); continue; }
+				var added = child.AddComponent(t);
+				f.SetValue(c, added);
+				if (t != c.GetType()) FillObjects(added, depth + 1);
+			}
+		}
+	}
+}
