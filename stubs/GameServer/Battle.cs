@@ -378,9 +378,10 @@ class Room
 					return null;
 				data.Write(buffer, 0, r.Count);
 			} while (!r.EndOfMessage);
-			return JsonNode.Parse(Encoding.UTF8.GetString(data.ToArray())) as JsonObject ?? new JsonObject();
+			try { return JsonNode.Parse(Encoding.UTF8.GetString(data.ToArray())) as JsonObject ?? new JsonObject(); }
+			catch (System.Text.Json.JsonException) { return new JsonObject(); }
 		}
-		catch (Exception e) when (e is WebSocketException || e is System.Text.Json.JsonException)
+		catch (WebSocketException)
 		{
 			return null;
 		}
@@ -390,26 +391,28 @@ class Room
 	{
 		Side side;
 		JsonObject state;
+		Room room;
 		lock (Store.Gate)
 		{
-			side = p.Battle?.Sides.First(s => s.P == p);
+			room = p.Battle;
+			side = room?.Sides.First(s => s.P == p);
 			if (side != null)
 			{
 				side.Ws = ws;
-				state = p.Battle.State();
+				state = room.State();
 			}
 			else
 				state = new JsonObject { ["action_id"] = "get_battle_state", ["error_code"] = (int)ErrorCodes.NO_PERSON_IN_BATTLE, ["error_message"] = "no battle" };
 		}
 		await SendAsync(ws, state);
-		var room = p.Battle;
 		JsonObject msg;
 		while (side != null && (msg = await ReceiveAsync(ws)) != null)
 		{
 			List<(WebSocket, JsonObject)> frames;
 			lock (Store.Gate)
 			{
-				room.Handle(side, msg);
+				try { room.Handle(side, msg); }
+				catch (Exception e) when (e is InvalidOperationException || e is NullReferenceException || e is FormatException) { }
 				frames = room.Take();
 			}
 			await Deliver(frames);

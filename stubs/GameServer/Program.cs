@@ -2,7 +2,6 @@
 // client's HTTP requests and WebSockets as the client reads them, with the balance files in Balance/ as the rules.
 // Usage: GameServer [PORT] (0 picks a free port); prints "listening on http://127.0.0.1:PORT/" first.
 using System.IO.Compression;
-using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;

@@ -73,11 +73,9 @@ namespace UnityEngine
 			}
 		}
 
-		static string PathOf(GameObject g) => g.transform.parent == null ? g.name : PathOf(g.transform.parent.gameObject) + "/" + g.name;
-
 		static GameObject Find(string name)
 		{
-			var found = GameObject.all.Where(g => g.activeInHierarchy && (g.name == name || PathOf(g) == name || PathOf(g).EndsWith("/" + name))).ToList();
+			var found = GameObject.all.Where(g => g.activeInHierarchy && (g.name == name || g.path == name || g.path.EndsWith("/" + name))).ToList();
 			return found.LastOrDefault(g => g.GetComponent<IEventSystemHandler>() != null) ?? found.LastOrDefault()
 				?? throw new ArgumentException("no active object " + name);
 		}

@@ -27,6 +27,7 @@ namespace UnityEngine
 		public GameObject gameObject => this;
 		public Transform transform => trans;
 		public bool activeSelf => active;
+		internal string path => trans.parent == null ? name : trans.parent.gameObject.path + "/" + name;
 		public bool activeInHierarchy => active && !isPrefab && !destroyed && (trans.parent == null || trans.parent.gameObject.activeInHierarchy);
 
 		public void SetActive(bool value)
@@ -42,6 +43,9 @@ namespace UnityEngine
 		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 		public Component AddComponent(Type type)
 		{
+			foreach (var r in type.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>())
+				foreach (var t in new[] { r.m_Type0, r.m_Type1 })
+					if (t != null && GetComponent(t) == null) AddComponent(t);
 			var c = (Component)Activator.CreateInstance(type, true);
 			c.go = this;
 			components.Add(c);

@@ -12,7 +12,7 @@ namespace UnityEngine
 	{
 		static int nextId;
 		readonly int id = ++nextId;
-		string objName;
+		string objName = "";
 		internal bool destroyed;
 
 		public virtual string name { get => objName; set => objName = value; }

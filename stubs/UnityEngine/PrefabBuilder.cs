@@ -43,20 +43,13 @@ namespace UnityEngine
 			if (!known && type == null) return null;
 			go = new GameObject(name) { isPrefab = true };
 			prefabs[path] = go;
-			if (type != null && type != typeof(Transform) && type != typeof(RectTransform)) go.AddComponent(type);
+			if (type != null && !typeof(Transform).IsAssignableFrom(type)) go.AddComponent(type);
 			if (known) Apply(go, entry);
 			foreach (var c in go.components.ToList()) FillObjects(c, 0);
 			return go;
 		}
 
-		// Creates the named scene objects together (references among them point at each other), then wakes them.
-		public static GameObject[] Spawn(params string[] names)
-		{
-			var templates = names.Select(n => Get(n) ?? new GameObject(n) { isPrefab = true }).ToList();
-			return Cloner.Instantiate(templates, false);
-		}
-
-		// Creates the settings' "Scene" list: prefab names, or {"name", "tag", "parent", "components", fields...}.
+		// Creates the settings' "Scene" list together (references among them point at each other), then wakes them: prefab names, or {"name", "tag", "parent", "components", fields...}.
 		public static GameObject[] SpawnScene()
 		{
 			var items = Settings["Scene"].EnumerateArray().ToList();
@@ -103,11 +96,7 @@ namespace UnityEngine
 						}
 						continue;
 					case "tag": go.tag = v.GetString(); continue;
-					case "layer": go.layer = v.GetInt32(); continue;
 					case "active": go.active = v.GetBoolean(); continue;
-					case "children":
-						foreach (var n in v.EnumerateArray()) Child(go, n.GetString());
-						continue;
 				}
 				int dot = p.Name.LastIndexOf('.');
 				Component target;
@@ -127,20 +116,9 @@ namespace UnityEngine
 						calls.calls.Add(new PersistentCalls.Call { source = target, member = member, target = call });
 				}
 				else if (f != null) f.SetValue(target, Convert(v, f.FieldType));
-				if (v.ValueKind == JsonValueKind.Null) setToNull.Add((target, member));
 				else { var pr = Property(target.GetType(), member); pr.SetValue(target, Convert(v, pr.PropertyType)); }
+				if (v.ValueKind == JsonValueKind.Null) setToNull.Add((target, member));
 			}
-		}
-
-		static GameObject Child(GameObject parent, string name)
-		{
-			var child = new GameObject(name) { isPrefab = true };
-			child.transform.SetParent(parent.transform, false);
-			var type = FindType(name);
-			if (type != null && !typeof(Transform).IsAssignableFrom(type)) child.AddComponent(type);
-			if (Settings.TryGetValue(name, out var entry)) Apply(child, entry);
-			foreach (var c in child.components.ToList()) FillObjects(c, 1);
-			return child;
 		}
 
 		static FieldInfo Field(Type type, string name)
@@ -217,19 +195,25 @@ namespace UnityEngine
 
 		static void FillObjects(Component c, int depth)
 		{
-			if (depth > 2 || c.GetType().Assembly == typeof(Object).Assembly) return;
-			foreach (var f in Cloner.SerializedFields(c.GetType()))
+			if (depth <= 2 && c.GetType().Assembly != typeof(Object).Assembly) FillFields(c, c.gameObject, depth, 0);
+		}
+
+		static void FillFields(object holder, GameObject host, int depth, int nest)
+		{
+			foreach (var f in Cloner.SerializedFields(holder.GetType()))
 			{
 				var t = f.FieldType;
-				if (f.GetValue(c) as Object != null || setToNull.Contains((c, f.Name)) || !(t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))) continue;
-				if (t.IsAbstract && !typeof(Transform).IsAssignableFrom(t)) continue;
+				var v = f.GetValue(holder);
+				if (nest < 2 && v is IList list) { foreach (var e in list) if (e != null && Cloner.IsPlain(e.GetType()) && !e.GetType().IsValueType) FillFields(e, host, depth, nest + 1); continue; }
+				if (nest < 2 && v != null && !(v is Object) && !t.IsValueType && Cloner.IsPlain(t)) { FillFields(v, host, depth, nest + 1); continue; }
+				if (v as Object != null || holder is Component hc && setToNull.Contains((hc, f.Name)) || !(t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))) continue;
+				if (t.IsAbstract && !typeof(Transform).IsAssignableFrom(t) || t == typeof(MonoBehaviour) || t == typeof(Behaviour) || t == typeof(Component)) continue;
 				var child = new GameObject(f.Name) { isPrefab = true };
-				child.transform.SetParent(c.transform, false);
-				if (t == typeof(GameObject)) { f.SetValue(c, child); continue; }
-				if (typeof(Transform).IsAssignableFrom(t)) { f.SetValue(c, child.transform); continue; }
-				var added = child.AddComponent(t);
-				f.SetValue(c, added);
-				if (t != c.GetType()) FillObjects(added, depth + 1);
+				child.transform.SetParent(host.transform, false);
+				object value = t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.AddComponent(t);
+				f.SetValue(holder, value);
+				if (Settings.TryGetValue(child.path, out var entry)) Apply(child, entry);
+				if (value is Component added && !(value is Transform) && t != holder.GetType()) FillObjects(added, depth + 1);
 			}
 		}
 	}

@@ -11,7 +11,6 @@ namespace UnityEngine
 		public static float deltaTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
 		public static float time { get; private set; }
-		public static float unscaledTime { get; private set; }
 		public static float timeScale { get; set; } = 1f;
 		public static int frameCount => EngineLoop.FrameCount;
 		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
@@ -23,7 +22,6 @@ namespace UnityEngine
 			lastFrame = now;
 			deltaTime = unscaledDeltaTime * timeScale;
 			time += deltaTime;
-			unscaledTime += unscaledDeltaTime;
 		}
 	}
 }
