@@ -15,6 +15,7 @@ namespace UnityEngine
 		public static event LogCallback logMessageReceived;
 
 		static string dataPath;
+		static bool logging;
 
 		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 		public static SystemLanguage systemLanguage => SystemLanguage.English;
@@ -23,7 +24,6 @@ namespace UnityEngine
 		public static bool runInBackground { get; set; }
 		public static int targetFrameRate { get; set; } = -1;
 		public static string bundleIdentifier => "com.game.client";
-		public static string version => "1.0";
 
 		public static string persistentDataPath
 		{
@@ -43,6 +43,13 @@ namespace UnityEngine
 		public static void OpenURL(string url) => Console.WriteLine("OpenURL: " + url);
 		public static void Quit() => EngineLoop.quit = true;
 
-		internal static void Log(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
+		internal static void Log(string condition, string stackTrace, LogType type)
+		{
+			if (logging) return;
+			logging = true;
+			try { logMessageReceived?.Invoke(condition, stackTrace, type); }
+			catch (Exception e) { Console.WriteLine("Exception in a log handler: " + e); }
+			finally { logging = false; }
+		}
 	}
 }

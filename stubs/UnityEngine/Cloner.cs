@@ -29,7 +29,7 @@ namespace UnityEngine
 
 		static GameObject CopyTree(GameObject src, Transform parent, Dictionary<Object, Object> map)
 		{
-			var g = new GameObject(src.name) { isPrefab = true, tag = src.tag, layer = src.layer, hideFlags = src.hideFlags, active = src.activeSelf };
+			var g = new GameObject(src.name) { isPrefab = true, tag = src.tag, hideFlags = src.hideFlags, active = src.activeSelf };
 			map[src] = g;
 			map[src.transform] = g.transform;
 			g.transform.CopyFrom(src.transform);

@@ -14,7 +14,6 @@ namespace UnityEngine
 		public T GetComponent<T>() => go.GetComponent<T>();
 		public Component GetComponent(System.Type type) => go.GetComponent(type);
 		public T[] GetComponents<T>() => go.GetComponents<T>();
-		public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
 		public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
 		public T GetComponentInParent<T>() => go.GetComponentInParent<T>();

@@ -28,8 +28,6 @@ namespace UnityEngine
 			new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) commands.Enqueue(line); }) { IsBackground = true }.Start();
 		}
 
-		public static void Enqueue(string command) => commands.Enqueue(command);
-
 		internal static void Tick()
 		{
 			foreach (var k in pressed) Input.Release(k);

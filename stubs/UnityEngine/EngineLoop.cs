@@ -13,7 +13,7 @@ namespace UnityEngine
 	{
 		static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
 		internal static int mainThread;
-		internal static bool quit;
+		internal static volatile bool quit;
 
 		public static int FrameCount { get; private set; }
 
@@ -32,6 +32,7 @@ namespace UnityEngine
 			}
 			foreach (var m in Lifecycle.live.ToList())
 				if (!m.started && m.isActiveAndEnabled && !m.destroyed) { m.started = true; Messages.Send(m, "Start"); }
+			Lifecycle.Each("FixedUpdate");
 			Lifecycle.Each("Update");
 			Coroutines.Tick();
 			Lifecycle.Each("LateUpdate");
@@ -49,13 +50,8 @@ namespace UnityEngine
 				double rest = 1.0 / rate - (clock.Elapsed.TotalSeconds - start);
 				if (rest > 0 && !quit) Thread.Sleep(TimeSpan.FromSeconds(rest));
 			}
-			SendToAll("OnApplicationQuit");
-		}
-
-		public static void SendToAll(string message, params object[] args)
-		{
 			foreach (var m in Lifecycle.live.ToList())
-				if (!m.destroyed) Messages.Send(m, message, args);
+				if (!m.destroyed) Messages.Send(m, "OnApplicationQuit");
 		}
 	}
 

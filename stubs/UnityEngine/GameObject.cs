@@ -23,7 +23,6 @@ namespace UnityEngine
 		}
 
 		public string tag { get; set; } = "Untagged";
-		public int layer { get; set; }
 		public GameObject gameObject => this;
 		public Transform transform => trans;
 		public bool activeSelf => active;

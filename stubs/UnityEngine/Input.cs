@@ -31,11 +31,8 @@ namespace UnityEngine
 		public static Touch GetTouch(int index) => throw new System.ArgumentException("Index out of bounds.");
 
 		public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-		public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
-		public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 		public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-		public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-		public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+		public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
 
 		internal static void NextFrame()
 		{

@@ -17,7 +17,6 @@ namespace UnityEngine
 
 		public virtual string name { get => objName; set => objName = value; }
 		public HideFlags hideFlags { get; set; }
-		public int GetInstanceID() => id;
 
 		static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
 		public static bool operator ==(Object x, Object y) => IsNull(x) || IsNull(y) ? IsNull(x) && IsNull(y) : ReferenceEquals(x, y);
@@ -37,8 +36,9 @@ namespace UnityEngine
 			if (original is GameObject go) return Cloner.Instantiate(new[] { go }, true)[0];
 			if (original is Component c)
 			{
-				var copy = Cloner.Instantiate(new[] { c.gameObject }, true)[0];
-				return copy.components[c.gameObject.components.IndexOf(c)];
+				var map = new Dictionary<Object, Object>();
+				Cloner.Instantiate(new[] { c.gameObject }, true, map);
+				return map[c];
 			}
 			var o = original.CloneShallow();
 			o.name = original.name + "(Clone)";

@@ -9,18 +9,16 @@ namespace UnityEngine
 		static double lastFrame;
 
 		public static float deltaTime { get; private set; }
-		public static float unscaledDeltaTime { get; private set; }
 		public static float time { get; private set; }
 		public static float timeScale { get; set; } = 1f;
-		public static int frameCount => EngineLoop.FrameCount;
 		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
 		internal static void NextFrame()
 		{
 			double now = clock.Elapsed.TotalSeconds;
-			unscaledDeltaTime = lastFrame == 0 ? 0.02f : (float)System.Math.Min(now - lastFrame, 1.0 / 3);
+			float unscaled = lastFrame == 0 ? 0.02f : (float)System.Math.Min(now - lastFrame, 1.0 / 3);
 			lastFrame = now;
-			deltaTime = unscaledDeltaTime * timeScale;
+			deltaTime = unscaled * timeScale;
 			time += deltaTime;
 		}
 	}
