@@ -47,6 +47,8 @@ using System.IO;
             Fail = 2,
         }
 
+        public string mailHost = "smtp.office365.com";
+        public int mailPort = 587;
         public string senderPassword;
         public List<SenderInfo> senders;
         public List<string> targetSupportEmails;
@@ -215,12 +217,12 @@ using System.IO;
 
             // All writes fresh files first so the attachments below hold current messages;
             // AlreadySavedLogs attaches whatever is on disk from the last save.
-            if(content == SendReportContent.All)
+            if(content == SendReportContent.CurrentLogs || content == SendReportContent.All)
             {
                 SaveFiles();
             }
 
-            if (content == SendReportContent.AlreadySavedLogs || content == SendReportContent.All)
+            if (content == SendReportContent.AlreadySavedLogs || content == SendReportContent.CurrentLogs || content == SendReportContent.All)
             {
                 foreach (KeyValuePair<FileType, string> kv in filePathes)
                 {                  
@@ -232,8 +234,8 @@ using System.IO;
                 }
             }
     
-            smtpClient = new SmtpClient("smtp.office365.com");
-            smtpClient.Port = 587;
+            smtpClient = new SmtpClient(mailHost);
+            smtpClient.Port = mailPort;
             smtpClient.Credentials = new NetworkCredential(senderAddress, senderPassword) as ICredentialsByHost;
             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
             smtpClient.EnableSsl = true;

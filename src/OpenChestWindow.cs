@@ -102,7 +102,6 @@ public class OpenChestWindow : Window
         // The local state must be overwritten only after the differences above are worked out,
         // since they are measured against it.
         Player.Instance.state.cards = givenCards;
-        Player.Instance.state.moneys = givenMoneyPacks;
 
         // A layout prefab is picked by the number of distinct rewards, so with three entries index
         // 2 is used. There must be at least one reward and enough prefabs to cover the count.
@@ -112,6 +111,7 @@ public class OpenChestWindow : Window
         cardsFlyingAnimator = flyingCardsPrefab.GetComponent<CardsFlyingPrefab>();
         cardsFlyingAnimator.onSetCardsClickable = OnCardsSet;
         cardsFlyingAnimator.InitChilds(finalPacksConfiguration);
+        Player.Instance.state.moneys = givenMoneyPacks;
         InitAnimation();
         Audio.AudioService.Instance.Play("sphere_opening_ambient");
     }

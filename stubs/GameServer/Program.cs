@@ -1,6 +1,6 @@
 // Stand-in for the game's server (a game's server is not rebuilt): a plain server on 127.0.0.1 that answers the
 // client's HTTP requests and WebSockets as the client reads them, with the balance files in Balance/ as the rules.
-// Usage: GameServer [PORT] (0 picks a free port); prints "listening on http://127.0.0.1:PORT/" first.
+// Usage: GameServer [PORT] [PLAYERS_FILE] (0 picks a free port; the file keeps the players between runs); prints "listening on http://127.0.0.1:PORT/" first.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -16,6 +16,7 @@ app.UseWebSockets();
 
 var balanceDir = Path.Combine(AppContext.BaseDirectory, "Balance");
 Store.LoadBalance(balanceDir);
+Store.Load(args.Length > 1 ? args[1] : null);
 var crcMap = new JsonObject();
 var zip = new MemoryStream();
 using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -51,7 +52,9 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 	["social/news"] = (p, q) => new()
 	{
 		["news"] = new JsonArray(new JsonObject { ["id"] = 1, ["subject"] = "Welcome", ["body"] = "The arena is open.", ["image_url"] = null,
-			["date"] = Store.Time(DateTime.UtcNow.Date), ["locale_id"] = (int?)q["locale_id"] ?? 0 })
+			["date"] = Store.Time(DateTime.UtcNow.Date), ["locale_id"] = (int?)q["locale_id"] ?? 0 },
+			new JsonObject { ["id"] = 2, ["subject"] = "New cards", ["body"] = "New cards are in the shop every day.", ["image_url"] = null,
+			["date"] = Store.Time(DateTime.UtcNow.Date.AddDays(-1)), ["locale_id"] = (int?)q["locale_id"] ?? 0 })
 	},
 	["player/get_quests"] = (p, q) =>
 	{
@@ -209,6 +212,8 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 	},
 	["player/personalize"] = (p, q) =>
 	{
+		if (((string)q["nickname"] ?? "").Length < Store.SettingI("min_nickname_length"))
+			throw new Fail(Store.BadNickname, "bad nickname");
 		if (p.FreePersonalizations > 0 && (bool?)q["for_free"] == true)
 			p.FreePersonalizations--;
 		else
@@ -295,6 +300,8 @@ app.Run(async ctx =>
 	{
 		answer = new JsonObject { ["error_code"] = f.Code, ["error_message"] = f.Message };
 	}
+	lock (Store.Gate)
+		Store.Save();
 	if (answer == null)
 	{
 		ctx.Response.StatusCode = 404;

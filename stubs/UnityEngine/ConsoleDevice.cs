@@ -19,6 +19,7 @@ namespace UnityEngine
 		static readonly List<KeyCode> pressed = new List<KeyCode>();
 		static float busyUntil;
 		static bool holding;
+		static string until;
 
 		// Queues the script's lines (if any), then reads standard input on a background thread.
 		public static void Start(string scriptPath, bool readStdin = true)
@@ -32,6 +33,14 @@ namespace UnityEngine
 		{
 			foreach (var k in pressed) Input.Release(k);
 			pressed.Clear();
+			if (until != null)
+			{
+				bool found = Lookup(until) != null;
+				if (!found && Time.realtimeSinceStartup < busyUntil) return;
+				if (!found) Write("error: until " + until + " timed out");
+				until = null;
+				busyUntil = 0;
+			}
 			if (Time.realtimeSinceStartup < busyUntil) return;
 			if (holding) { holding = false; Input.Release(KeyCode.Mouse0); }
 			string line;
@@ -64,6 +73,13 @@ namespace UnityEngine
 					holding = true;
 					busyUntil = Time.realtimeSinceStartup + nums[2];
 					break;
+				case "until":
+					var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+					float seconds = 30f;
+					bool timed = words.Length > 2 && float.TryParse(words[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+					until = string.Join(" ", words.Skip(1).Take(words.Length - (timed ? 2 : 1)));
+					busyUntil = Time.realtimeSinceStartup + (timed ? seconds : 30f);
+					break;
 				case "wait": busyUntil = Time.realtimeSinceStartup + float.Parse(arg, CultureInfo.InvariantCulture); break;
 				case "screen": Write(PrintScreen()); break;
 				case "quit": Application.Quit(); break;
@@ -71,11 +87,17 @@ namespace UnityEngine
 			}
 		}
 
-		static GameObject Find(string name)
+		static List<GameObject> Matches(string name) => GameObject.all.Where(g => g.activeInHierarchy && (g.name == name || g.path == name || g.path.EndsWith("/" + name))).ToList();
+
+		static GameObject Find(string name) => Lookup(name) ?? throw new ArgumentException("no active object " + name);
+
+		static GameObject Lookup(string name)
 		{
-			var found = GameObject.all.Where(g => g.activeInHierarchy && (g.name == name || g.path == name || g.path.EndsWith("/" + name))).ToList();
-			return found.LastOrDefault(g => g.GetComponent<IEventSystemHandler>() != null) ?? found.LastOrDefault()
-				?? throw new ArgumentException("no active object " + name);
+			// "NAME#N": the N-th active match, in the order the objects were made.
+			int hash = name.LastIndexOf('#');
+			if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int n)) return Matches(name.Substring(0, hash)).ElementAtOrDefault(n - 1);
+			var found = Matches(name);
+			return found.LastOrDefault(g => g.GetComponent<IEventSystemHandler>() != null) ?? found.LastOrDefault();
 		}
 
 		static void Click(GameObject target)
@@ -92,7 +114,7 @@ namespace UnityEngine
 			{
 				var handlers = t.GetComponents<T>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToArray();
 				if (handlers.Length == 0) continue;
-				foreach (var h in handlers) call(h);
+				foreach (var h in handlers) try { call(h); } catch (Exception e) { Debug.LogException(e); }
 				return;
 			}
 		}
@@ -115,6 +137,7 @@ namespace UnityEngine
 					case Button b: info.Add(b.interactable ? "[button]" : "[button, disabled]"); break;
 					case Toggle t: info.Add(t.isOn ? "[toggle on]" : "[toggle off]"); break;
 					case InputField f: info.Add("[input \"" + f.text + "\"]"); break;
+					case IPointerClickHandler _: case IPointerDownHandler _: if (!info.Contains("[button]")) info.Add("[button]"); break;
 				}
 			var children = new StringBuilder();
 			bool any = false;

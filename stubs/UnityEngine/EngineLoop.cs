@@ -35,6 +35,7 @@ namespace UnityEngine
 			Lifecycle.Each("FixedUpdate");
 			Lifecycle.Each("Update");
 			Coroutines.Tick();
+			Animator.Tick();
 			Lifecycle.Each("LateUpdate");
 			Lifecycle.EndOfFrame();
 		}

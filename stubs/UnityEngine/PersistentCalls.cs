@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using UnityEngine.Events;
 
 namespace UnityEngine
@@ -40,8 +41,11 @@ namespace UnityEngine
 				?? throw new ArgumentException("no " + className + " for " + c.target);
 			var method = target.GetType().GetMethods(all).First(m => m.Name == methodName && m.GetParameters().Length <= 1);
 			var ps = method.GetParameters();
-			Action<object[]> invoke = args => method.Invoke(target, ps.Length == 0 ? null
-				: new[] { arg == null ? args.FirstOrDefault() : ps[0].ParameterType.IsEnum ? Enum.Parse(ps[0].ParameterType, arg) : Convert.ChangeType(arg, ps[0].ParameterType) });
+			Action<object[]> invoke = args =>
+			{
+				try { method.Invoke(target, ps.Length == 0 ? null : new[] { arg == null ? args.FirstOrDefault() : ps[0].ParameterType.IsEnum ? Enum.Parse(ps[0].ParameterType, arg) : Convert.ChangeType(arg, ps[0].ParameterType) }); }
+				catch (TargetInvocationException e) { ExceptionDispatchInfo.Throw(e.InnerException); }
+			};
 			var add = ev.GetType().GetMethod("AddListener");
 			var listenerType = add.GetParameters()[0].ParameterType;
 			object listener = listenerType == typeof(UnityAction) ? (UnityAction)(() => invoke(new object[0]))

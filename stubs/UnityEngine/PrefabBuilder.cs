@@ -18,6 +18,9 @@ namespace UnityEngine
 		static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
 		static Dictionary<string, JsonElement> settings;
 		static readonly HashSet<(Component, string)> setToNull = new HashSet<(Component, string)>();
+		static GameObject building;
+		static readonly HashSet<GameObject> named = new HashSet<GameObject>();
+		static int buildDepth;
 
 		static Dictionary<string, JsonElement> Settings
 		{
@@ -44,8 +47,9 @@ namespace UnityEngine
 			go = new GameObject(name) { isPrefab = true };
 			prefabs[path] = go;
 			if (type != null && !typeof(Transform).IsAssignableFrom(type)) go.AddComponent(type);
-			if (known) Apply(go, entry);
+			if (known) Apply(go, entry, 0);
 			foreach (var c in go.components.ToList()) FillObjects(c, 0);
+			Extras(go, 0);
 			return go;
 		}
 
@@ -60,8 +64,8 @@ namespace UnityEngine
 			{
 				if (item.ValueKind == JsonValueKind.String) { templates.Add(Get(item.GetString())); continue; }
 				var go = prefabs[item.GetProperty("name").GetString()];
-				Apply(go, item);
-				if (Settings.TryGetValue(go.name, out var entry)) Apply(go, entry);
+				Apply(go, item, 0);
+				if (Settings.TryGetValue(go.name, out var entry)) Apply(go, entry, 0);
 				foreach (var c in go.components.ToList()) FillObjects(c, 0);
 				if (item.TryGetProperty("parent", out var parent)) go.transform.SetParent(prefabs[parent.GetString()].transform, false);
 				templates.Add(go);
@@ -80,7 +84,14 @@ namespace UnityEngine
 			return types[name] = t;
 		}
 
-		static void Apply(GameObject go, JsonElement entry)
+		static void Apply(GameObject go, JsonElement entry, int depth)
+		{
+			var (outer, outerDepth) = (building, buildDepth);
+			(building, buildDepth) = (go, depth);
+			try { ApplyEntry(go, entry); } finally { (building, buildDepth) = (outer, outerDepth); }
+		}
+
+		static void ApplyEntry(GameObject go, JsonElement entry)
 		{
 			foreach (var p in entry.EnumerateObject())
 			{
@@ -187,6 +198,9 @@ namespace UnityEngine
 		static Object Resolve(string name, Type t)
 		{
 			if (!typeof(GameObject).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t)) return Resources.Load(name, t);
+			// "./name": the child called name of the object the entry describes (made, with its "<path>" entry, if missing); ".": that object.
+			if (name.StartsWith("./")) return (Object)Child(building, name.Substring(2), t, buildDepth, true);
+			if (name == ".") return t == typeof(GameObject) ? building : typeof(Transform).IsAssignableFrom(t) ? building.transform : building.GetComponent(t);
 			var go = GameObject.all.FirstOrDefault(g => g.name == name && !g.isPrefab && !g.destroyed) ?? Get(name)
 				?? throw new ArgumentException("Settings: nothing named " + name);
 			if (t.IsAssignableFrom(typeof(GameObject))) return go;
@@ -208,13 +222,38 @@ namespace UnityEngine
 				if (nest < 2 && v != null && !(v is Object) && !t.IsValueType && Cloner.IsPlain(t)) { FillFields(v, host, depth, nest + 1); continue; }
 				if (v as Object != null || holder is Component hc && setToNull.Contains((hc, f.Name)) || !(t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))) continue;
 				if (t.IsAbstract && !typeof(Transform).IsAssignableFrom(t) || t == typeof(MonoBehaviour) || t == typeof(Behaviour) || t == typeof(Component)) continue;
-				var child = new GameObject(f.Name) { isPrefab = true };
-				child.transform.SetParent(host.transform, false);
-				object value = t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.AddComponent(t);
-				f.SetValue(holder, value);
-				if (Settings.TryGetValue(child.path, out var entry)) Apply(child, entry);
-				if (value is Component added && !(value is Transform) && t != holder.GetType()) FillObjects(added, depth + 1);
+				f.SetValue(holder, Child(host, f.Name, t, depth, false));
 			}
+		}
+
+		// The child called name of host (a new one gets the settings entry of its path), holding a t (added if missing); its components filled.
+		// Children named in the settings ("./name", "<path>/<name>") are one object; fields of the same name elsewhere each get their own.
+		static object Child(GameObject host, string name, Type t, int depth, bool byName)
+		{
+			var child = host.transform.children.Select(c => c.gameObject).FirstOrDefault(c => c.name == name && (byName || named.Contains(c)));
+			if (byName && child != null) named.Add(child);
+			if (child == null)
+			{
+				child = new GameObject(name) { isPrefab = true };
+				child.transform.SetParent(host.transform, false);
+				if (byName) named.Add(child);
+				if (t != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(t)) child.AddComponent(t);
+				// "Requires": {"Class": ["Class", ...]}: the components a child made for a field of that class sits with.
+				if (Settings.TryGetValue("Requires", out var required) && required.TryGetProperty(t.Name, out var with))
+					foreach (var n in with.EnumerateArray()) { var rt = FindType(n.GetString()); if (child.GetComponent(rt) == null) child.AddComponent(rt); }
+				if (Settings.TryGetValue(child.path, out var entry)) Apply(child, entry, depth + 1);
+			}
+			object value = t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.GetComponent(t) ?? child.AddComponent(t);
+			foreach (var c in child.components.ToList()) FillObjects(c, depth + 1);
+			Extras(child, depth + 1);
+			return value;
+		}
+
+		// Children no field names: each "<path>/<name>" entry of the settings makes one (e.g. a button that only calls a method).
+		static void Extras(GameObject go, int depth)
+		{
+			foreach (var key in Settings.Keys.Where(k => k.StartsWith(go.path + "/") && k.IndexOf('/', go.path.Length + 1) < 0).ToList())
+				Child(go, key.Substring(go.path.Length + 1), typeof(GameObject), depth, true);
 		}
 	}
 }

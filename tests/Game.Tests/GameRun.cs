@@ -15,22 +15,54 @@ public sealed class GameRun : IDisposable
 	Process server;
 	public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 	public string ServerUrl { get; private set; } = "http://127.0.0.1:9/";
+	public string SettingsPath = Path.Combine(Src, "Settings.json");
+	/// <summary>When set before RestartServer, the server keeps its players in this file (and starts with those in it).</summary>
+	public string PlayersFile;
+	static readonly string CertDir = Path.Combine(Path.GetTempPath(), "game-mail-cert");
+	Process mail;
+	string mailServer;
+	public string MailFolder => Path.Combine(DataPath, "mail");
 
 	public GameRun(bool withServer = true)
 	{
 		Directory.CreateDirectory(DataPath);
-		if (!withServer)
-			return;
-		server = Start("GameServer.dll", "0");
+		if (withServer)
+			RestartServer();
+	}
+
+	/// <summary>Stops the server stand-in (if running) and starts a fresh one, which knows no players.</summary>
+	public void RestartServer()
+	{
+		StopServer();
+		server = PlayersFile == null ? Start("GameServer.dll", "0") : Start("GameServer.dll", "0", PlayersFile);
 		string first = server.StandardOutput.ReadLine();
 		ServerUrl = first.Substring(first.IndexOf("http"));
 		server.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
 	}
 
+	/// <summary>Stops the server stand-in; the URL stays, so the game finds no server there.</summary>
+	public void StopServer()
+	{
+		if (server != null && !server.HasExited)
+			server.Kill(true);
+		server?.WaitForExit();
+	}
+
+	/// <summary>Starts the mail stand-in, keeping mails in MailFolder; the game then mails there, trusting its certificate (made by cert.sh).</summary>
+	public void StartMail()
+	{
+		lock (CertDir)
+			Process.Start("bash", new[] { Path.Combine(Src, "..", "stubs", "MailServer", "cert.sh"), CertDir }).WaitForExit();
+		mail = Start("MailServer.dll", "0", MailFolder, Path.Combine(CertDir, "mail.pem"), Path.Combine(CertDir, "mail.key"));
+		string first = mail.StandardOutput.ReadLine();
+		mailServer = first.Substring(first.LastIndexOf(' ') + 1);
+		mail.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+	}
+
 	/// <summary>Runs the game with the device commands (one a line, `quit` added) and returns all it printed.</summary>
 	public string Play(params string[] commands)
 	{
-		string script = Path.Combine(DataPath, "script.txt");
+		string script = Path.Combine(DataPath, "script-" + Guid.NewGuid().ToString("N") + ".txt");
 		File.WriteAllLines(script, commands);
 		File.AppendAllText(script, "quit\n");
 		Process game = Start("Host.dll", script);
@@ -45,15 +77,18 @@ public sealed class GameRun : IDisposable
 		lock (output) return output.ToString();
 	}
 
-	Process Start(string dll, string argument)
+	Process Start(string dll, params string[] arguments)
 	{
 		var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Bin };
 		info.ArgumentList.Add(Path.Combine(Bin, dll));
-		info.ArgumentList.Add(argument);
+		foreach (var argument in arguments)
+			info.ArgumentList.Add(argument);
 		info.Environment["GAME_DATA"] = DataPath;
 		info.Environment["GAME_RESOURCES"] = Path.Combine(Src, "Resources");
-		info.Environment["GAME_SETTINGS"] = Path.Combine(Src, "Settings.json");
+		info.Environment["GAME_SETTINGS"] = SettingsPath;
 		info.Environment["GAME_SERVER_URL"] = ServerUrl;
+		if (mailServer != null)
+			(info.Environment["GAME_MAIL_SERVER"], info.Environment["SSL_CERT_FILE"]) = (mailServer, Path.Combine(CertDir, "ca.pem"));
 		return Process.Start(info);
 	}
 
@@ -61,8 +96,9 @@ public sealed class GameRun : IDisposable
 
 	public void Dispose()
 	{
-		if (server != null && !server.HasExited)
-			server.Kill(true);
+		StopServer();
+		if (mail != null && !mail.HasExited)
+			mail.Kill(true);
 		try { Directory.Delete(DataPath, true); } catch (IOException) { }
 	}
 }
