@@ -21,6 +21,16 @@ public class CardsAndShopTests
 
 	static JObject Player(GameRun run) => (JObject)JArray.Parse(File.ReadAllText(run.PlayersFile))[0];
 
+	// Changes the player on the server between starts (as other play would have).
+	static void Change(GameRun run, System.Action<JObject> change)
+	{
+		run.StopServer();
+		var players = JArray.Parse(File.ReadAllText(run.PlayersFile));
+		change((JObject)players[0]);
+		File.WriteAllText(run.PlayersFile, players.ToString());
+		run.RestartServer();
+	}
+
 	static string[] BuySwords(int count, params string[] then)
 	{
 		var commands = new System.Collections.Generic.List<string> { Start, SwordOffer };
@@ -112,9 +122,9 @@ public class CardsAndShopTests
 	{
 		using (var run = Run())
 		{
-			// Gold pack 3 spends all 100 gems; then 4 Swords spend all the gold.
-			string output = run.Play(BuySwords(4, "click ShopOffer(Clone)#11", "click BuyGold/buyButton", "wait 2", Sword, Upgrade, "wait 1",
-				"screen", "click Exchange/exhangeButton", "wait 1", "screen"));
+			run.Play(BuySwords(4));
+			Change(run, p => p["Money"]["2"] = 3);
+			string output = run.Play(Start, Sword, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "wait 1", "screen");
 
 			Assert.Contains("Exchange", Screen(output, 1));
 			Assert.DoesNotContain("→ player/exchange", output);
@@ -174,7 +184,7 @@ public class CardsAndShopTests
 			Assert.Contains("→ shop/buy_chest", output);
 			Assert.Contains("ChestCards(Clone)", Screen(output, 2));
 			Assert.Contains("cardAmountRecieved \"x1\"", Screen(output, 2));
-			Assert.Contains("cardProgressValue \"520\"", Screen(output, 2));
+			Assert.Contains("cardProgressValue \"500\"\n                cardAmountRecieved \"+1\"", Screen(output, 2));
 			Assert.DoesNotContain("OpenChest", Screen(output, 3));
 			Assert.Contains("Gems\n      text \"80\"", Screen(output, 3));
 			Assert.Contains("Gold\n      text \"520\"", Screen(output, 3));
