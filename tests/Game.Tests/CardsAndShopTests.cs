@@ -94,6 +94,9 @@ public class CardsAndShopTests
 			Assert.Equal(new[] { 5, 3, 13, 1 }, Player(run)["Deck"].ToObject<int[]>());
 			Assert.DoesNotContain("CardInfo", Screen(output, 2));
 			Assert.Contains("DeckCardsGrid\n          Card(Clone) [button]\n            cardLevel \"Lv.1\"\n            progress \"1/6\"", Screen(output, 2));
+			Assert.DoesNotContain("EpicCardsGrid\n          Card(Clone) [button]\n            inDeck", Screen(output, 1));
+			Assert.Contains("EpicCardsGrid\n          Card(Clone) [button]\n            inDeck \"In deck\"", Screen(output, 2));
+			Assert.Contains("CommonCardsGrid\n          Card(Clone) [button]\n            cardLevel", Screen(output, 2));
 		}
 	}
 
