@@ -21,6 +21,8 @@ public sealed class GameRun : IDisposable
 	static readonly string CertDir = Path.Combine(Path.GetTempPath(), "game-mail-cert");
 	Process mail;
 	string mailServer;
+	/// <summary>False: the game is not told to trust the mail stand-in's certificate.</summary>
+	public bool TrustMailCertificate = true;
 	public string MailFolder => Path.Combine(DataPath, "mail");
 
 	public GameRun(bool withServer = true)
@@ -88,7 +90,9 @@ public sealed class GameRun : IDisposable
 		info.Environment["GAME_SETTINGS"] = SettingsPath;
 		info.Environment["GAME_SERVER_URL"] = ServerUrl;
 		if (mailServer != null)
-			(info.Environment["GAME_MAIL_SERVER"], info.Environment["SSL_CERT_FILE"]) = (mailServer, Path.Combine(CertDir, "ca.pem"));
+			info.Environment["GAME_MAIL_SERVER"] = mailServer;
+		if (mailServer != null && TrustMailCertificate)
+			info.Environment["SSL_CERT_FILE"] = Path.Combine(CertDir, "ca.pem");
 		return Process.Start(info);
 	}
 

@@ -15,7 +15,7 @@ public class LoginTests
 	{
 		using (var run = new GameRun())
 		{
-			string first = run.Play("wait 10", "screen");
+			string first = run.Play("until MapPage 60", "wait 2", "screen");
 
 			Assert.Contains("→ register", first);
 			Assert.Contains("← balance/download", first);
@@ -29,7 +29,7 @@ public class LoginTests
 			Assert.Contains("LevelText \"1\"", menu);
 			string accessId = Regex.Match(first, "\"access_id\": \"(\\w+)\"").Groups[1].Value;
 
-			string second = run.Play("wait 10", "screen");
+			string second = run.Play("until MapPage 60", "wait 2", "screen");
 
 			Assert.DoesNotContain("→ register", second);
 			Assert.Contains("→ login", second);
@@ -44,10 +44,10 @@ public class LoginTests
 	{
 		using (var run = new GameRun())
 		{
-			run.Play("wait 8");
+			run.Play("until MapPage 60");
 			string settings = File.ReadAllText(Balance(run, "GameSettings.xml"));
 
-			string same = run.Play("wait 8");
+			string same = run.Play("until MapPage 60");
 
 			Assert.Contains("← balance/crc_map", same);
 			Assert.DoesNotContain("balance/download", same);
@@ -58,7 +58,7 @@ public class LoginTests
 			File.WriteAllText(Balance(run, "BALANCE_CRC.json"), crc.ToString());
 			File.WriteAllText(Balance(run, "GameSettings.xml"), "<rows/>");
 
-			string changed = run.Play("wait 8");
+			string changed = run.Play("until MapPage 60");
 
 			Assert.Contains("← balance/download", changed);
 			Assert.Contains("Scene MetaGame loaded", changed);
@@ -71,10 +71,10 @@ public class LoginTests
 	{
 		using (var run = new GameRun())
 		{
-			run.Play("wait 8");
+			run.Play("until MapPage 60");
 			run.RestartServer();
 
-			string output = run.Play("wait 5", "screen");
+			string output = run.Play("until NoSuchPlayer 60", "screen");
 
 			Assert.Contains("→ login", output);
 			Assert.Contains("\"error_code\": 5", output);
@@ -89,13 +89,13 @@ public class LoginTests
 	{
 		using (var run = new GameRun())
 		{
-			run.Play("wait 8");
+			run.Play("until MapPage 60");
 			string output = null;
-			var first = new Thread(() => output = run.Play("wait 30", "click LeaderBoardItemUI(Clone)", "wait 5", "screen"));
+			var first = new Thread(() => output = run.Play("until MapPage 60", "wait 30", "click LeaderBoardItemUI(Clone)", "until PlayerInfo 30", "screen"));
 			first.Start();
-			Thread.Sleep(10000);
+			Thread.Sleep(15000);
 
-			string second = run.Play("wait 8");
+			string second = run.Play("until MapPage 60");
 			first.Join();
 
 			Assert.Contains("→ login", second);
@@ -108,17 +108,21 @@ public class LoginTests
 	}
 
 	[Fact]
-	public void WithTheServerStoppedTheLoginFromTheCacheShowsTheServerIsDownWindow()
+	public void WithTheServerStoppedTheLoginFromTheCacheShowsServerIsDownWhichRetriesThreeTimesThenOffersQuit()
 	{
 		using (var run = new GameRun())
 		{
-			run.Play("wait 8");
+			run.Play("until MapPage 60");
 			run.StopServer();
 
-			string output = run.Play("wait 4", "screen");
+			string output = run.Play("until ServerIsDown 60", "screen", "wait 40", "screen");
 
 			Assert.Contains("→ login", output);
-			Assert.Contains("ServerIsDown", Screen(output));
+			string first = output.Substring(output.IndexOf("> screen"), output.LastIndexOf("> screen") - output.IndexOf("> screen"));
+			Assert.Contains("ServerIsDown \"The server is not answering. Trying again...\"", first);
+			Assert.Contains("ServerIsDown \"The server is down. Please try again later.\"", Screen(output));
+			Assert.Contains("Tryings : 3", Screen(output));
+			Assert.Contains("quitGameButton [button]", Screen(output));
 		}
 	}
 
@@ -128,7 +132,7 @@ public class LoginTests
 		settings["App"]["prodClientProtocolVersion"] = version;
 		run.SettingsPath = Path.Combine(run.DataPath, "Settings.json");
 		File.WriteAllText(run.SettingsPath, settings.ToString());
-		return run.Play("wait 8", "screen");
+		return run.Play(version == "0" ? "until UpdateGame 60" : "until MapPage 60", "screen");
 	}
 
 	[Fact]

@@ -12,11 +12,11 @@ public class ReportsAndConsoleTests
 
 	static string Play(GameRun run, params string[] commands) => run.Play(Start.Concat(commands).ToArray());
 
-	// The mails the stand-in kept, waiting up to 20 s for the first.
-	static string[] Mails(GameRun run)
+	// The mails the stand-in kept, waiting up to that many seconds for the first.
+	static string[] Mails(GameRun run, int seconds = 20)
 	{
 		Func<string[]> kept = () => Directory.Exists(run.MailFolder) ? Directory.GetFiles(run.MailFolder, "*.eml") : new string[0];
-		for (int i = 0; i < 40 && kept().Length == 0; i++)
+		for (int i = 0; i < seconds * 2 && kept().Length == 0; i++)
 			Thread.Sleep(500);
 		return kept().Select(File.ReadAllText).ToArray();
 	}
@@ -73,6 +73,21 @@ public class ReportsAndConsoleTests
 			string mail = Assert.Single(Mails(run));
 			Assert.Contains("From: noplayer@game.test", mail);
 			Assert.Contains("Text:I lost my player", mail);
+		}
+	}
+
+	[Fact]
+	public void WithTheMailServersCertificateNotTrustedTheReportFailsAndTheErrorIsShown()
+	{
+		using (var run = new GameRun())
+		{
+			run.StartMail();
+			run.TrustMailCertificate = false;
+			string output = Play(run, "click settingsButton", "click writeToSupportButton", "wait 1", "type reportText Hello", "click sendButton", "wait 5", "screen");
+
+			Assert.Contains("messageText \"Failure sending mail.\"", Screen(output));
+			Assert.DoesNotContain("SendReport", Screen(output));
+			Assert.Empty(Mails(run, 5));
 		}
 	}
 
