@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -74,6 +75,32 @@ public sealed class GameRun : IDisposable
 		game.BeginOutputReadLine();
 		game.BeginErrorReadLine();
 		if (!game.WaitForExit(180000))
+			game.Kill(true);
+		game.WaitForExit();
+		lock (output) return output.ToString();
+	}
+
+	/// <summary>Runs the game driven through its standard input: each line it prints goes to react, and the commands react
+	/// returns are typed in (the game ends at `quit`, or after 400 s); returns all it printed.</summary>
+	public string Drive(Func<string, IEnumerable<string>> react)
+	{
+		Process game = Start("Host.dll");
+		var output = new StringBuilder();
+		game.OutputDataReceived += (s, e) =>
+		{
+			if (e.Data == null)
+				return;
+			lock (output)
+			{
+				output.AppendLine(e.Data);
+				foreach (string command in react(e.Data))
+					game.StandardInput.WriteLine(command);
+			}
+		};
+		game.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+		game.BeginOutputReadLine();
+		game.BeginErrorReadLine();
+		if (!game.WaitForExit(400000))
 			game.Kill(true);
 		game.WaitForExit();
 		lock (output) return output.ToString();
