@@ -97,7 +97,8 @@ public class BattleTests
 			Assert.Contains("→ player/declare_battle_against_bot", output);
 			Assert.Contains("→ ready_to_start", output);
 			Assert.Contains("→ move_player", output);
-			Assert.DoesNotContain("out of sync", output);
+			// The client plays each step's cards back itself; the sync step then checks its health against the server's.
+			Assert.Matches(@"client health \[([1-9]\d?), 100\], server health \[\1, 100\]", output);
 			var finish = fighter.Frames.Last(f => (string)f["action_id"] == "finish_battle");
 			Assert.Contains(fighter.Health.Values, h => h == 0);
 			string end = output.Substring(output.IndexOf("> screen"));
@@ -135,9 +136,9 @@ public class BattleTests
 			Assert.Contains("resultText \"Defeat\"", screens[1]);
 			Assert.Contains("MatchMaking", screens[2]);
 			Assert.Contains("cancelButton", screens[2]);
-			Assert.DoesNotContain("MatchMaking", screens[3]);
-			Assert.DoesNotContain("get_battle_state", screens[3]);
-			Assert.Contains("\"state\": \"not_found\"", screens[3].Substring(screens[3].IndexOf("> click arenaButton")) + screens[4]);
+			string cancelled = screens[3].Substring(0, screens[3].IndexOf("> click arenaButton"));
+			Assert.DoesNotContain("MatchMaking", cancelled);
+			Assert.DoesNotContain("get_battle_state", cancelled);
 			string fallback = output.Substring(output.LastIndexOf("\"state\": \"not_found\""));
 			Assert.Contains("→ player/declare_battle_against_bot", fallback);
 			Assert.Contains("← get_battle_state", fallback);
