@@ -1,6 +1,7 @@
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static GameRun;
 
 public class CardsAndShopTests
 {
@@ -8,28 +9,6 @@ public class CardsAndShopTests
 	// chests 4-6, gems 7-8, gold 9-11. The deck is Arrow, Axe, Heal, Sword (Sword is the 4th deck card).
 	const string Start = "until ShopOffer(Clone) 60", SwordOffer = "click ShopOffer(Clone)#2", Buy = "click BuyCard/buyButton",
 		Sword = "click DeckCardsGrid/Card(Clone)#4", Upgrade = "click CardInfo/upgradeButton";
-
-	static string Screen(string output, int n) => output.Split("> screen")[n];
-
-	static GameRun Run()
-	{
-		var run = new GameRun(withServer: false);
-		run.PlayersFile = Path.Combine(run.DataPath, "players.json");
-		run.RestartServer();
-		return run;
-	}
-
-	static JObject Player(GameRun run) => (JObject)JArray.Parse(File.ReadAllText(run.PlayersFile))[0];
-
-	// Changes the player on the server between starts (as other play would have).
-	static void Change(GameRun run, System.Action<JObject> change)
-	{
-		run.StopServer();
-		var players = JArray.Parse(File.ReadAllText(run.PlayersFile));
-		change((JObject)players[0]);
-		File.WriteAllText(run.PlayersFile, players.ToString());
-		run.RestartServer();
-	}
 
 	static string[] BuySwords(int count, params string[] then)
 	{
@@ -46,7 +25,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void UpgradingACardRaisesItsLevelSpendsGoldAndGivesExperience()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			// 3 more Swords (50 + 100 + 150 gold) make the 4 the upgrade to level 2 needs; it costs 40 gold and gives 10 exp.
 			string output = run.Play(BuySwords(3, Sword, "wait 1", "screen", Upgrade, "until CardUpgrade 10", "wait 2", "click CardUpgrade", "wait 1", "screen"));
@@ -60,28 +39,28 @@ public class CardsAndShopTests
 			Assert.Contains("ScoreText \"10/50\"", after);
 			Assert.Contains("You got 10 experience", after);
 			Assert.Contains("cardLevel \"Lv.2\"", after);
-			Assert.Equal(2, (int)Player(run)["Cards"]["1"]["Level"]);
-			Assert.Equal(160, (int)Player(run)["Money"]["1"]);
+			Assert.Equal(2, (int)run.Player()["Cards"]["1"]["Level"]);
+			Assert.Equal(160, (int)run.Player()["Money"]["1"]);
 		}
 	}
 
 	[Fact]
 	public void WithTooFewCopiesTheUpgradeIsRefusedOnTheDevice()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play(Start, Sword, Upgrade, "wait 1", "screen");
 
 			Assert.Contains("You need 4 cards", Screen(output, 1));
 			Assert.DoesNotContain("→ player/upgrade_card", output);
-			Assert.Equal(1, (int)Player(run)["Cards"]["1"]["Level"]);
+			Assert.Equal(1, (int)run.Player()["Cards"]["1"]["Level"]);
 		}
 	}
 
 	[Fact]
 	public void ACardFromTheCollectionReplacesTheDeckCardTappedNext()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			// The developer console gives the player a fifth card (Fireball), which the next start shows in the collection.
 			run.Play(Start, "key BackQuote", "wait 1", "type commandLine cheats_givecards 5,1", "wait 2");
@@ -91,7 +70,7 @@ public class CardsAndShopTests
 			Assert.Contains("cardName \"Fireball\"", Screen(output, 1));
 			Assert.Contains("useButton [button]", Screen(output, 1));
 			Assert.Contains("→ player/build_deck", output);
-			Assert.Equal(new[] { 5, 3, 13, 1 }, Player(run)["Deck"].ToObject<int[]>());
+			Assert.Equal(new[] { 5, 3, 13, 1 }, run.Player()["Deck"].ToObject<int[]>());
 			Assert.DoesNotContain("CardInfo", Screen(output, 2));
 			Assert.Contains("DeckCardsGrid\n          Card(Clone) [button]\n            cardLevel \"Lv.1\"\n            progress \"1/6\"", Screen(output, 2));
 			Assert.DoesNotContain("EpicCardsGrid\n          Card(Clone) [button]\n            inDeck", Screen(output, 1));
@@ -103,7 +82,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void WithTooLittleGoldTheUpgradeOffersGemsForTheMissingGoldAndThenUpgrades()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			// 4 Swords cost 50 + 100 + 150 + 200 = all 500 gold; the upgrade's 40 gold cost 4 gems (gold pack 1: 100 for 10).
 			string output = run.Play(BuySwords(4, Sword, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "until CardUpgrade 10", "wait 2",
@@ -115,25 +94,25 @@ public class CardsAndShopTests
 			Assert.Contains("→ player/upgrade_card", output);
 			Assert.Contains("Gems\n      text \"96\"", Screen(output, 2));
 			Assert.Contains("Gold\n      text \"0\"", Screen(output, 2));
-			Assert.Equal(2, (int)Player(run)["Cards"]["1"]["Level"]);
-			Assert.Equal(96, (int)Player(run)["Money"]["2"]);
+			Assert.Equal(2, (int)run.Player()["Cards"]["1"]["Level"]);
+			Assert.Equal(96, (int)run.Player()["Money"]["2"]);
 		}
 	}
 
 	[Fact]
 	public void WithTooFewGemsForTheExchangeTheShopIsShownInstead()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			run.Play(BuySwords(4));
-			Change(run, p => p["Money"]["2"] = 3);
+			run.ChangePlayer(p => p["Money"]["2"] = 3);
 			string output = run.Play(Start, Sword, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "wait 1", "screen");
 
 			Assert.Contains("Exchange", Screen(output, 1));
 			Assert.DoesNotContain("→ player/exchange", output);
 			Assert.DoesNotContain("Exchange", Screen(output, 2));
 			Assert.DoesNotContain("CardInfo", Screen(output, 2));
-			Assert.Equal(1, (int)Player(run)["Cards"]["1"]["Level"]);
+			Assert.Equal(1, (int)run.Player()["Cards"]["1"]["Level"]);
 		}
 	}
 
@@ -142,7 +121,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void BuyingACardAddsACopyAndTakesItsPriceInGold()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play(Start, SwordOffer, "wait 1", "screen", Buy, "wait 2", "screen");
 
@@ -154,14 +133,14 @@ public class CardsAndShopTests
 			Assert.Contains("There are 4 left", after);
 			Assert.Contains("price \"100\"", after);
 			Assert.Contains("Gold\n      text \"450\"", after);
-			Assert.Equal(2, (int)Player(run)["Cards"]["1"]["Amount"]);
+			Assert.Equal(2, (int)run.Player()["Cards"]["1"]["Amount"]);
 		}
 	}
 
 	[Fact]
 	public void WithTooLittleGoldACardOffersGemsForTheMissingGold()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			// After 4 Swords the gold is spent; the 5th costs 250 gold, 25 gems.
 			string output = run.Play(BuySwords(4, SwordOffer, "wait 1", Buy, "wait 1", "screen", "click Exchange/exhangeButton", "wait 2", "screen"));
@@ -169,15 +148,15 @@ public class CardsAndShopTests
 			Assert.Contains("Not enough gold. Buy 250 gold for gems?", Screen(output, 1));
 			Assert.Contains("→ player/exchange", output);
 			Assert.Contains("Gems\n      text \"75\"", Screen(output, 2));
-			Assert.Equal(6, (int)Player(run)["Cards"]["1"]["Amount"]);
-			Assert.Equal(0, (int)Player(run)["Money"]["1"]);
+			Assert.Equal(6, (int)run.Player()["Cards"]["1"]["Amount"]);
+			Assert.Equal(0, (int)run.Player()["Money"]["1"]);
 		}
 	}
 
 	[Fact]
 	public void BuyingAChestOpensItAndShowsWhatItGave()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			// The wooden chest costs 20 gems and gives 3 copies of a common card and 20 gold.
 			string output = run.Play(Start, "click ShopOffer(Clone)#4", "wait 1", "screen", "click BuyChest/buyButton", "until tapToContinue 15", "screen",
@@ -191,14 +170,14 @@ public class CardsAndShopTests
 			Assert.DoesNotContain("OpenChest", Screen(output, 3));
 			Assert.Contains("Gems\n      text \"80\"", Screen(output, 3));
 			Assert.Contains("Gold\n      text \"520\"", Screen(output, 3));
-			Assert.Equal(520, (int)Player(run)["Money"]["1"]);
+			Assert.Equal(520, (int)run.Player()["Money"]["1"]);
 		}
 	}
 
 	[Fact]
 	public void BuyingGoldTakesGemsAndAddsThePacksGold()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play(Start, "click ShopOffer(Clone)#9", "wait 1", "screen", "click BuyGold/buyButton", "wait 2", "screen");
 
@@ -208,7 +187,7 @@ public class CardsAndShopTests
 			Assert.Contains("You got 100 gold", Screen(output, 2));
 			Assert.Contains("Gems\n      text \"90\"", Screen(output, 2));
 			Assert.Contains("Gold\n      text \"600\"", Screen(output, 2));
-			Assert.Equal(600, (int)Player(run)["Money"]["1"]);
+			Assert.Equal(600, (int)run.Player()["Money"]["1"]);
 		}
 	}
 
@@ -217,7 +196,7 @@ public class CardsAndShopTests
 	[InlineData("click ShopOffer(Clone)#11", "click BuyGold/buyButton", "shop/buy_gold")]
 	public void WithTooFewGemsAChestOrGoldIsNotBoughtAndTheShopIsShown(string offer, string buy, string request)
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			// Gold pack 3 spends all 100 gems first.
 			string output = run.Play(Start, "click ShopOffer(Clone)#11", "click BuyGold/buyButton", "wait 2", offer, "wait 1", buy, "wait 1", "screen");
@@ -225,7 +204,7 @@ public class CardsAndShopTests
 			Assert.DoesNotContain("BuyChest", Screen(output, 1));
 			Assert.DoesNotContain("BuyGold", Screen(output, 1));
 			Assert.Equal(request == "shop/buy_gold" ? 1 : 0, output.Split("→ " + request).Length - 1);
-			Assert.Equal(0, (int)Player(run)["Money"]["2"]);
+			Assert.Equal(0, (int)run.Player()["Money"]["2"]);
 		}
 	}
 }

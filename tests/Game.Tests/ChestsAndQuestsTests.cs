@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static GameRun;
 
 public class ChestsAndQuestsTests
 {
@@ -10,37 +11,14 @@ public class ChestsAndQuestsTests
 
 	static string After(string output, string command) => output.Substring(output.IndexOf("> " + command));
 
-	static string Screen(string output, int n) => output.Split("> screen")[n];
-
 	static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
-
-	// A run whose server stand-in keeps its players in a file, so a test can read and change them.
-	static GameRun Run()
-	{
-		var run = new GameRun(withServer: false);
-		run.PlayersFile = Path.Combine(run.DataPath, "players.json");
-		run.RestartServer();
-		return run;
-	}
-
-	static JObject Player(GameRun run) => (JObject)JArray.Parse(File.ReadAllText(run.PlayersFile))[0];
-
-	// Changes the registered player on the server between starts (the state playing would have brought).
-	static void Change(GameRun run, Action<JObject> change)
-	{
-		run.StopServer();
-		var players = JArray.Parse(File.ReadAllText(run.PlayersFile));
-		change((JObject)players[0]);
-		File.WriteAllText(run.PlayersFile, players.ToString());
-		run.RestartServer();
-	}
 
 	// Chests: a new player has the chest the skipped tutorial gives (10 s to unlock) in slot 1.
 
 	[Fact]
 	public void ANewPlayersChestUnlocksInItsSlotAndOpensWhenReady()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", UnlockChest, "until startOpenButton 5", "screen", StartUnlock,
 				"until buttonUnlockNow 10", "screen", "until textOpen 20", "click textOpen", "until tapToContinue 15", "screen",
@@ -55,7 +33,7 @@ public class ChestsAndQuestsTests
 			Assert.Contains("Tap to continue", Screen(output, 3));
 			Assert.DoesNotContain("OpenChest", Screen(output, 4));
 			Assert.Equal(4, Count(Screen(output, 4), "textEmptySlot \"Empty slot\""));
-			var player = Player(run);
+			var player = run.Player();
 			Assert.Empty((JObject)player["Chests"]);
 			Assert.Equal(530, (int)player["Money"]["1"]);
 		}
@@ -64,7 +42,7 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AnUnlockingChestIsSpedUpForGemsAndOpensAtOnce()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", UnlockChest, "until startOpenButton 5", StartUnlock,
 				"until buttonUnlockNow 10", "click buttonUnlockNow", "until speedUpButton 5", "screen", "click speedUpButton", "until tapToContinue 15", "screen");
@@ -72,7 +50,7 @@ public class ChestsAndQuestsTests
 			Assert.Contains("speedUpButton [button] \"Open now\"", Screen(output, 1));
 			Assert.Contains("\"speed_up\": true", output);
 			Assert.Contains("Tap to continue", Screen(output, 2));
-			var player = Player(run);
+			var player = run.Player();
 			Assert.Empty((JObject)player["Chests"]);
 			Assert.Equal(99, (int)player["Money"]["2"]);
 		}
@@ -81,7 +59,7 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AChestNotReadyShowsItsCountdownInsteadOfOpening()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", UnlockChest, "until startOpenButton 5", StartUnlock,
 				"until buttonUnlockNow 10", "click buttonUnlockNow", "until speedUpButton 5", "screen");
@@ -90,17 +68,17 @@ public class ChestsAndQuestsTests
 			Assert.Contains("unlockingTakes \"Unlocking takes\"", info);
 			Assert.Matches("unlockingTakesTime\\s+priceText \"\\d+ s\"", info);
 			Assert.DoesNotContain("→ chest/open", output);
-			Assert.Equal("in_progress", (string)Player(run)["Chests"]["1"]["Status"]);
+			Assert.Equal("in_progress", (string)run.Player()["Chests"]["1"]["Status"]);
 		}
 	}
 
 	[Fact]
 	public void WithTooFewGemsSpeedingUpSendsNothingAndClosesTheWindow()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			run.Play("until buttonTapToUnlock 40");
-			Change(run, p => p["Money"]["2"] = 0);
+			run.ChangePlayer(p => p["Money"]["2"] = 0);
 
 			string output = run.Play("until buttonTapToUnlock 40", UnlockChest, "until startOpenButton 5", StartUnlock,
 				"until buttonUnlockNow 10", "click buttonUnlockNow", "until speedUpButton 5", "screen", "click speedUpButton", "wait 1", "screen");
@@ -108,7 +86,7 @@ public class ChestsAndQuestsTests
 			Assert.Matches("openNowPrice\\s+priceText \"1\"", Screen(output, 1));
 			Assert.DoesNotContain("→ chest/open", output);
 			Assert.DoesNotContain("ChestInfo", Screen(output, 2));
-			Assert.Equal("in_progress", (string)Player(run)["Chests"]["1"]["Status"]);
+			Assert.Equal("in_progress", (string)run.Player()["Chests"]["1"]["Status"]);
 		}
 	}
 
@@ -117,7 +95,7 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void TheQuestsWindowListsTheQuestsAndChangesOneForFree()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", "click QuestButtonNormal", "until QuestIcon(Clone) 5", "wait 1", "screen",
 				"click refreshButton", "until freeButton 5", "screen", "click freeButton", "wait 3", "screen");
@@ -126,7 +104,7 @@ public class ChestsAndQuestsTests
 			Assert.Contains("titleText \"Replace quest\"", Screen(output, 2));
 			Assert.Contains("\"for_free\": true", output);
 			int newQuest = (int)JObject.Parse(Regex.Match(output, "\"new_quest_info\": (\\{[^}]*\\})").Groups[1].Value)["quest_id"];
-			var player = Player(run);
+			var player = run.Player();
 			Assert.Equal(0, (int)player["FreeChanges"]);
 			Assert.Equal(newQuest, (int)player["Quests"]["3"]["Id"]);
 			Assert.DoesNotContain("ChangeQuest", Screen(output, 3));
@@ -137,10 +115,10 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AFinishedQuestGivesItsRewardAndItsSlotWaitsForTheNextQuest()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			run.Play("until buttonTapToUnlock 40");
-			Change(run, p =>
+			run.ChangePlayer(p =>
 			{
 				var appeared = p["Quests"]["1"]["Appeared"];
 				p["Quests"] = new JObject
@@ -158,7 +136,7 @@ public class ChestsAndQuestsTests
 			Assert.Contains("You got 40 gold", output);
 			Assert.Contains("You got 10 experience", output);
 			Assert.Contains("emptySlot \"A new quest comes in\"", Screen(output, 2));
-			var player = Player(run);
+			var player = run.Player();
 			Assert.Equal(540, (int)player["Money"]["1"]);
 			Assert.Equal(10, (int)player["Exp"]);
 			Assert.Equal(JTokenType.Null, player["Quests"]["3"]["Id"].Type);
@@ -168,7 +146,7 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AnUnfinishedQuestsRewardButtonIsDisabledAndSendsNothing()
 	{
-		using (var run = Run())
+		using (var run = GameRun.WithPlayersFile())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", "click QuestButtonNormal", "until QuestIcon(Clone) 5", "wait 2", "screen",
 				"click buttonImage", "wait 1");

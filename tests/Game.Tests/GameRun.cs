@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// Runs the game's start (stubs/Host) as a user does, driven by a device script, against a server stand-in of
@@ -68,16 +69,7 @@ public sealed class GameRun : IDisposable
 		string script = Path.Combine(DataPath, "script-" + Guid.NewGuid().ToString("N") + ".txt");
 		File.WriteAllLines(script, commands);
 		File.AppendAllText(script, "quit\n");
-		Process game = Start("Host.dll", script);
-		var output = new StringBuilder();
-		game.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-		game.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-		game.BeginOutputReadLine();
-		game.BeginErrorReadLine();
-		if (!game.WaitForExit(180000))
-			game.Kill(true);
-		game.WaitForExit();
-		lock (output) return output.ToString();
+		return Output(Start("Host.dll", script), 180000, null);
 	}
 
 	/// <summary>Runs the game driven through its standard input: each line it prints goes to react, and the commands react
@@ -85,26 +77,63 @@ public sealed class GameRun : IDisposable
 	public string Drive(Func<string, IEnumerable<string>> react)
 	{
 		Process game = Start("Host.dll");
+		return Output(game, 400000, line =>
+		{
+			foreach (string command in react(line))
+				game.StandardInput.WriteLine(command);
+		});
+	}
+
+	static string Output(Process game, int milliseconds, Action<string> onLine)
+	{
 		var output = new StringBuilder();
-		game.OutputDataReceived += (s, e) =>
+		DataReceivedEventHandler take = (s, e) =>
 		{
 			if (e.Data == null)
 				return;
 			lock (output)
 			{
 				output.AppendLine(e.Data);
-				foreach (string command in react(e.Data))
-					game.StandardInput.WriteLine(command);
+				onLine?.Invoke(e.Data);
 			}
 		};
+		game.OutputDataReceived += take;
 		game.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
 		game.BeginOutputReadLine();
 		game.BeginErrorReadLine();
-		if (!game.WaitForExit(400000))
+		if (!game.WaitForExit(milliseconds))
 			game.Kill(true);
 		game.WaitForExit();
 		lock (output) return output.ToString();
 	}
+
+	/// <summary>A run whose server stand-in keeps its players in a file, so a test can read and change them.</summary>
+	public static GameRun WithPlayersFile()
+	{
+		var run = new GameRun(withServer: false);
+		run.PlayersFile = Path.Combine(run.DataPath, "players.json");
+		run.RestartServer();
+		return run;
+	}
+
+	/// <summary>The first registered player as the server stand-in keeps it.</summary>
+	public JObject Player() => (JObject)JArray.Parse(File.ReadAllText(PlayersFile))[0];
+
+	/// <summary>Changes the first registered player on the server between starts (the state playing would have brought).</summary>
+	public void ChangePlayer(Action<JObject> change)
+	{
+		StopServer();
+		var players = JArray.Parse(File.ReadAllText(PlayersFile));
+		change((JObject)players[0]);
+		File.WriteAllText(PlayersFile, players.ToString());
+		RestartServer();
+	}
+
+	/// <summary>What the n-th `screen` command printed (1 = the first).</summary>
+	public static string Screen(string output, int n) => output.Split("> screen")[n];
+
+	/// <summary>What the last `screen` command printed.</summary>
+	public static string Screen(string output) => output.Substring(output.LastIndexOf("> screen"));
 
 	Process Start(string dll, params string[] arguments)
 	{

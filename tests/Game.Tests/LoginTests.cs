@@ -3,10 +3,10 @@ using System.Threading;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static GameRun;
 
 public class LoginTests
 {
-	static string Screen(string output) => output.Substring(output.LastIndexOf("> screen"));
 
 	static string Balance(GameRun run, string file) => Path.Combine(run.DataPath, "LinuxPlayer", "Balance", file);
 

@@ -3,12 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
+using static GameRun;
 
 public class ReportsAndConsoleTests
 {
 	static readonly string[] Start = { "until settingsButton 60", "wait 3" };
-
-	static string Screen(string output) => output.Substring(output.LastIndexOf("> screen"));
 
 	static string Play(GameRun run, params string[] commands) => run.Play(Start.Concat(commands).ToArray());
 

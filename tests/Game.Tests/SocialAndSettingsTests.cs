@@ -3,10 +3,10 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static GameRun;
 
 public class SocialAndSettingsTests
 {
-	static string Screen(string output) => output.Substring(output.LastIndexOf("> screen"));
 
 	static string Play(GameRun run, params string[] commands) => run.Play(new[] { "until settingsButton 60", "wait 3" }.Concat(commands).ToArray());
 
