@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Hands each game event to every tracker.
+/// Hands each game event to every tracker; a Service of the Init scene, loaded once its trackers are set up.
 /// </summary>
-public class Analytics : SingletonMonoBehaviour<Analytics> {
+public class Analytics : SingletonMonoBehaviour<Analytics>, IService {
 	public string appId;
+
+	public bool IsLoaded { get; private set; }
 
 	private List<IAnalytics> trackers = new List<IAnalytics>() { new GoogleAnalyticsTracker() };
 
@@ -13,6 +15,7 @@ public class Analytics : SingletonMonoBehaviour<Analytics> {
 		foreach (IAnalytics tracker in trackers) {
 			tracker.Init(appId);
 		}
+		IsLoaded = true;
 	}
 
 	public void LogEvent(AnalyticsEvent analyticsEvent, Dictionary<string, object> parameters = null) {

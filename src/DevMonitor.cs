@@ -2,8 +2,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 
-public class DevMonitor: SingletonMonoBehaviour<DevMonitor>
+public class DevMonitor: SingletonMonoBehaviour<DevMonitor>, IService
 {
+	public bool IsLoaded { get { return true; } }
 	public GameObject monitor;
 	public Canvas canvas;
 	public Color notPingedColor;
