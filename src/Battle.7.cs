@@ -294,7 +294,7 @@ public partial class Battle : SingletonMonoBehaviour<Battle> {
             float timeToWait = tutorialReplica.timeToWait;
 
             if (tutorialReplica.type == TutorialReplica.Type.OutTimeOrSkipped) {
-                // Default replicas end when timeToWait runs out, or earlier on a left click if
+                // OutTimeOrSkipped replicas end when timeToWait runs out, or earlier on a left click if
                 // canBeSkipped is set and no window is open. Setting replicaTime below zero from
                 // outside ends the loop at once.
                 while (replicaTime >= 0 && replicaTime < timeToWait) {

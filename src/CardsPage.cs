@@ -356,7 +356,7 @@ public class CardsPage : SingletonMonoBehaviour<CardsPage>, IPage
         // for example 50 exp flies 21.
         expForUpdate = Mathf.Clamp(expForUpdate, 1, 21);
         Vector3 exScoreFinalPosition = SingletonMonoBehaviour<MetaGameUI>.Instance.ExpScoreAndProgress.iconScaler.transform.position;
-        FlyingReward.Create(FlyingReward.RewardType.Exp, expForUpdate, selectedCard.transform.position, exScoreFinalPosition, transform, SingletonMonoBehaviour<MetaGameUI>.Instance.ExpScoreAndProgress.iconScaler.RunScaleEffect);
+        FlyingReward.Create((int) RewardType.Exp, expForUpdate, selectedCard.transform.position, exScoreFinalPosition, transform, SingletonMonoBehaviour<MetaGameUI>.Instance.ExpScoreAndProgress.iconScaler.RunScaleEffect);
         selectedCard = null;
     }
 

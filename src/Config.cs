@@ -37,17 +37,17 @@ public class Config {
 		}
 	}
 
-	public string GetParameterAsString(string name, string defaultValue = null) {
+	public string GetParameterAsString(string name) {
 		JToken token = root[name];
 		if (token == null || token.Type == JTokenType.Null) {
-			return defaultValue;
+			return null;
 		}
 		return token is JValue ? (string)token : token.ToString(Formatting.None);
 	}
 
-	public int GetParameterAsInt(string name, int defaultValue = 0) {
+	public int GetParameterAsInt(string name) {
 		JToken token = root[name];
-		return token == null || token.Type == JTokenType.Null ? defaultValue : token.Value<int>();
+		return token == null || token.Type == JTokenType.Null ? 0 : token.Value<int>();
 	}
 
 	public bool GetParameterAsBool(string name, bool defaultValue = false) {

@@ -34,14 +34,6 @@ public class FlyingReward : MonoBehaviour, IPooledObject
     private IPooledObject _pooledObjectImplementation;
 
     /// <summary>
-    /// Indexes into sprites: 0 gold, 1 experience, 2 gems.
-    /// </summary>
-    public static class RewardType
-    {
-        public const int Exp = 1;
-    }
-
-    /// <summary>
     /// Spawns count rewards from random points within 0.5 units of source, each with its own
     /// duration of 0.3 to 0.75 s. finishAction runs once per reward.
     /// </summary>

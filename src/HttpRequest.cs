@@ -118,11 +118,6 @@ public class HttpRequest
 		return associatedData;
 	}
 
-	public void DestroyThis ()
-	{
-		bestRequest.Abort();
-	}
-
 	/// <summary>
 	/// Shows the connection icon unless the no-internet window is already covering the screen.
 	/// </summary>

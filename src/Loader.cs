@@ -178,8 +178,8 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 		
 		currentLoadingScene = sceneName;
 
-		// Waits until something outside this method clears the indeterminate flag on the loading
-		// window.
+		// Waits until the loading window clears its indeterminate flag, on a frame with no async
+		// operation running.
 		while (!isConstScene && loadWindow.IndeterminateProgress) {
 			yield return null;
 		}
@@ -201,19 +201,19 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 		//Release old Url resources
 		if (executedHttpRequests.Count > 0) {
 			foreach (var h in executedHttpRequests.Keys) {
-				h.DestroyThis();
+				h.bestRequest.Abort();
 			}
 			executedHttpRequests.Clear();
 		}
 		if (executedWebSocketsPipes.Count > 0) {
 			foreach (var h in executedWebSocketsPipes.Keys) {
-				h.DestroyThis();
+				h.Close();
 			}
 			executedWebSocketsPipes.Clear();
 		}
 		if (webSocketPipes.Count > 0) {
 			foreach (var h in webSocketPipes.Values) {
-				h.DestroyThis();
+				h.Close();
 			}
 			webSocketPipes.Clear();
 		}
@@ -367,7 +367,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 
 	/// <summary>
 	/// Sends the url's params (urlParams as strings, jsonParams as JSON values) and hands the answer to
-	/// the callbacks with httpRequest, the job's handle; DestroyThis on the handle aborts the request.
+	/// the callbacks with httpRequest, the job's handle, whose bestRequest is the one sent.
 	/// </summary>
 	private void jsonUrlJobCoroutine (HttpRequest httpRequest, string path, Dictionary<string, string> urlParams, List<JsonParam> jsonParams, RequestType requestType, Action<HttpRequest, JObject> onSuccess, Func<HttpRequest, JObject, bool> onError) {
 		JObject jRequest = new JObject();
@@ -378,7 +378,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 			jRequest[jsonParam.key] = IsActionedParameterValue(jsonParam.value) ? JToken.FromObject(actionedParams[GetActionedParameterValueKey(jsonParam.value)]()) : InsertActionedParamsValuesIntoString(jsonParam.value);
 		}
 		string url = InsertActionedParamsValuesIntoString(path);
-		HttpRequest request = requestType == RequestType.Post ? new HttpRequest(url, string.Empty, jRequest) : new HttpRequest(url);
+		HttpRequest request = new HttpRequest(url, string.Empty, jRequest);
 		request.OnResponseSuccess = (r, j) => onSuccess(httpRequest, j);
 		request.OnResponseError = (r, j) => onError(httpRequest, j);
 		httpRequest.bestRequest = request.bestRequest;

@@ -215,8 +215,8 @@ using System.IO;
 
             mailMessage.Body = string.Format("{0}\n\nText:{1}\n\n{2}", aboutSender, report, info.ToString());
 
-            // All writes fresh files first so the attachments below hold current messages;
-            // AlreadySavedLogs attaches whatever is on disk from the last save.
+            // CurrentLogs and All write fresh files first so the attachments below hold current
+            // messages; AlreadySavedLogs attaches whatever is on disk from the last save.
             if(content == SendReportContent.CurrentLogs || content == SendReportContent.All)
             {
                 SaveFiles();

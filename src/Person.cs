@@ -181,7 +181,7 @@ public class Person : MonoBehaviour {
 		GlobalHUD.SetBuffIcon(id, duration, power);
 	}
 
-	public void RemoveBuff(BattleItem id) {
+	void RemoveBuff(BattleItem id) {
 		buffDurations.Remove(id);
 		buffPowers.Remove(id);
 		CompactHUD.RemoveBuffIcon(id);

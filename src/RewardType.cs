@@ -1,6 +1,7 @@
 /// <summary>
-/// FlyingReward's type: the index of its sprite (FlyingReward.RewardType has the others).
+/// FlyingReward's type: the index of its sprite.
 /// </summary>
 public enum RewardType {
-	Gold = 0
+	Gold = 0,
+	Exp = 1
 }

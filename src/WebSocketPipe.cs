@@ -96,11 +96,6 @@ public class WebSocketPipe
         DestroySocket();
     }
 
-    public void DestroyThis()
-    {
-        DestroySocket();
-    }
-
     public void DestroySocket()
     {
         // The timer is stopped first so Process cannot fire a timeout for a socket that is being

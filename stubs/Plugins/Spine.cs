@@ -53,7 +53,5 @@ namespace Spine
 
 namespace Spine.Unity
 {
-	public class SkeletonRenderer : UnityEngine.MonoBehaviour { }
-
-	public class SkeletonAnimation : SkeletonRenderer { }
+	public class SkeletonAnimation : UnityEngine.MonoBehaviour { }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the in-app purchasing plug-in (no store here): products are listed, every purchase is declined unless a test allows it.
+// Stand-in for the in-app purchasing plug-in (no store here): products are listed, every purchase is declined.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -76,8 +76,8 @@ namespace UnityEngine.Purchasing
 		public ProductDefinition definition { get; }
 		public ProductMetadata metadata { get; }
 		public bool availableToPurchase => true;
-		public string receipt { get; internal set; }
-		public string transactionID { get; internal set; }
+		public string receipt => null;
+		public string transactionID => null;
 	}
 
 	public class ProductCollection
@@ -89,7 +89,6 @@ namespace UnityEngine.Purchasing
 
 	public class PurchaseEventArgs
 	{
-		internal PurchaseEventArgs(Product product) { purchasedProduct = product; }
 		public Product purchasedProduct { get; }
 	}
 
@@ -126,12 +125,6 @@ namespace UnityEngine.Purchasing
 		void OnInitialized(IStoreController controller, IExtensionProvider extensions);
 	}
 
-	// Test hook: only a test sets this; then purchases succeed with a test receipt.
-	public static class StandInStore
-	{
-		public static bool TestPurchasesSucceed;
-	}
-
 	public abstract class UnityPurchasing
 	{
 		public static void Initialize(IStoreListener listener, ConfigurationBuilder builder)
@@ -148,17 +141,7 @@ namespace UnityEngine.Purchasing
 
 			public ProductCollection products { get; }
 
-			public void InitiatePurchase(Product product)
-			{
-				if (!StandInStore.TestPurchasesSucceed)
-				{
-					EngineLoop.Post(() => listener.OnPurchaseFailed(product, PurchaseFailureReason.PaymentDeclined));
-					return;
-				}
-				product.transactionID = Guid.NewGuid().ToString("N");
-				product.receipt = "{\"Store\":\"StandInStore\",\"TransactionID\":\"" + product.transactionID + "\",\"Payload\":\"test receipt\"}";
-				EngineLoop.Post(() => listener.ProcessPurchase(new PurchaseEventArgs(product)));
-			}
+			public void InitiatePurchase(Product product) => EngineLoop.Post(() => listener.OnPurchaseFailed(product, PurchaseFailureReason.PaymentDeclined));
 
 			public void ConfirmPendingPurchase(Product product) { }
 

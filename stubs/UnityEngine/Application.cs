@@ -5,7 +5,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public enum RuntimePlatform { OSXPlayer, WindowsPlayer, IPhonePlayer, Android, LinuxPlayer }
+	public enum RuntimePlatform { OSXPlayer, IPhonePlayer, Android, LinuxPlayer }
 	public enum SystemLanguage { Afrikaans, English, Russian, Ukrainian, Unknown }
 	public enum LogType { Error, Assert, Warning, Log, Exception }
 

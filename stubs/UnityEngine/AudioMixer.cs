@@ -1,14 +1,10 @@
-// Stand-in for UnityEngine.Audio's mixer types (no audio output here): stored parameters only.
-using System.Collections.Generic;
-
+// Stand-in for UnityEngine.Audio's mixer types (no audio output here): parameters are accepted and dropped.
 namespace UnityEngine.Audio
 {
 	public class AudioMixer : Object
 	{
-		readonly Dictionary<string, float> values = new Dictionary<string, float>();
 		public AudioMixerSnapshot FindSnapshot(string name) => new AudioMixerSnapshot { name = name };
-		public bool SetFloat(string name, float value) { values[name] = value; return true; }
-		public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
+		public bool SetFloat(string name, float value) => true;
 	}
 
 	public class AudioMixerGroup : Object { }

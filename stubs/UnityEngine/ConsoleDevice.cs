@@ -22,7 +22,7 @@ namespace UnityEngine
 		static string until;
 
 		// Queues the script's lines (if any), then reads standard input on a background thread.
-		public static void Start(string scriptPath, bool readStdin = true)
+		public static void Start(string scriptPath, bool readStdin)
 		{
 			if (scriptPath != null) foreach (var line in File.ReadAllLines(scriptPath)) commands.Enqueue(line);
 			if (!readStdin) return;

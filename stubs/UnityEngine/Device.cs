@@ -5,9 +5,9 @@ namespace UnityEngine
 {
 	public sealed class Screen
 	{
-		public static int width { get; set; } = 1080;
-		public static int height { get; set; } = 1920;
-		public static float dpi { get; set; } = 320f;
+		public static int width => 1080;
+		public static int height => 1920;
+		public static float dpi => 320f;
 		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
 	}
 
@@ -54,8 +54,7 @@ namespace UnityEngine
 		public static BlendWeights blendWeights { get; set; } = BlendWeights.FourBones;
 		public static int antiAliasing { get; set; }
 		public static int vSyncCount { get; set; }
-		static int level;
-		public static void SetQualityLevel(int index) => level = index;
+		public static void SetQualityLevel(int index) { }
 	}
 
 	public sealed class GUIUtility

@@ -18,23 +18,22 @@ namespace UnityEngine
 
 	public struct Rect
 	{
-		public float x { get; set; }
-		public float y { get; set; }
-		public float width { get; set; }
-		public float height { get; set; }
+		public float x { get; }
+		public float y { get; }
+		public float width { get; }
+		public float height { get; }
 		public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-		public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
+		public Vector2 size => new Vector2(width, height);
 		public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
 	}
 
 	public struct Bounds
 	{
-		public Vector3 center { get; set; }
-		public Vector3 extents { get; set; }
+		public Vector3 center { get; }
+		public Vector3 extents { get; }
 		public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-		public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-		public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-		public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
-		public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
+		public Vector3 size => extents * 2f;
+		public Vector3 min => center - extents;
+		public Vector3 max => center + extents;
 	}
 }

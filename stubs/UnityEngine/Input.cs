@@ -4,12 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum KeyCode
-	{
-		None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, BackQuote = 96,
-		A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-		UpArrow = 273, DownArrow, RightArrow, LeftArrow, Mouse0 = 323
-	}
+	public enum KeyCode { None = 0, Escape = 27, BackQuote = 96, Mouse0 = 323 }
 
 	public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
 
@@ -23,7 +18,7 @@ namespace UnityEngine
 
 	public class Input
 	{
-		internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
 
 		public static Vector3 mousePosition { get; internal set; }
 		public static bool multiTouchEnabled { get; set; }

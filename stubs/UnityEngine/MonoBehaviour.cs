@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's MonoBehaviour (the engine can't be had here): the scripted component, with
 // coroutines and delayed calls run by EngineLoop.
 using System.Collections;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -10,13 +9,7 @@ namespace UnityEngine
 		internal bool awoken, started, onEnabled;
 
 		public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine, null);
-		public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-		public Coroutine StartCoroutine(string methodName, object value)
-		{
-			var m = Messages.Find(GetType(), methodName);
-			var routine = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value });
-			return Coroutines.Start(this, routine, methodName);
-		}
+		public Coroutine StartCoroutine(string methodName) => Coroutines.Start(this, (IEnumerator)Messages.Find(GetType(), methodName, 0).Invoke(this, null), methodName);
 
 		public void StopCoroutine(Coroutine routine) => Coroutines.Stop(c => c == routine);
 		public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(c => c.owner == this && c.root == routine);

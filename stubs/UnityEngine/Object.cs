@@ -26,8 +26,6 @@ namespace UnityEngine
 		public override int GetHashCode() => id;
 		public override string ToString() => name + " (" + GetType().FullName + ")";
 
-		internal Object CloneShallow() => (Object)MemberwiseClone();
-
 		public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
 
 		public static Object Instantiate(Object original)
@@ -40,7 +38,7 @@ namespace UnityEngine
 				Cloner.Instantiate(new[] { c.gameObject }, true, map);
 				return map[c];
 			}
-			var o = original.CloneShallow();
+			var o = (Object)original.MemberwiseClone();
 			o.name = original.name + "(Clone)";
 			return o;
 		}

@@ -3,15 +3,15 @@ namespace UnityEngine
 {
 	public struct Ray
 	{
-		public Vector3 origin { get; set; }
-		public Vector3 direction { get; set; }
+		public Vector3 origin { get; }
+		public Vector3 direction { get; }
 		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 	}
 
 	public struct RaycastHit
 	{
 		public Collider collider { get; }
-		public Vector3 point { get; set; }
+		public Vector3 point { get; }
 	}
 
 	public class Physics

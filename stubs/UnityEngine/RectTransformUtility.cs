@@ -20,9 +20,8 @@ namespace UnityEngine
 			if (!(child is RectTransform rt)) return new Bounds(root.InverseTransformPoint(child.position), Vector3.zero);
 			var r = rt.rect;
 			Vector3 a = root.InverseTransformPoint(child.TransformPoint(new Vector3(r.x, r.y))), b = root.InverseTransformPoint(child.TransformPoint(new Vector3(r.x + r.width, r.y + r.height)));
-			var b0 = new Bounds();
-			b0.SetMinMax(new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z)), new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z)));
-			return b0;
+			Vector3 min = new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z)), max = new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
+			return new Bounds((min + max) * 0.5f, max - min);
 		}
 	}
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
 		}
 
 		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-		public static Object Load(string path) => Load(path, typeof(Object));
 
 		public static Object Load(string path, Type type)
 		{

@@ -12,7 +12,6 @@ namespace UnityEngine
 		public static float time { get; private set; }
 		public static float timeScale { get; set; } = 1f;
 		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-		public static int frameCount => EngineLoop.FrameCount;
 
 		internal static void NextFrame()
 		{

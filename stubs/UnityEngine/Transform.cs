@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Transform and RectTransform (the engine can't be had here): the parent/child
-// tree, sibling order and plain positions (no rotation maths; nothing is drawn).
+// tree, sibling order and plain positions (rotation is kept, not applied; nothing is drawn).
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

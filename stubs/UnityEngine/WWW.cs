@@ -51,7 +51,6 @@ namespace UnityEngine
 		public bool isDone => done;
 		public override bool keepWaiting => !done;
 		public string error { get; private set; }
-		public byte[] bytes => done ? data : new byte[0];
 		public string text => done ? Encoding.UTF8.GetString(data) : "";
 		public Dictionary<string, string> responseHeaders { get; private set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public Texture2D texture => tex ??= new Texture2D(8, 8);

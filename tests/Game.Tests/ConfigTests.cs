@@ -21,7 +21,8 @@ public class ConfigTests
 		Config config = Config.Create("{\"n\":null}");
 
 		Assert.Equal(-1, new InvoceData().Deserialize(config).invoice_id);
-		Assert.Equal(7, config.GetParameterAsInt("n", 7));
+		Assert.Equal(0, config.GetParameterAsInt("n"));
+		Assert.Null(config.GetParameterAsString("absent"));
 		Assert.True(config.GetParameterAsBool("absent", true));
 		Assert.Equal("{}", config.GetParameterAsConfig("absent").ToJson());
 	}

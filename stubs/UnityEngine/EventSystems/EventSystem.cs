@@ -9,16 +9,9 @@ namespace UnityEngine.EventSystems
 		public virtual bool IsActive() => isActiveAndEnabled;
 	}
 
-	public abstract class AbstractEventData { }
-
-	public class BaseEventData : AbstractEventData
+	public class PointerEventData
 	{
-		public BaseEventData(EventSystem eventSystem) { }
-	}
-
-	public class PointerEventData : BaseEventData
-	{
-		public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+		public PointerEventData(EventSystem eventSystem) { }
 		public Vector2 position { get; set; }
 	}
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's Graphic family (Graphic, MaskableGraphic, Image, RawImage, Text): stored visual settings, no drawing.
+// Stand-in for UnityEngine.UI's Graphic family (Graphic, Image, RawImage, Text): stored visual settings, no drawing.
 using System;
 using UnityEngine.EventSystems;
 
@@ -13,11 +13,9 @@ namespace UnityEngine.UI
 		public virtual bool raycastTarget { get; set; } = true;
 	}
 
-	public abstract class MaskableGraphic : Graphic { }
-
-	public class Image : MaskableGraphic, ICanvasRaycastFilter
+	public class Image : Graphic, ICanvasRaycastFilter
 	{
-		public enum Type { Simple, Sliced, Tiled, Filled }
+		public enum Type { Simple, Sliced }
 		public Sprite sprite { get; set; }
 		public Type type { get; set; }
 		public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
@@ -25,12 +23,12 @@ namespace UnityEngine.UI
 		public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
 	}
 
-	public class RawImage : MaskableGraphic
+	public class RawImage : Graphic
 	{
 		public Texture texture { get; set; }
 	}
 
-	public class Text : MaskableGraphic
+	public class Text : Graphic
 	{
 		int size = 14;
 		public virtual string text { get; set; } = "";

@@ -15,7 +15,7 @@ namespace UnityEngine.UI
 
 	public class ContentSizeFitter : UIBehaviour
 	{
-		public enum FitMode { Unconstrained, MinSize, PreferredSize }
+		public enum FitMode { Unconstrained, PreferredSize }
 		public FitMode horizontalFit { get; set; }
 	}
 

@@ -46,7 +46,7 @@ namespace UnityEngine.UI
 		public virtual void OnPointerClick(PointerEventData eventData)
 		{
 			if (!IsActive()) return;
-			if (on && _group != null && !_group.allowSwitchOff) return;
+			if (on && _group != null) return;
 			isOn = !on;
 		}
 	}
@@ -54,7 +54,6 @@ namespace UnityEngine.UI
 	public class ToggleGroup : UIBehaviour
 	{
 		internal readonly List<Toggle> toggles = new List<Toggle>();
-		public bool allowSwitchOff { get; set; }
 		internal void NotifyToggleOn(Toggle t) { foreach (var o in toggles.ToArray()) if (o != t) o.isOn = false; }
 	}
 
