@@ -1,5 +1,5 @@
 // Stand-in for the game's battle and matchmaking services: a small field, two sides (players or a bot), each
-// turn a move, the card on the landing cell acting as the balance says, until a side's health runs out.
+// turn a move, the card on the landing cell acting as the balance says, until a side's health or the turns run out.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -31,9 +31,7 @@ class Room
 	readonly List<(WebSocket, JsonObject)> outbox = new();
 	static int Period => Store.SettingI("turn_period");
 
-	public static Room Declare(Player p, BattleType type) => Create(type, p, null);
-
-	static Room Create(BattleType type, Player a, Player b)
+	public static Room Create(BattleType type, Player a, Player b = null)
 	{
 		var room = new Room { Type = type };
 		room.Sides = new[] { room.MakeSide(a, a, 1), room.MakeSide(b, a, W - 2) };
@@ -90,13 +88,15 @@ class Room
 
 	JsonObject Frame(string action) => new() { ["action_id"] = action, ["turn_id"] = Turn };
 
+	JsonArray Generated() => new(hidden.Select(h => (JsonNode)new JsonObject { ["x"] = h.X, ["y"] = h.Y, ["creator"] = h.Creator }).ToArray());
+
 	JsonObject State() => new()
 	{
 		["action_id"] = "get_battle_state", ["turn_id"] = Turn, ["turn_start_time"] = Started ? Store.Time(TurnStart) : null, ["turn_period"] = Period,
 		["is_enemy_cards_active"] = true, ["room_status"] = Finished ? "closed" : Started ? "active" : "waiting", ["battle_type"] = (int)Type,
 		["battle_env_id"] = Store.Rows(Store.Docs["BattleEnvironments"]).First().I("id"),
 		["cells"] = new JsonArray(cells.Select(col => (JsonNode)new JsonArray(col.Select(c => (JsonNode)c).ToArray())).ToArray()),
-		["generated_cells"] = new JsonArray(hidden.Select(h => (JsonNode)new JsonObject { ["x"] = h.X, ["y"] = h.Y, ["creator"] = h.Creator }).ToArray()),
+		["generated_cells"] = Generated(),
 		["players"] = new JsonArray(Sides.Select(s => (JsonNode)new JsonObject
 		{
 			["token"] = s.Token, ["initial_x"] = s.InitX, ["initial_y"] = s.InitY, ["x"] = s.X, ["y"] = s.Y, ["is_moved"] = s.Moved,
@@ -117,10 +117,10 @@ class Room
 				{
 					Started = true;
 					NextTurn();
-					PostAll(o => Started1());
+					PostAll(o => BattleStarted());
 				}
 				else
-					Post(s, Started ? Started1() : Frame("ready_to_start"));
+					Post(s, Started ? BattleStarted() : Frame("ready_to_start"));
 				break;
 			case "move_player":
 				if (!Started || Finished || s.Moved)
@@ -153,7 +153,7 @@ class Room
 		}
 	}
 
-	JsonObject Started1() => new() { ["action_id"] = "battle_started", ["turn_id"] = Turn, ["turn_start_time"] = Store.Time(TurnStart), ["turn_period"] = Period };
+	JsonObject BattleStarted() => new() { ["action_id"] = "battle_started", ["turn_id"] = Turn, ["turn_start_time"] = Store.Time(TurnStart), ["turn_period"] = Period };
 
 	void NextTurn()
 	{
@@ -263,7 +263,7 @@ class Room
 					hidden.Add((at.X, at.Y, Store.Pick(s.Deck.Keys.ToList()), s.Token));
 			}
 			if (hidden.Count > 0)
-				deal = StepOf(BattleStep.GENERATE_CELLS, new JsonObject[0], "generated_cells", new JsonArray(hidden.Select(h => (JsonNode)new JsonObject { ["x"] = h.X, ["y"] = h.Y, ["creator"] = h.Creator }).ToArray()));
+				deal = StepOf(BattleStep.GENERATE_CELLS, new JsonObject[0], "generated_cells", Generated());
 		}
 		NextTurn();
 		PostAll(o => Steps(reveal?.DeepClone().AsObject(), move.DeepClone().AsObject(), StepOf(BattleStep.ACTIVATE_AND_APPLY_WEAPON_CELL, weapon.Select(w => w.DeepClone().AsObject())),
@@ -308,9 +308,8 @@ class Room
 				p.Tutor.Add(p.Tutor.Count + 1);
 			foreach (var q in p.Quests.Values.Where(q => q.Id > 0))
 			{
-				var row = Store.Row("Quests", $"row[@id={q.Id}]");
-				int param = row.I("parameter_id");
-				q.Value += row.I("template_id") switch { 1 => s.Uses.GetValueOrDefault(param), 3 => s.Damage.GetValueOrDefault(param), 2 => winner == s ? 1 : 0, _ => 1 };
+				int param = q.Of("parameter_id");
+				q.Value += q.Of("template_id") switch { 1 => s.Uses.GetValueOrDefault(param), 3 => s.Damage.GetValueOrDefault(param), 2 => winner == s ? 1 : 0, _ => 1 };
 			}
 			if (p.Battle == this)
 				p.Battle = null;
@@ -429,7 +428,7 @@ class Room
 		List<(WebSocket, JsonObject)> frames = new();
 		lock (Store.Gate)
 		{
-			frames.Add((ws, new JsonObject { ["state"] = "start", ["statistics"] = new JsonObject { ["game_online"] = Store.Players.Count(o => o.Session != null) } }));
+			frames.Add((ws, new JsonObject { ["state"] = "start", ["statistics"] = new JsonObject { ["game_online"] = Store.Online } }));
 			var other = Waiting.FirstOrDefault(w => w.P != p);
 			if (other.P != null)
 			{

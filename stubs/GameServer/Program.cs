@@ -1,6 +1,6 @@
-// Stand-in for the game's server (a game's server is not rebuilt): a plain server on 127.0.0.1 that answers the
+// Stand-in for the game's server (the real one can't be had here): a plain server on 127.0.0.1 that answers the
 // client's HTTP requests and WebSockets as the client reads them, with the balance files in Balance/ as the rules.
-// Usage: GameServer [PORT] [PLAYERS_FILE] (0 picks a free port; the file keeps the players between runs); prints "listening on http://127.0.0.1:PORT/" first.
+// Usage: GameServer [PORT] [PLAYERS_FILE] (0 or none picks a free port; the file keeps the players between runs); prints "listening on http://127.0.0.1:PORT/" first.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.UseUrls($"http://127.0.0.1:{(args.Length > 0 ? args[0] : "5080")}");
+builder.WebHost.UseUrls($"http://127.0.0.1:{(args.Length > 0 ? args[0] : "0")}");
 var app = builder.Build();
 app.UseWebSockets();
 
@@ -76,8 +76,7 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 		{
 			p.ShopGenerated = DateTime.UtcNow.Date;
 			p.ShopBought.Clear();
-			p.ShopCards = new[] { 1, 2, 3 }.Select(r => Store.Rows(Store.Docs["CardParams"]).Where(c => Store.Rarity(c.I("id")) == r && c.I("player_level") <= p.Level).Select(c => c.I("id")).ToList())
-				.Where(l => l.Count > 0).Select(Store.Pick).ToList();
+			p.ShopCards = new[] { 1, 2, 3 }.Select(r => Store.CardsFor(p, r)).Where(l => l.Count > 0).Select(Store.Pick).ToList();
 		}
 		return new() { ["shop_cards"] = new JsonObject { ["last_generation_time"] = Store.Time(p.ShopGenerated),
 			["cards_info"] = new JsonArray(p.ShopCards.Select(c => (JsonNode)new JsonObject { ["card_id"] = c, ["purchased_amount"] = p.ShopBought.GetValueOrDefault(c) }).ToArray()) } };
@@ -142,7 +141,7 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 		var pack = Store.Rows(Store.Docs["GemsShopPacks"]).FirstOrDefault(r => r.GetAttribute("platform") == (string)q["platform"] && receipt.Contains(r.GetAttribute("id")))
 			?? throw new Fail(Store.NotAllowed, "unknown product");
 		if (!receipts.Add(receipt))
-			throw new Fail(66, "product already committed");
+			throw new Fail((int)ErrorCodes.PRODUCT_ALREADY_COMMITED, "product already committed");
 		p.Money[2] += pack.I("amount");
 		return new() { ["player_money"] = Store.MoneyJson(p) };
 	},
@@ -180,10 +179,10 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 	["quest/get_reward"] = (p, q) =>
 	{
 		var quest = p.Quests.GetValueOrDefault((int)q["slot_id"]);
-		if (quest?.Id == null || quest.Value < quest.Need)
+		if (quest?.Id == null || quest.Value < quest.Of("need_value"))
 			throw new Fail(Store.NotAllowed, "quest is not finished");
-		var reward = quest.Id < 0 ? Store.Row("TutorialQuestRewards", $"row[@reward_id={quest.Id}]") : Store.Row("QuestLevelRewards", $"row[@id={quest.Reward}]/subrow[@difficulty_id={quest.Difficulty}]");
-		foreach (var m in Store.Rows(reward, quest.Id < 0 ? "subrow" : "subsubrow"))
+		var reward = Store.Row("QuestLevelRewards", $"row[@id={quest.Of("reward_id")}]/subrow[@difficulty_id={quest.Of("difficulty")}]");
+		foreach (var m in Store.Rows(reward, "subsubrow"))
 			p.Money[m.I("currency_id")] += m.I("amount");
 		Store.AddExp(p, reward.I("exp"));
 		quest.Id = null;
@@ -200,13 +199,7 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 		int slot = (int)q["slot_id"];
 		if (!p.Quests.ContainsKey(slot))
 			throw new Fail(Store.NotAllowed, "no such slot");
-		if (p.FreeChanges > 0 && (bool?)q["for_free"] == true)
-			p.FreeChanges--;
-		else
-		{
-			var cost = Store.Setting("daily_change_quests_cost").Split(',');
-			Store.Spend(p, int.Parse(cost[0]), int.Parse(cost[1]));
-		}
+		Store.PayOrUseFree(p, ref p.FreeChanges, q, "daily_change_quests_cost");
 		p.Quests[slot] = Store.NewQuest(p);
 		return new() { ["player_money"] = Store.MoneyJson(p), ["new_quest_info"] = Store.QuestJson(slot, p.Quests[slot]) };
 	},
@@ -214,13 +207,7 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 	{
 		if (((string)q["nickname"] ?? "").Length < Store.SettingI("min_nickname_length"))
 			throw new Fail(Store.BadNickname, "bad nickname");
-		if (p.FreePersonalizations > 0 && (bool?)q["for_free"] == true)
-			p.FreePersonalizations--;
-		else
-		{
-			var cost = Store.Setting("personalization_cost").Split(',');
-			Store.Spend(p, int.Parse(cost[0]), int.Parse(cost[1]));
-		}
+		Store.PayOrUseFree(p, ref p.FreePersonalizations, q, "personalization_cost");
 		p.Nickname = (string)q["nickname"];
 		p.FaceId = (int?)q["face_id"] ?? p.FaceId;
 		p.SkinId = (int?)q["skin_id"] ?? p.SkinId;
@@ -242,11 +229,10 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 		return new();
 	},
 	["player/set_avatar_url"] = (p, q) => { p.AvatarUrl = (string)q["avatar_url"]; return new(); },
-	["player/get_online"] = (p, q) => new() { ["game_online"] = Store.Players.Count(o => o.Session != null) },
-	["player/declare_battle_against_bot"] = (p, q) => Room.Declare(p, (bool?)q["is_training"] == true ? BattleType.Training : BattleType.Bot).ServiceInfo(p),
-	["player/declare_tutorial_battle"] = (p, q) => Room.Declare(p, BattleType.Tutorial).ServiceInfo(p),
+	["player/get_online"] = (p, q) => new() { ["game_online"] = Store.Online },
+	["player/declare_battle_against_bot"] = (p, q) => Room.Create((bool?)q["is_training"] == true ? BattleType.Training : BattleType.Bot, p).ServiceInfo(p),
+	["player/declare_tutorial_battle"] = (p, q) => Room.Create(BattleType.Tutorial, p).ServiceInfo(p),
 	["player/get_last_battle_info"] = (p, q) => new() { ["last_battle_info"] = p.LastBattle?.DeepClone() },
-	["player/finish_tutor_steps"] = (p, q) => new(),
 	["cheats/give_cards"] = (p, q) =>
 	{
 		var given = new JsonArray();

@@ -1,5 +1,6 @@
 // Stand-in for the Unity player host (the engine can't be had here): creates the first scene's objects from
-// the settings file's "Scene" list, starts the console device and runs the player loop until quit.
+// the settings file's "Scene" list, points the game at GAME_SERVER_URL / GAME_MAIL_SERVER (host:port) when set,
+// starts the console device and runs the player loop until quit.
 using System;
 using UnityEngine;
 
