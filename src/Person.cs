@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -7,9 +6,7 @@ using Spine.Unity;
 
 /// <summary>
 /// A fighter on the field: its Spine body, its HUDs, baloon and messages, health, rage and buffs.
-/// The renderer stand-in plays nothing, so each animation lasts animationDuration seconds on track
-/// 0: a looping one repeats until another is queued or set, a finished one raises End, and the
-/// callback given to PlayAnimation gets the "UseItem" event halfway through.
+/// Its animations play on track 0 of the body's AnimationState.
 /// </summary>
 [RequireComponent(typeof(Jump))]
 public class Person : MonoBehaviour {
@@ -37,7 +34,6 @@ public class Person : MonoBehaviour {
 	/// Width and height of the body in world units; the transform stands at the feet.
 	/// </summary>
 	public Vector2 bodySize = new Vector2(1f, 1.5f);
-	public float animationDuration = 0.5f;
 
 	public Baloon Baloon { get; private set; }
 	public GameObject Messages { get; private set; }
@@ -47,18 +43,9 @@ public class Person : MonoBehaviour {
 	int health;
 	int maxHealth;
 	string nickname;
-	string skin;
 	Jump jump;
 	Dictionary<BattleItem, int> buffDurations = new Dictionary<BattleItem, int>();
 	Dictionary<BattleItem, int> buffPowers = new Dictionary<BattleItem, int>();
-
-	Spine.AnimationState animationState = new Spine.AnimationState();
-	Spine.TrackEntry currentEntry;
-	bool currentLoop;
-	float currentTime;
-	Action<Person, Spine.AnimationState, Spine.Event, object> onAnimationEvent;
-	object animationEventData;
-	Queue<KeyValuePair<Spine.TrackEntry, bool>> queuedEntries = new Queue<KeyValuePair<Spine.TrackEntry, bool>>();
 
 	public int Health {
 		get { return health; }
@@ -96,8 +83,6 @@ public class Person : MonoBehaviour {
 		jump = GetComponent<Jump>();
 		jump.onJumpIsOver = OnJumpIsOver;
 		PlayAnimation("Idle", true);
-		// The clock runs as a coroutine, so it goes on after a killed person is disabled.
-		StartCoroutine(AnimationClock());
 	}
 
 	void LateUpdate() {
@@ -109,59 +94,17 @@ public class Person : MonoBehaviour {
 
 	#region Animation
 	public Spine.TrackEntry PlayAnimation(string animationName, bool loop = false, Action<Person, Spine.AnimationState, Spine.Event, object> onEvent = null, object data = null) {
-		Spine.TrackEntry[] dropped = queuedEntries.Select(kv => kv.Key).ToArray();
-		queuedEntries.Clear();
-		Spine.TrackEntry previous = currentEntry;
-		StartEntry(new Spine.TrackEntry(animationState, 0, new Spine.Animation(animationName)), loop);
-		onAnimationEvent = onEvent;
-		animationEventData = data;
-		if (previous != null) previous.Complete();
-		foreach (Spine.TrackEntry entry in dropped) entry.Complete();
-		return currentEntry;
-	}
-
-	public Spine.TrackEntry AddAnimation(string animationName, bool loop) {
-		Spine.TrackEntry entry = new Spine.TrackEntry(animationState, 0, new Spine.Animation(animationName));
-		queuedEntries.Enqueue(new KeyValuePair<Spine.TrackEntry, bool>(entry, loop));
+		Spine.TrackEntry entry = skeletonAnimation.state.SetAnimation(0, animationName, loop);
+		if (onEvent != null) entry.Event += (state, trackIndex, e) => onEvent(this, state, e, data);
 		return entry;
 	}
 
+	public Spine.TrackEntry AddAnimation(string animationName, bool loop) {
+		return skeletonAnimation.state.AddAnimation(0, animationName, loop, 0);
+	}
+
 	public Spine.TrackEntry GetCurrentAnimationTrackEntry() {
-		return currentEntry;
-	}
-
-	void StartEntry(Spine.TrackEntry entry, bool loop) {
-		currentEntry = entry;
-		currentLoop = loop;
-		currentTime = 0;
-		onAnimationEvent = null;
-	}
-
-	IEnumerator AnimationClock() {
-		while (true) {
-			yield return null;
-			float before = currentTime;
-			currentTime += Time.deltaTime;
-
-			float eventTime = animationDuration * 0.5f;
-			if (onAnimationEvent != null && before < eventTime && currentTime >= eventTime) {
-				onAnimationEvent(this, animationState, new Spine.Event(new Spine.EventData("UseItem")), animationEventData);
-			}
-
-			if (currentTime >= animationDuration) {
-				if (queuedEntries.Count > 0) {
-					Spine.TrackEntry finished = currentEntry;
-					KeyValuePair<Spine.TrackEntry, bool> next = queuedEntries.Dequeue();
-					StartEntry(next.Key, next.Value);
-					finished.Complete();
-				} else if (currentLoop) {
-					currentTime = 0;
-				} else {
-					// The last frame holds, as Spine does, and End is raised once.
-					currentEntry.Complete();
-				}
-			}
-		}
+		return skeletonAnimation.state.GetCurrent(0);
 	}
 	#endregion
 
@@ -339,11 +282,10 @@ public class Person : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// The skin follows the gender (skinId 2 is female) and the face; the renderer stand-in only
-	/// keeps its name.
+	/// The skin follows the gender (skinId 2 is female) and the face.
 	/// </summary>
 	public void UpdateSkin() {
-		skin = string.Format("{0}_{1}", skinId == 2 ? "female" : "male", faceId.HasValue ? faceId.Value : SingletonMonoBehaviour<Balance>.Instance.GetDefaultFaceId());
+		skeletonAnimation.skeleton.SetSkin(string.Format("{0}_{1}", skinId == 2 ? "female" : "male", faceId.HasValue ? faceId.Value : SingletonMonoBehaviour<Balance>.Instance.GetDefaultFaceId()));
 	}
 	#endregion
 
