@@ -4,8 +4,6 @@ using System.Collections.Generic;
 /// Hands each game event to every tracker; a Service of the Init scene, loaded once its trackers are set up.
 /// </summary>
 public class Analytics : SingletonMonoBehaviour<Analytics>, IService {
-	public string appId;
-
 	public bool IsLoaded { get; private set; }
 
 	private List<IAnalytics> trackers = new List<IAnalytics>() { new GoogleAnalyticsTracker() };
@@ -13,7 +11,7 @@ public class Analytics : SingletonMonoBehaviour<Analytics>, IService {
 	protected override void Awake() {
 		base.Awake();
 		foreach (IAnalytics tracker in trackers) {
-			tracker.Init(appId);
+			tracker.Init(null);
 		}
 		IsLoaded = true;
 	}

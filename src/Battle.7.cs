@@ -223,7 +223,7 @@ public partial class Battle : SingletonMonoBehaviour<Battle> {
         }
 
         // This waits until any tutorial bubble, such as one started by KillPerson, has been closed
-        // or has run out before the kill step is counted as finished. A non-Default replica keeps
+        // or has run out before the kill step is counted as finished. A Manual replica keeps
         // this step waiting until another replica replaces it.
         while (currentTutorialEnemyReplica != TutorialEnemyReplica.None) {
             yield return null;
@@ -306,7 +306,7 @@ public partial class Battle : SingletonMonoBehaviour<Battle> {
                     yield return null;
                 }
             } else {
-                // A non-Default replica never leaves this loop by itself. Only
+                // A Manual replica never leaves this loop by itself. Only
                 // ShowEnemyTutorialReplica can end it, by stopping the coroutine and calling
                 // CompleteCurrentEnemyTutorialReplica, so the code below is not reached for this
                 // type.

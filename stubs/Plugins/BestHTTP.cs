@@ -13,7 +13,7 @@ namespace BestHTTP
 {
 	public enum HTTPMethods { Get, Post }
 
-	public enum HTTPRequestStates { Initial, Processing, Finished, Error, Aborted, ConnectionTimedOut, TimedOut }
+	public enum HTTPRequestStates { Processing, Finished, Error, Aborted, ConnectionTimedOut, TimedOut }
 
 	public delegate void OnRequestFinishedDelegate(HTTPRequest originalRequest, HTTPResponse response);
 

@@ -47,10 +47,9 @@ namespace UnityEngine
 		public Camera worldCamera { get; set; }
 	}
 
-	public sealed class CanvasGroup : Behaviour, ICanvasRaycastFilter
+	public sealed class CanvasGroup : Behaviour
 	{
 		public float alpha { get; set; } = 1f;
 		public bool interactable { get; set; } = true;
-		public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
 	}
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
 
 		public GameObject gameObject => go;
 		public Transform transform => go.transform;
-		public string tag { get => go.tag; set => go.tag = value; }
 		public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
 
 		public T GetComponent<T>() => go.GetComponent<T>();

@@ -4,8 +4,7 @@ namespace UnityEngine
 	public struct Ray
 	{
 		public Vector3 origin { get; }
-		public Vector3 direction { get; }
-		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; }
 	}
 
 	public struct RaycastHit

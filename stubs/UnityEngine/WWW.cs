@@ -6,7 +6,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-	public sealed class WWW : CustomYieldInstruction, IDisposable
+	public sealed class WWW : CustomYieldInstruction
 	{
 		static readonly HttpClient client = new HttpClient();
 		volatile bool done;
@@ -48,13 +48,11 @@ namespace UnityEngine
 			finally { req.Dispose(); done = true; }
 		}
 
-		public bool isDone => done;
 		public override bool keepWaiting => !done;
 		public string error { get; private set; }
 		public string text => done ? Encoding.UTF8.GetString(data) : "";
 		public Dictionary<string, string> responseHeaders { get; private set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public Texture2D texture => tex ??= new Texture2D(8, 8);
 		public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace('+', ' '));
-		public void Dispose() { }
 	}
 }

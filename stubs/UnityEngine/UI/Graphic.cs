@@ -13,20 +13,16 @@ namespace UnityEngine.UI
 		public virtual bool raycastTarget { get; set; } = true;
 	}
 
-	public class Image : Graphic, ICanvasRaycastFilter
+	public class Image : Graphic
 	{
 		public enum Type { Simple, Sliced }
 		public Sprite sprite { get; set; }
 		public Type type { get; set; }
 		public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
 		float fill = 1f;
-		public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
 	}
 
-	public class RawImage : Graphic
-	{
-		public Texture texture { get; set; }
-	}
+	public class RawImage : Graphic { }
 
 	public class Text : Graphic
 	{

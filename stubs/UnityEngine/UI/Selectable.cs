@@ -59,10 +59,8 @@ namespace UnityEngine.UI
 
 	public class InputField : Selectable
 	{
-		public class OnChangeEvent : UnityEvent<string> { }
 		public class SubmitEvent : UnityEvent<string> { }
 		string _text = "";
-		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 		public int characterLimit { get; set; }
 
@@ -73,9 +71,7 @@ namespace UnityEngine.UI
 			{
 				value ??= "";
 				if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
-				if (_text == value) return;
 				_text = value;
-				onValueChanged.Invoke(value);
 			}
 		}
 	}
