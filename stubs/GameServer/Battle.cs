@@ -21,6 +21,7 @@ class Room
 	static readonly List<(Player P, WebSocket Ws, TaskCompletionSource Paired)> Waiting = new();
 	public string Id = Guid.NewGuid().ToString("N");
 	public BattleType Type;
+	public int Env;
 	public Side[] Sides;
 	public bool Started, Finished;
 	int Turn;
@@ -33,7 +34,9 @@ class Room
 
 	public static Room Create(BattleType type, Player a, Player b = null)
 	{
-		var room = new Room { Type = type };
+		// A tutorial mission is fought in its arena (TutorialBattleArenas), any other battle in the first environment.
+		var room = new Room { Type = type, Env = type == BattleType.Tutorial ? Store.Row("TutorialBattleArenas", $"row[@id={a.Tutor.Count + 1}]").I("battle_env_id")
+			: Store.Rows(Store.Docs["BattleEnvironments"]).First().I("id") };
 		room.Sides = new[] { room.MakeSide(a, a, 1), room.MakeSide(b, a, W - 2) };
 		foreach (var s in room.Sides)
 		{
@@ -94,7 +97,7 @@ class Room
 	{
 		["action_id"] = "get_battle_state", ["turn_id"] = Turn, ["turn_start_time"] = Started ? Store.Time(TurnStart) : null, ["turn_period"] = Period,
 		["is_enemy_cards_active"] = true, ["room_status"] = Finished ? "closed" : Started ? "active" : "waiting", ["battle_type"] = (int)Type,
-		["battle_env_id"] = Store.Rows(Store.Docs["BattleEnvironments"]).First().I("id"),
+		["battle_env_id"] = Env,
 		["cells"] = new JsonArray(cells.Select(col => (JsonNode)new JsonArray(col.Select(c => (JsonNode)c).ToArray())).ToArray()),
 		["generated_cells"] = Generated(),
 		["players"] = new JsonArray(Sides.Select(s => (JsonNode)new JsonObject
@@ -157,7 +160,6 @@ class Room
 
 	void NextTurn()
 	{
-		Turn++;
 		TurnStart = DateTime.UtcNow;
 		int turn = Turn;
 		timer?.Dispose();
@@ -265,10 +267,11 @@ class Room
 			if (hidden.Count > 0)
 				deal = StepOf(BattleStep.GENERATE_CELLS, new JsonObject[0], "generated_cells", Generated());
 		}
+		Turn++;
 		NextTurn();
 		PostAll(o => Steps(reveal?.DeepClone().AsObject(), move.DeepClone().AsObject(), StepOf(BattleStep.ACTIVATE_AND_APPLY_WEAPON_CELL, weapon.Select(w => w.DeepClone().AsObject())),
 			StepOf(BattleStep.ACTIVATE_AND_APPLY_HEAL_CELL, heal.Select(h => h.DeepClone().AsObject())), sync.DeepClone().AsObject(), deaths?.DeepClone().AsObject(), deal?.DeepClone().AsObject()));
-		if (dead.Count > 0 || Turn > Store.SettingI("max_turns"))
+		if (dead.Count > 0 || Turn >= Store.SettingI("max_turns"))
 			End(dead.Count == 1 ? Sides.First(s => s != dead[0]) : dead.Count == 0 && Sides[0].Health != Sides[1].Health ? Sides.OrderBy(s => s.Health).Last() : null, true);
 	}
 
@@ -297,15 +300,22 @@ class Room
 			entry["rating"] = p.Rating;
 			entry["rating_delta"] = delta;
 			entry["gold"] = gold;
-			if (winner == s && ranked)
+			// A tutorial mission counts when its battle ends: the first gives the tutorial chest, the last the tutorial quest.
+			bool mission = Type == BattleType.Tutorial && p.Tutor.Count < Store.TutorialMissions;
+			if (winner == s && ranked || mission && p.Tutor.Count == 0)
 			{
-				int type = Store.Pick(Store.Rows(Store.Docs["Chests"]).Select(c => c.I("type")).ToList());
+				int type = mission ? Store.TutorialChest : Store.Pick(Store.Rows(Store.Docs["Chests"]).Select(c => c.I("type")).ToList());
 				Store.GiveChest(p, type, save);
 				if (save["chest_slot_id"] != null)
 					entry["chest_type"] = type;
 			}
-			if (Type == BattleType.Tutorial && p.Tutor.Count < Store.Rows(Store.Docs["TutorialBattleArenas"]).Count())
+			if (mission)
 				p.Tutor.Add(p.Tutor.Count + 1);
+			if (mission && p.Tutor.Count == Store.TutorialMissions)
+			{
+				var quest = Store.Rows(Store.Docs["TutorialQuests"]).First();
+				p.Quests[1] = new Quest { Id = quest.I("id"), Value = quest.I("need_value"), Appeared = DateTime.UtcNow };
+			}
 			foreach (var q in p.Quests.Values.Where(q => q.Id > 0))
 			{
 				int param = q.Of("parameter_id");

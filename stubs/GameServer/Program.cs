@@ -27,7 +27,6 @@ using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
 		using var s = archive.CreateEntry(Path.GetFileName(f)).Open();
 		s.Write(bytes);
 	}
-var receipts = new HashSet<string>();
 
 var open = new Dictionary<string, Func<JsonObject, JsonObject>>
 {
@@ -135,16 +134,8 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 		p.Money[1] += pack.I("amount");
 		return new() { ["player_money"] = Store.MoneyJson(p) };
 	},
-	["shop/purchase_gems"] = (p, q) =>
-	{
-		string receipt = (string)q["receipt"] ?? "";
-		var pack = Store.Rows(Store.Docs["GemsShopPacks"]).FirstOrDefault(r => r.GetAttribute("platform") == (string)q["platform"] && receipt.Contains(r.GetAttribute("id")))
-			?? throw new Fail(Store.NotAllowed, "unknown product");
-		if (!receipts.Add(receipt))
-			throw new Fail((int)ErrorCodes.PRODUCT_ALREADY_COMMITED, "product already committed");
-		p.Money[2] += pack.I("amount");
-		return new() { ["player_money"] = Store.MoneyJson(p) };
-	},
+	// No store here can verify a receipt, so every purchase is refused.
+	["shop/purchase_gems"] = (p, q) => throw new Fail(Store.NotAllowed, "the receipt can't be verified"),
 	["player/exchange"] = (p, q) =>
 	{
 		int from = (int)q["from_currency_id"], fromAmount = (int)q["from_currency_amount"], to = (int)q["to_currency_id"], toAmount = (int)q["to_currency_amount"];
@@ -181,8 +172,9 @@ var calls = new Dictionary<string, Func<Player, JsonObject, JsonObject>>
 		var quest = p.Quests.GetValueOrDefault((int)q["slot_id"]);
 		if (quest?.Id == null || quest.Value < quest.Of("need_value"))
 			throw new Fail(Store.NotAllowed, "quest is not finished");
-		var reward = Store.Row("QuestLevelRewards", $"row[@id={quest.Of("reward_id")}]/subrow[@difficulty_id={quest.Of("difficulty")}]");
-		foreach (var m in Store.Rows(reward, "subsubrow"))
+		var reward = quest.Id < 0 ? Store.Row("TutorialQuestRewards", $"row[@reward_id={quest.Id}]")
+			: Store.Row("QuestLevelRewards", $"row[@id={quest.Of("reward_id")}]/subrow[@difficulty_id={quest.Of("difficulty")}]");
+		foreach (var m in Store.Rows(reward, quest.Id < 0 ? "subrow" : "subsubrow"))
 			p.Money[m.I("currency_id")] += m.I("amount");
 		Store.AddExp(p, reward.I("exp"));
 		quest.Id = null;

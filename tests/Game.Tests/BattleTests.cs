@@ -130,7 +130,7 @@ public class BattleTests
 			wasted = wasted.Substring(0, wasted.IndexOf("> screen"));
 			Assert.DoesNotContain("→ move_player", wasted);
 			Assert.Contains("TurnTimeout", wasted);
-			Assert.Matches("\"turn_id\": 2", wasted.Substring(wasted.IndexOf("← battle_step")));
+			Assert.Matches("\"turn_id\": 1", wasted.Substring(wasted.IndexOf("← battle_step")));
 
 			string[] screens = Regex.Split(output, "> screen").Skip(1).ToArray();
 			Assert.Contains("resultText \"Defeat\"", screens[1]);

@@ -25,7 +25,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void UpgradingACardRaisesItsLevelSpendsGoldAndGivesExperience()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			// 3 more Swords (50 + 100 + 150 gold) make the 4 the upgrade to level 2 needs; it costs 40 gold and gives 10 exp.
 			string output = run.Play(BuySwords(3, Sword, "wait 1", "screen", Upgrade, "until CardUpgrade 10", "wait 2", "click CardUpgrade", "wait 1", "screen"));
@@ -47,7 +47,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void WithTooFewCopiesTheUpgradeIsRefusedOnTheDevice()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			string output = run.Play(Start, Sword, Upgrade, "wait 1", "screen");
 
@@ -60,7 +60,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void ACardFromTheCollectionReplacesTheDeckCardTappedNext()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			// The developer console gives the player a fifth card (Fireball), which the next start shows in the collection.
 			run.Play(Start, "key BackQuote", "wait 1", "type commandLine cheats_givecards 5,1", "wait 2");
@@ -82,7 +82,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void WithTooLittleGoldTheUpgradeOffersGemsForTheMissingGoldAndThenUpgrades()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			// 4 Swords cost 50 + 100 + 150 + 200 = all 500 gold; the upgrade's 40 gold cost 4 gems (gold pack 1: 100 for 10).
 			string output = run.Play(BuySwords(4, Sword, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "until CardUpgrade 10", "wait 2",
@@ -102,7 +102,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void WithTooFewGemsForTheExchangeTheShopIsShownInstead()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			run.Play(BuySwords(4));
 			run.ChangePlayer(p => p["Money"]["2"] = 3);
@@ -121,7 +121,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void BuyingACardAddsACopyAndTakesItsPriceInGold()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			string output = run.Play(Start, SwordOffer, "wait 1", "screen", Buy, "wait 2", "screen");
 
@@ -140,7 +140,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void WithTooLittleGoldACardOffersGemsForTheMissingGold()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			// After 4 Swords the gold is spent; the 5th costs 250 gold, 25 gems.
 			string output = run.Play(BuySwords(4, SwordOffer, "wait 1", Buy, "wait 1", "screen", "click Exchange/exhangeButton", "wait 2", "screen"));
@@ -156,7 +156,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void BuyingAChestOpensItAndShowsWhatItGave()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			// The wooden chest costs 20 gems and gives 3 copies of a common card and 20 gold.
 			string output = run.Play(Start, "click ShopOffer(Clone)#4", "wait 1", "screen", "click BuyChest/buyButton", "until tapToContinue 15", "screen",
@@ -177,7 +177,7 @@ public class CardsAndShopTests
 	[Fact]
 	public void BuyingGoldTakesGemsAndAddsThePacksGold()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			string output = run.Play(Start, "click ShopOffer(Clone)#9", "wait 1", "screen", "click BuyGold/buyButton", "wait 2", "screen");
 
@@ -196,7 +196,7 @@ public class CardsAndShopTests
 	[InlineData("click ShopOffer(Clone)#11", "click BuyGold/buyButton", "shop/buy_gold")]
 	public void WithTooFewGemsAChestOrGoldIsNotBoughtAndTheShopIsShown(string offer, string buy, string request)
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
 			// Gold pack 3 spends all 100 gems first.
 			string output = run.Play(Start, "click ShopOffer(Clone)#11", "click BuyGold/buyButton", "wait 2", offer, "wait 1", buy, "wait 1", "screen");

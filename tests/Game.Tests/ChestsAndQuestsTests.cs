@@ -13,12 +13,18 @@ public class ChestsAndQuestsTests
 
 	static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
-	// Chests: a new player has the chest the skipped tutorial gives (10 s to unlock) in slot 1.
+	// Chests: a wooden chest (10 s to unlock), as a won battle leaves it, in slot 1.
+	static GameRun WithAChest()
+	{
+		var run = new GameRun();
+		run.ChangePlayer(p => p["Chests"]["1"] = new JObject { ["Type"] = 1 });
+		return run;
+	}
 
 	[Fact]
 	public void ANewPlayersChestUnlocksInItsSlotAndOpensWhenReady()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = WithAChest())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", UnlockChest, "until startOpenButton 5", "screen", StartUnlock,
 				"until buttonUnlockNow 10", "screen", "until textOpen 20", "click textOpen", "until tapToContinue 15", "screen",
@@ -35,14 +41,14 @@ public class ChestsAndQuestsTests
 			Assert.Equal(4, Count(Screen(output, 4), "textEmptySlot \"Empty slot\""));
 			var player = run.Player();
 			Assert.Empty((JObject)player["Chests"]);
-			Assert.Equal(530, (int)player["Money"]["1"]);
+			Assert.Equal(520, (int)player["Money"]["1"]);
 		}
 	}
 
 	[Fact]
 	public void AnUnlockingChestIsSpedUpForGemsAndOpensAtOnce()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = WithAChest())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", UnlockChest, "until startOpenButton 5", StartUnlock,
 				"until buttonUnlockNow 10", "click buttonUnlockNow", "until speedUpButton 5", "screen", "click speedUpButton", "until tapToContinue 15", "screen");
@@ -59,7 +65,7 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AChestNotReadyShowsItsCountdownInsteadOfOpening()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = WithAChest())
 		{
 			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", UnlockChest, "until startOpenButton 5", StartUnlock,
 				"until buttonUnlockNow 10", "click buttonUnlockNow", "until speedUpButton 5", "screen");
@@ -75,9 +81,8 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void WithTooFewGemsSpeedingUpSendsNothingAndClosesTheWindow()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = WithAChest())
 		{
-			run.Play("until buttonTapToUnlock 40");
 			run.ChangePlayer(p => p["Money"]["2"] = 0);
 
 			string output = run.Play("until buttonTapToUnlock 40", UnlockChest, "until startOpenButton 5", StartUnlock,
@@ -95,9 +100,9 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void TheQuestsWindowListsTheQuestsAndChangesOneForFree()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
-			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", "click QuestButtonNormal", "until QuestIcon(Clone) 5", "wait 1", "screen",
+			string output = run.Play("until QuestButtonNormal 40", "wait 3", "click closeButton", "click QuestButtonNormal", "until QuestIcon(Clone) 5", "wait 1", "screen",
 				"click refreshButton", "until freeButton 5", "screen", "click freeButton", "wait 3", "screen");
 
 			Assert.Equal(3, Count(Screen(output, 1), "questName \""));
@@ -115,9 +120,8 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AFinishedQuestGivesItsRewardAndItsSlotWaitsForTheNextQuest()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
-			run.Play("until buttonTapToUnlock 40");
 			run.ChangePlayer(p =>
 			{
 				var appeared = p["Quests"]["1"]["Appeared"];
@@ -146,9 +150,9 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AnUnfinishedQuestsRewardButtonIsDisabledAndSendsNothing()
 	{
-		using (var run = GameRun.WithPlayersFile())
+		using (var run = new GameRun())
 		{
-			string output = run.Play("until buttonTapToUnlock 40", "click closeButton", "click QuestButtonNormal", "until QuestIcon(Clone) 5", "wait 2", "screen",
+			string output = run.Play("until QuestButtonNormal 40", "wait 3", "click closeButton", "click QuestButtonNormal", "until QuestIcon(Clone) 5", "wait 2", "screen",
 				"click buttonImage", "wait 1");
 
 			Assert.Equal(3, Count(Screen(output, 1), "buttonImage [button, disabled]"));

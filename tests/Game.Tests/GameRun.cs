@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -18,7 +19,7 @@ public sealed class GameRun : IDisposable
 	public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 	public string ServerUrl { get; private set; } = "http://127.0.0.1:9/";
 	public string SettingsPath = Path.Combine(Src, "Settings.json");
-	/// <summary>When set before RestartServer, the server keeps its players in this file (and starts with those in it).</summary>
+	/// <summary>The server keeps its players in this file (and starts with those in it).</summary>
 	public string PlayersFile;
 	static readonly string CertDir = Path.Combine(Path.GetTempPath(), "game-mail-cert");
 	Process mail;
@@ -27,18 +28,35 @@ public sealed class GameRun : IDisposable
 	public bool TrustMailCertificate = true;
 	public string MailFolder => Path.Combine(DataPath, "mail");
 
-	public GameRun(bool withServer = true)
+	/// <summary>With a server, the game's cached account is a player who has played the tutorial (or, with newPlayer, none: the
+	/// first start registers one).</summary>
+	public GameRun(bool withServer = true, bool newPlayer = false)
 	{
 		Directory.CreateDirectory(DataPath);
-		if (withServer)
-			RestartServer();
+		if (!withServer)
+			return;
+		PlayersFile = Path.Combine(DataPath, "players.json");
+		RestartServer();
+		if (newPlayer)
+			return;
+		var account = Post("register", new JObject { ["access_type"] = "unknown" });
+		ChangePlayer(p => p["Tutor"] = new JArray(1, 2, 3, 4, 5));
+		Directory.CreateDirectory(Path.Combine(DataPath, "LinuxPlayer"));
+		File.WriteAllText(Path.Combine(DataPath, "LinuxPlayer", "GlobalCache"), new JObject { ["accessId"] = account["access_id"], ["accessType"] = "unknown" }.ToString());
 	}
 
-	/// <summary>Stops the server stand-in (if running) and starts a fresh one, which knows no players.</summary>
+	/// <summary>Posts a request to the server stand-in as the game does, and returns its answer.</summary>
+	public JObject Post(string path, JObject body)
+	{
+		using (var http = new HttpClient())
+			return JObject.Parse(http.PostAsync(ServerUrl + path, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+	}
+
+	/// <summary>Stops the server stand-in (if running) and starts it again with the players in PlayersFile.</summary>
 	public void RestartServer()
 	{
 		StopServer();
-		server = PlayersFile == null ? Start("GameServer.dll", "0") : Start("GameServer.dll", "0", PlayersFile);
+		server = Start("GameServer.dll", "0", PlayersFile);
 		string first = server.StandardOutput.ReadLine();
 		ServerUrl = first.Substring(first.IndexOf("http"));
 		server.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
@@ -105,15 +123,6 @@ public sealed class GameRun : IDisposable
 			game.Kill(true);
 		game.WaitForExit();
 		lock (output) return output.ToString();
-	}
-
-	/// <summary>A run whose server stand-in keeps its players in a file, so a test can read and change them.</summary>
-	public static GameRun WithPlayersFile()
-	{
-		var run = new GameRun(withServer: false);
-		run.PlayersFile = Path.Combine(run.DataPath, "players.json");
-		run.RestartServer();
-		return run;
 	}
 
 	/// <summary>The first registered player as the server stand-in keeps it.</summary>

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static GameRun;
@@ -11,31 +10,32 @@ public class LoginTests
 	static string Balance(GameRun run, string file) => Path.Combine(run.DataPath, "LinuxPlayer", "Balance", file);
 
 	[Fact]
-	public void FirstStartRegistersAGuestAndOpensTheMainMenuAndTheNextStartLogsInFromTheCache()
+	public void ANewPlayerIsRegisteredIntoTheFirstTutorialMissionAndTheNextStartLogsInToAMenuThatLeadsToTheTutorialChest()
 	{
-		using (var run = new GameRun())
+		using (var run = new GameRun(newPlayer: true))
 		{
-			string first = run.Play("until MapPage 60", "wait 2", "screen");
+			string first = run.Play("until PersonBaloon(Clone) 60", "screen", "key Mouse0", "until nextRoundMessageRoot/NextRound 30", "wait 1", "screen",
+				"click pvpQuitPanel", "click okButton", "until EndBattle 30", "click okButton", "until MapPage 60");
+			string next = run.Play("until MapPage 60", "wait 2", "click tutorialButton", "wait 1", "screen");
 
-			Assert.Contains("→ register", first);
-			Assert.Contains("← balance/download", first);
-			Assert.Contains("→ player/get_info", first);
-			Assert.Contains("Scene MetaGame loaded", first);
-			string menu = Screen(first);
-			Assert.Contains("MapPage", menu);
+			Assert.True(first.IndexOf("→ register") < first.IndexOf("→ player/declare_tutorial_battle"));
+			Assert.DoesNotContain("MetaGame", first.Substring(0, first.IndexOf("Scene Battle loaded")));
+			Assert.Contains("\"battle_type\": 4", first);
+			Assert.Contains("\"battle_env_id\": 1", first);
+			Assert.Contains("Hi, I'm your trainer!", Screen(first, 1));
+			Assert.Contains("See the slingshot?", Screen(first, 2));
+			Assert.Contains("\"chest_type\": -1", first.Substring(first.IndexOf("← finish_battle")));
+			string menu = Screen(next);
+			Assert.DoesNotContain("→ register", next);
+			Assert.Contains("→ login", next);
+			Assert.Contains("finishedTutorMissionsCount \"1/5\"", menu);
+			Assert.Contains("buttonTapToUnlock \"Tap to unlock\"", menu);
+			Assert.Contains("messageText \"Open the sphere first\"", menu);
+			Assert.DoesNotContain("declare_tutorial_battle", next);
 			Assert.Contains("nicknameText \"You\"", menu);
 			Assert.Matches("Gold\\s+text \"500\"", menu);
 			Assert.Matches("Gems\\s+text \"100\"", menu);
 			Assert.Contains("LevelText \"1\"", menu);
-			string accessId = Regex.Match(first, "\"access_id\": \"(\\w+)\"").Groups[1].Value;
-
-			string second = run.Play("until MapPage 60", "wait 2", "screen");
-
-			Assert.DoesNotContain("→ register", second);
-			Assert.Contains("→ login", second);
-			Assert.Contains("\"access_id\": \"" + accessId + "\"", second);
-			Assert.Contains("Scene MetaGame loaded", second);
-			Assert.Contains("MapPage", Screen(second));
 		}
 	}
 
@@ -71,8 +71,7 @@ public class LoginTests
 	{
 		using (var run = new GameRun())
 		{
-			run.Play("until MapPage 60");
-			run.RestartServer();
+			run.ChangePlayer(p => p["AccessId"] = "another");
 
 			string output = run.Play("until NoSuchPlayer 60", "screen");
 

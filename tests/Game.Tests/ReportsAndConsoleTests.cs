@@ -63,8 +63,7 @@ public class ReportsAndConsoleTests
 		using (var run = new GameRun())
 		{
 			run.StartMail();
-			Play(run);
-			run.RestartServer();
+			run.ChangePlayer(p => p["AccessId"] = "another");
 			string output = run.Play("until nextButton 60", "screen", "click nextButton", "wait 1", "type reportText I lost my player", "click sendButton", "wait 5", "screen");
 
 			Assert.Contains("nextButton", output.Substring(output.IndexOf("> screen")));

@@ -1,6 +1,4 @@
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static GameRun;
@@ -9,12 +7,6 @@ public class SocialAndSettingsTests
 {
 
 	static string Play(GameRun run, params string[] commands) => run.Play(new[] { "until settingsButton 60", "wait 3" }.Concat(commands).ToArray());
-
-	static JObject Post(GameRun run, string path, JObject body)
-	{
-		using (var http = new HttpClient())
-			return JObject.Parse(http.PostAsync(run.ServerUrl + path, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-	}
 
 	static readonly string[] ToNicknameWindow = { "click nicknameText", "click personalizeButton", "click MaleButton", "click nextButton", "wait 1",
 		"click AvatarBlue_m_3", "click nextButton", "wait 1" };
@@ -26,8 +18,8 @@ public class SocialAndSettingsTests
 	{
 		using (var run = new GameRun())
 		{
-			string session = (string)Post(run, "register", new JObject { ["access_type"] = "unknown" })["session_id"];
-			Post(run, "player/personalize", new JObject { ["session_id"] = session, ["nickname"] = "Rival", ["face_id"] = 2, ["skin_id"] = 2, ["for_free"] = true });
+			string session = (string)run.Post("register", new JObject { ["access_type"] = "unknown" })["session_id"];
+			run.Post("player/personalize", new JObject { ["session_id"] = session, ["nickname"] = "Rival", ["face_id"] = 2, ["skin_id"] = 2, ["for_free"] = true });
 
 			string output = Play(run, "screen", "click LeaderBoardItemUI(Clone)#1", "wait 2", "screen", "click closeButton", "click LeaderBoardItemUI(Clone)#2", "wait 2", "screen");
 
@@ -78,8 +70,8 @@ public class SocialAndSettingsTests
 
 			Assert.DoesNotContain("→ player/personalize", output);
 			Assert.Contains("messageText \"This nickname can't be used\"", Screen(output));
-			string session = (string)Post(run, "register", new JObject { ["access_type"] = "unknown" })["session_id"];
-			Assert.Equal(47, (int)Post(run, "player/personalize", new JObject { ["session_id"] = session, ["nickname"] = "", ["for_free"] = true })["error_code"]);
+			string session = (string)run.Post("register", new JObject { ["access_type"] = "unknown" })["session_id"];
+			Assert.Equal(47, (int)run.Post("player/personalize", new JObject { ["session_id"] = session, ["nickname"] = "", ["for_free"] = true })["error_code"]);
 		}
 	}
 
@@ -140,7 +132,7 @@ public class SocialAndSettingsTests
 
 			Assert.Contains("Settings", Screen(output));
 			Assert.Contains("error: no active object newGameButton", output);
-			Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "→ register"));
+			Assert.DoesNotContain("→ register", output);
 		}
 	}
 }
