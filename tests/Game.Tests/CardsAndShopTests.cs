@@ -5,14 +5,14 @@ using static GameRun;
 
 public class CardsAndShopTests
 {
-	// The shop's tiles in the order they are made: cards 1-3 (2 is the rare Sword, the only rare card at level 1),
-	// chests 4-6, gems 7-8, gold 9-11. The deck is Arrow, Axe, Heal, Sword (Sword is the 4th deck card).
-	const string Start = "until ShopOffer(Clone) 60", SwordOffer = "click ShopOffer(Clone)#2", Buy = "click BuyCard/buyButton",
-		Sword = "click DeckCardsGrid/Card(Clone)#4", Upgrade = "click CardInfo/upgradeButton";
+	// The shop's tiles in the order they are made: cards 1-3 (2 is the rare Fireball, the only rare card at level 1),
+	// chests 4-6, gems 7-8, gold 9-11. The deck is Slingshot, Shuriken, Heal, Fireball (Fireball is the 4th deck card).
+	const string Start = "until ShopOffer(Clone) 60", FireballOffer = "click ShopOffer(Clone)#2", Buy = "click BuyCard/buyButton",
+		Fireball = "click DeckCardsGrid/Card(Clone)#4", Upgrade = "click CardInfo/upgradeButton";
 
-	static string[] BuySwords(int count, params string[] then)
+	static string[] BuyFireballs(int count, params string[] then)
 	{
-		var commands = new System.Collections.Generic.List<string> { Start, SwordOffer };
+		var commands = new System.Collections.Generic.List<string> { Start, FireballOffer };
 		for (int i = 0; i < count; i++)
 			commands.AddRange(new[] { Buy, "wait 1" });
 		commands.Add("click BuyCard/closeButton");
@@ -27,10 +27,10 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			// 3 more Swords (50 + 100 + 150 gold) make the 4 the upgrade to level 2 needs; it costs 40 gold and gives 10 exp.
-			string output = run.Play(BuySwords(3, Sword, "wait 1", "screen", Upgrade, "until CardUpgrade 10", "wait 2", "click CardUpgrade", "wait 1", "screen"));
+			// 3 more Fireballs (50 + 100 + 150 gold) make the 4 the upgrade to level 2 needs; it costs 40 gold and gives 10 exp.
+			string output = run.Play(BuyFireballs(3, Fireball, "wait 1", "screen", Upgrade, "until CardUpgrade 10", "wait 2", "click CardUpgrade", "wait 1", "screen"));
 
-			Assert.Contains("cardName \"Sword\"", Screen(output, 1));
+			Assert.Contains("cardName \"Fireball\"", Screen(output, 1));
 			Assert.Contains("progress \"4/4\"", Screen(output, 1));
 			Assert.Contains("upgradePriceText \"40\"", Screen(output, 1));
 			Assert.Contains("→ player/upgrade_card", output);
@@ -49,7 +49,7 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			string output = run.Play(Start, Sword, Upgrade, "wait 1", "screen");
+			string output = run.Play(Start, Fireball, Upgrade, "wait 1", "screen");
 
 			Assert.Contains("You need 4 cards", Screen(output, 1));
 			Assert.DoesNotContain("→ player/upgrade_card", output);
@@ -62,12 +62,12 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			// The developer console gives the player a fifth card (Fireball), which the next start shows in the collection.
+			// The developer console gives the player a fifth card (Throwing knives), which the next start shows in the collection.
 			run.Play(Start, "key BackQuote", "wait 1", "type commandLine cheats_givecards 5,1", "wait 2");
 			string output = run.Play(Start, "click EpicCardsGrid/Card(Clone)", "wait 1", "screen", "click CardInfo/useButton", "wait 1",
 				"click DeckCardsGrid/Card(Clone)#1", "wait 2", "screen");
 
-			Assert.Contains("cardName \"Fireball\"", Screen(output, 1));
+			Assert.Contains("cardName \"Throwing knives\"", Screen(output, 1));
 			Assert.Contains("useButton [button]", Screen(output, 1));
 			Assert.Contains("→ player/build_deck", output);
 			Assert.Equal(new[] { 5, 3, 13, 1 }, run.Player()["Deck"].ToObject<int[]>());
@@ -84,8 +84,8 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			// 4 Swords cost 50 + 100 + 150 + 200 = all 500 gold; the upgrade's 40 gold cost 4 gems (gold pack 1: 100 for 10).
-			string output = run.Play(BuySwords(4, Sword, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "until CardUpgrade 10", "wait 2",
+			// 4 Fireballs cost 50 + 100 + 150 + 200 = all 500 gold; the upgrade's 40 gold cost 4 gems (gold pack 1: 100 for 10).
+			string output = run.Play(BuyFireballs(4, Fireball, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "until CardUpgrade 10", "wait 2",
 				"click CardUpgrade", "wait 1", "screen"));
 
 			Assert.Contains("Not enough gold. Buy 40 gold for gems?", Screen(output, 1));
@@ -104,9 +104,9 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			run.Play(BuySwords(4));
+			run.Play(BuyFireballs(4));
 			run.ChangePlayer(p => p["Money"]["2"] = 3);
-			string output = run.Play(Start, Sword, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "wait 1", "screen");
+			string output = run.Play(Start, Fireball, Upgrade, "wait 1", "screen", "click Exchange/exhangeButton", "wait 1", "screen");
 
 			Assert.Contains("Exchange", Screen(output, 1));
 			Assert.DoesNotContain("→ player/exchange", output);
@@ -123,13 +123,13 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			string output = run.Play(Start, SwordOffer, "wait 1", "screen", Buy, "wait 2", "screen");
+			string output = run.Play(Start, FireballOffer, "wait 1", "screen", Buy, "wait 2", "screen");
 
 			Assert.Contains("price \"50\"", Screen(output, 1));
 			Assert.Contains("There are 5 left", Screen(output, 1));
 			Assert.Contains("→ shop/buy_card", output);
 			string after = Screen(output, 2);
-			Assert.Contains("You got Sword", after);
+			Assert.Contains("You got Fireball", after);
 			Assert.Contains("There are 4 left", after);
 			Assert.Contains("price \"100\"", after);
 			Assert.Contains("Gold\n      text \"450\"", after);
@@ -142,8 +142,8 @@ public class CardsAndShopTests
 	{
 		using (var run = new GameRun())
 		{
-			// After 4 Swords the gold is spent; the 5th costs 250 gold, 25 gems.
-			string output = run.Play(BuySwords(4, SwordOffer, "wait 1", Buy, "wait 1", "screen", "click Exchange/exhangeButton", "wait 2", "screen"));
+			// After 4 Fireballs the gold is spent; the 5th costs 250 gold, 25 gems.
+			string output = run.Play(BuyFireballs(4, FireballOffer, "wait 1", Buy, "wait 1", "screen", "click Exchange/exhangeButton", "wait 2", "screen"));
 
 			Assert.Contains("Not enough gold. Buy 250 gold for gems?", Screen(output, 1));
 			Assert.Contains("→ player/exchange", output);

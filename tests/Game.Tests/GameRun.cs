@@ -28,8 +28,8 @@ public sealed class GameRun : IDisposable
 	public bool TrustMailCertificate = true;
 	public string MailFolder => Path.Combine(DataPath, "mail");
 
-	/// <summary>With a server, the game's cached account is a player who has played the tutorial (or, with newPlayer, none: the
-	/// first start registers one).</summary>
+	/// <summary>With a server, the game's cached account is a player who has played the tutorial and used its free avatar change
+	/// (or, with newPlayer, none: the first start registers one).</summary>
 	public GameRun(bool withServer = true, bool newPlayer = false)
 	{
 		Directory.CreateDirectory(DataPath);
@@ -40,7 +40,7 @@ public sealed class GameRun : IDisposable
 		if (newPlayer)
 			return;
 		var account = Post("register", new JObject { ["access_type"] = "unknown" });
-		ChangePlayer(p => p["Tutor"] = new JArray(1, 2, 3, 4, 5));
+		ChangePlayer(p => { p["Tutor"] = new JArray(1, 2, 3, 4, 5); p["FreePersonalizations"] = 0; });
 		Directory.CreateDirectory(Path.Combine(DataPath, "LinuxPlayer"));
 		File.WriteAllText(Path.Combine(DataPath, "LinuxPlayer", "GlobalCache"), new JObject { ["accessId"] = account["access_id"], ["accessType"] = "unknown" }.ToString());
 	}

@@ -145,6 +145,8 @@ public class ReportsAndConsoleTests
 			Assert.Contains("Console", output.Substring(output.IndexOf("> screen"), output.LastIndexOf("> screen") - output.IndexOf("> screen")));
 			Assert.Contains("TouchLog", Screen(output));
 			Assert.DoesNotContain("Console", Screen(output));
+			// Each touch plays the menu's "Tap" effect.
+			Assert.DoesNotContain("Exception:", output);
 		}
 	}
 }

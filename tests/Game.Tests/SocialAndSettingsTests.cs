@@ -52,10 +52,14 @@ public class SocialAndSettingsTests
 	{
 		using (var run = new GameRun())
 		{
-			string output = Play(run, ToNicknameWindow.Concat(new[] { "type nickname Hero_1", "click nextButton", "click freeButton", "wait 2", "screen" }).ToArray());
+			// The tutorial used the free change, so this one costs 50 of the 100 gems.
+			string output = Play(run, ToNicknameWindow.Concat(new[] { "type nickname Hero_1", "click nextButton", "wait 1", "screen", "click buyButton", "wait 2", "screen" }).ToArray());
 
+			Assert.Contains("messageText \"Change your avatar for gems?\"", Screen(output, 1));
 			Assert.Contains("→ player/personalize", output);
 			Assert.Contains("\"face_id\": 3", output);
+			Assert.Contains("\"for_free\": false", output);
+			Assert.Equal(50, (int)run.Player()["Money"]["2"]);
 			Assert.Contains("nicknameText \"Hero_1\"", Screen(output));
 			Assert.Contains("nicknameText \"Hero_1\"", Screen(Play(run, "screen")));
 		}
@@ -66,7 +70,7 @@ public class SocialAndSettingsTests
 	{
 		using (var run = new GameRun())
 		{
-			string output = Play(run, ToNicknameWindow.Concat(new[] { "type nickname !!", "click nextButton", "click freeButton", "wait 1", "screen" }).ToArray());
+			string output = Play(run, ToNicknameWindow.Concat(new[] { "type nickname !!", "click nextButton", "click buyButton", "wait 1", "screen" }).ToArray());
 
 			Assert.DoesNotContain("→ player/personalize", output);
 			Assert.Contains("messageText \"This nickname can't be used\"", Screen(output));
