@@ -48,14 +48,24 @@ public class AdvancedJsonConverter : JsonConverter
         {
             writer.Formatting = Formatting.None;
             serializer.Formatting = Formatting.None;
-            serializer.Serialize(writer, value);
+            WriteItems(writer, (IEnumerable)value, serializer);
         }
         else
         {
             writer.Formatting = Formatting.Indented;
             serializer.Formatting = Formatting.Indented;
-            serializer.Serialize(writer, value);
+            WriteItems(writer, (IEnumerable)value, serializer);
         }
+    }
+
+    private static void WriteItems(JsonWriter writer, IEnumerable list, JsonSerializer serializer)
+    {
+        writer.WriteStartArray();
+        foreach (object item in list)
+        {
+            serializer.Serialize(writer, item);
+        }
+        writer.WriteEndArray();
     }
 
     /// <summary>
