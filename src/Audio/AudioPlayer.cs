@@ -100,6 +100,7 @@ namespace Audio
                 // A fading stop keeps isPlaying true until Update finishes the fade.
                 if ( (FadeOutTime)>0.0f)
                 {
+                    isPaused = false;
                     stoppingTimer = (FadeOutTime) ;
                 }
                 else
@@ -424,7 +425,7 @@ namespace Audio
                 {
                     subItem.LastPlayIndex = UnityEngine.Random.Range(0, subItem.Clips.Length);
                 }
-                clip = subItem.Clips[tmpRandomIndex];
+                clip = subItem.Clips[subItem.LastPlayIndex];
             }
             else
             {
