@@ -373,7 +373,7 @@ public class Baloon: MonoBehaviour
 		{
 			if (minY < -halfHeight)
 			{
-				transform.localScale = new Vector3(transform.localScale.x, transform.localScale.y, transform.localScale.z);
+				transform.localScale = new Vector3(transform.localScale.x, Mathf.Abs(transform.localScale.y), transform.localScale.z);
 				message.transform.localScale = transform.localScale;
 			}
 			if (maxY > halfHeight)
