@@ -256,13 +256,13 @@ public partial class Battle : SingletonMonoBehaviour<Battle>
                             }
 
                             bool needToShowRageGameObject = (influenceEpicenter != null && influenceEpicenter.influence.rageAppliedAndUpgraded);
-                            bool needToShowBuffIcon = (influenceEpicenter != null && influenceEpicenter.influence.id == BattleItem.TICKING_BOMB);
+                            bool needToShowBuffIcon = needToShowBuffIconDuringApplyingReamainedWDots || (influenceEpicenter != null && influenceEpicenter.influence.id == BattleItem.TICKING_BOMB);
 
                             if (luckGameObject.activeSelf != isLucky) luckGameObject.SetActive(isLucky);
                             if (rageGameObject.activeSelf != needToShowRageGameObject) rageGameObject.SetActive(needToShowRageGameObject);
                             // The second rule handles TICKING_BOMB. It only toggles and loads the
                             // sprite when the active state differs, so during APPLY_REMAINED_WDOTS
-                            // a non-bomb icon set above is switched back off here.
+                            // the icon set above stays on.
                             if (buffIconGameObject.activeSelf != needToShowBuffIcon)
                             {
                                 string spritePath = string.Format("UI/BuffIcons/{0}", (int)influenceEpicenter.influence.id);
