@@ -186,7 +186,7 @@ public partial class Battle : SingletonMonoBehaviour<Battle>
 
 	/// <summary>
 	/// Waits up to 3 seconds of frame time for the finish response. The log and the request to the
-	/// server below run even when the response did come.
+	/// server below run only when the response did not come.
 	/// </summary>
 	IEnumerator WaitForFinishBattleResponse()
 	{
@@ -201,6 +201,11 @@ public partial class Battle : SingletonMonoBehaviour<Battle>
 			{
 				break;
 			}
+		}
+
+		if (finishBattleResponseHasCome)
+		{
+			yield break;
 		}
 
 		Debug.Log("No finish battle response has come! =(");
@@ -220,7 +225,7 @@ public partial class Battle : SingletonMonoBehaviour<Battle>
 			string myToken = jMe["token"].Value<string>();
 			string jLastBattleInfoBattleId = jLastBattleInfoObj["battle_id"].Value<string>();
 			bool battleIdIsEqual = SingletonMonoBehaviour<Player>.Instance.state.battleServiceInfo.battleId == jLastBattleInfoBattleId;
-			bool finishBattleInfoExists = jLastBattleInfoObj["finish_battle_info"] != null;
+			bool finishBattleInfoExists = jLastBattleInfoObj["finish_battle_info"] != null && jLastBattleInfoObj["finish_battle_info"].Type != JTokenType.Null;
 			// A result is shown only when it belongs to this battle and has finish info.
 			bool rewardReceived = battleIdIsEqual && finishBattleInfoExists;
 			if (rewardReceived)
