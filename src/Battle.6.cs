@@ -74,16 +74,13 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 
 						Bullet bullet = BulletPool.Instance.GetBullet("BombBullet", from, to, influenceEpicenter, null);
 						AudioService.Instance.Play("ticking_bomb_added");
-						// This handler handles every target of the epicenter, not just the current
-						// one, and one bullet is thrown per target without health_changes.
+						// This handler handles only the current target, and one bullet is thrown
+						// per target without health_changes.
 						bullet.onRichTarget += delegate (object bulletData)
 						{
 							InfluenceEpicenter ies = (InfluenceEpicenter)bulletData;
 
-							foreach (JObject jTarget_ in ies.jTargets)
-							{
-								HandleTarget(jTarget_, ies);
-							}
+							HandleTarget(jTarget, ies);
 
 							AudioService.Instance.Play("ticking_bomb_land");
 						};
@@ -360,11 +357,9 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 						{
 							string token = (jTarget["token"]).Value<string>();
 							persons[token].PutEffectUnderneath(re__);
-							// HandleTargets runs once per listed target, so all targets are
-							// handled again on every loop pass; with two targets each is applied
-							// twice.
-							HandleTargets(ies_.jTargets, ies_);
 						}
+						// HandleTargets runs once after the loop, so each target is applied once.
+						HandleTargets(ies_.jTargets, ies_);
 					});
 				};
 			}
@@ -406,8 +401,8 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 				{
 					string token = (jTarget["token"]).Value<string>();
 					persons[token].PutEffectUnderneath(re_);
-					HandleTargets(ies.jTargets, ies);
 				}
+				HandleTargets(ies.jTargets, ies);
 			});
 		}
 		else if (influenceEpicenter.influence.id == BattleItem.MACE)
@@ -441,10 +436,10 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 					foreach (JObject jTarget in ies.jTargets)
 					{
 						string token = (jTarget["token"]).Value<string>();
-						// As with the trap, every target is handled once per loop pass over
-						// jTargets.
-						HandleTargets(ies.jTargets, influenceEpicenter);
 					}
+					// As with the trap, the targets are handled once after the loop over
+					// jTargets.
+					HandleTargets(ies.jTargets, influenceEpicenter);
 				});
 			}
 		}
@@ -462,7 +457,7 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 		// empty list would throw on Max.
 		while (cols.Count < 3)
 		{
-			if (cols.Contains(0))
+			if (cols.Contains(0) && !cols.Contains(-1))
 			{
 				cols.Insert(0, -1);
 			}
