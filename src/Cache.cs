@@ -29,6 +29,7 @@ public class Cache : SingletonMonoBehaviour<Cache> {
 	public void Save() {
 		String data = JsonConvert.SerializeObject (state);
 		var cacheFilePath = GetCacheFilePath ();
+		Directory.CreateDirectory (Path.GetDirectoryName (cacheFilePath));
 		File.WriteAllText (cacheFilePath, data);
 	}
 
@@ -40,7 +41,7 @@ public class Cache : SingletonMonoBehaviour<Cache> {
 
 			// Afrikaans is not a supported language here, so a stored value of Afrikaans is taken
 			// as "not chosen" and the language is picked from the system instead.
-			if (state.language == SystemLanguage.Afrikaans) {
+			if (state == null || state.language == SystemLanguage.Afrikaans) {
 				if (localizedLanguages.Contains (Application.systemLanguage)) {
 					Localizator.language = Application.systemLanguage;
 				} else if (Application.systemLanguage == SystemLanguage.Ukrainian) {
