@@ -67,15 +67,14 @@ public class CardIcon : MonoBehaviour
     }
 
     /// <summary>
-    /// Subscribes each time the object is enabled; the matching unsubscribe is in Disable, which
-    /// Unity does not call by itself.
+    /// Subscribes each time the object is enabled; the matching unsubscribe is in OnDisable.
     /// </summary>
     void OnEnable()
     {
         trigger.onTooltipTriggered += OnTooltipTriggered;
     }
 
-    void Disable()
+    void OnDisable()
     {
         trigger.onTooltipTriggered -= OnTooltipTriggered;
     }
