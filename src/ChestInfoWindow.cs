@@ -24,6 +24,7 @@ public class ChestInfoWindow : Window
     public Transform container;
 
     ChestOfferIcon chestIcon;
+    Coroutine updateSlotRoutine;
 
     int slotId = 0;
 
@@ -80,6 +81,11 @@ public class ChestInfoWindow : Window
         if (chestIcon == null)
             PreInit();
         ResetComponents();
+        if (updateSlotRoutine != null)
+        {
+            StopCoroutine(updateSlotRoutine);
+            updateSlotRoutine = null;
+        }
 
         // A negative chest type marks a tutorial chest, which the icon sets up through its own
         // path.
@@ -219,7 +225,7 @@ public class ChestInfoWindow : Window
             openNowPrice.Format(true);
         else
             openNowPrice.Format(false);
-        StartCoroutine(UpdateSlot());
+        updateSlotRoutine = StartCoroutine(UpdateSlot());
     }
 
     /// <summary>
