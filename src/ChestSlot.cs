@@ -163,6 +163,7 @@ public class ChestSlot : MonoBehaviour
         sphere.gameObject.SetActive(true);
         SetLocked(SphereState.Unlocking);
         slotBack.sprite = backSprites[(int)ChestSlotsState.InProgress];
+        StopAllCoroutines();
         StartCoroutine(UpdateSlot());
         // Schedules a local notification for the unlock moment each time an unlocking slot is set
         // up.
