@@ -151,9 +151,25 @@ public class Console : Window {
 
 	void OnEnable () {
 		// Subscribing here and unsubscribing in OnDisable keeps a hidden console from handling
-		// messages; messages logged while hidden get no block until Start or Clear rebuilds the
-		// feeds.
+		// messages; messages logged while hidden get their blocks here when the console is shown
+		// again.
 		SingletonMonoBehaviour<Logger>.Instance.onMessageAdded += OnMessageAddedToLogger;
+		if (selfRt != null) {
+			int blockCount = 0;
+			foreach (var item in feedConfigs) {
+				blockCount += item.textBlocks.Count;
+			}
+			int messagesCount = SingletonMonoBehaviour<Logger>.Instance.GetMessagesCount ();
+			if (blockCount < messagesCount) {
+				for (int i = blockCount; i < messagesCount; i++) {
+					CreateRightSizedMessageBlock (SingletonMonoBehaviour<Logger>.Instance.GetMessage (i));
+				}
+				foreach (var item in feedConfigs) {
+					item.feedBuilder.Build ();
+				}
+				CalculateTextVisibility ();
+			}
+		}
 	}
 
 	void OnDisable () {
