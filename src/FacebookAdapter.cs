@@ -363,8 +363,13 @@ public class FacebookAdapter : SingletonMonoBehaviour<FacebookAdapter> {
 			RequestCurrent.state = FacebookRequestState.CANCELED;
 		} else if (string.IsNullOrEmpty (result.Error)) {
 			OnPictureLoaded (State.player.avatarUrl, result.Texture);
-			State.player.Avatar = State.images [State.player.avatarUrl];
-			RequestCurrent.state = FacebookRequestState.DONE_SUCCESS;
+			Sprite avatar;
+			if (State.images.TryGetValue (State.player.avatarUrl, out avatar)) {
+				State.player.Avatar = avatar;
+				RequestCurrent.state = FacebookRequestState.DONE_SUCCESS;
+			} else {
+				RequestCurrent.state = FacebookRequestState.DONE_FAIL;
+			}
 		} else {
 			RequestCurrent.state = FacebookRequestState.DONE_FAIL;
 		}
