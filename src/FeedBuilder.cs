@@ -31,9 +31,9 @@ public class FeedBuilder : MonoBehaviour
                 Vector3 position = t.localPosition;
                 position.y = y;
                 t.localPosition = position;
-                // Width grows only when a child is wider than the current max, and includes
-                // symmetric horizontal margins.
-                if (t.sizeDelta.x > maxFeedWidth)
+                // Width grows only when a child plus its symmetric horizontal margins is wider
+                // than the current max.
+                if (t.sizeDelta.x + 2 * t.anchoredPosition.x > maxFeedWidth)
                     maxFeedWidth = t.sizeDelta.x + 2 * t.anchoredPosition.x;
                 feedRt.sizeDelta = new Vector2((fitByWidth ? maxFeedWidth : feedRt.sizeDelta.x), feedRt.sizeDelta.y + t.sizeDelta.y);
                 y -= t.sizeDelta.y;
