@@ -259,6 +259,12 @@ public class HttpRequest
 						// and the URL is rebuilt from the current metaGameUrl, so a session
 						// renewed against another server still reaches the same suffix.
 						sessionHasExpiredWindow.OnRepeat = delegate {
+							// A GET has no body to update, so it is resent to its original URL.
+							if (jRequest == null) {
+								bestRequest = new HTTPRequest(new System.Uri(url), HTTPMethods.Get, CommonCallback);
+								this.Send();
+								return;
+							}
 							jRequest["session_id"] = Player.Instance.sessionId;
 							// The new request has no OnProgress handler and no RawData; Send sets
 							// RawData again from jRequest, which only the POST constructor sets.
