@@ -108,8 +108,10 @@ public class LeaderBoardPageUI : SingletonMonoBehaviour<LeaderBoardPageUI>, IPag
       var cacheListGlobal = Loader.Instance.GetJsonResponse("get_leaderboard_global");
       var cacheListLocal = Loader.Instance.GetJsonResponse("get_leaderboard_local");
 
-      OnLeaderboardLocalUpdate(null, cacheListLocal.jSuccess);
-      OnLeaderboardGlobalUpdate(null, cacheListGlobal.jSuccess);
+      if(cacheListLocal != null)
+        OnLeaderboardLocalUpdate(null, cacheListLocal.jSuccess);
+      if(cacheListGlobal != null)
+        OnLeaderboardGlobalUpdate(null, cacheListGlobal.jSuccess);
 
       if(FacebookAdapter.Instance.State.IsLoggedCurrent && SocialServices.Instance.IsBindFacebook)
       {
@@ -465,6 +467,8 @@ public class LeaderBoardPageUI : SingletonMonoBehaviour<LeaderBoardPageUI>, IPag
 
     // Linking the row to the item lets a later avatar update redraw this row.
     itemView.onUpdate += poolItem.OnUpdate;   
+    poolItem.OnRequest = OnRequest;
+    poolItem.OnResponse = OnResponse;
     poolItem.Init(itemView);
     poolItem.gameObject.SetActive(true);
     items.Add(poolItem);
@@ -477,12 +481,18 @@ public class LeaderBoardPageUI : SingletonMonoBehaviour<LeaderBoardPageUI>, IPag
       && leaderboards[0].items.Count > 0
       && leaderboards[1].items.Count > 0)
     {
-      leaderboards[0].items[leaderboards[0].playerIndex].face = AvatarCollection.Get(face, gender, false, false);
-      leaderboards[0].items[leaderboards[0].playerIndex].data.nickname = nick;
-      leaderboards[0].items[leaderboards[0].playerIndex].Update(leaderboards[0].items[leaderboards[0].playerIndex].avatar, false);
-      leaderboards[1].items[leaderboards[1].playerIndex].face = AvatarCollection.Get(face, gender, false, false);
-      leaderboards[1].items[leaderboards[1].playerIndex].data.nickname = nick;
-      leaderboards[1].items[leaderboards[1].playerIndex].Update(leaderboards[1].items[leaderboards[1].playerIndex].avatar, false);
+      if(leaderboards[0].playerIndex >= 0)
+      {
+        leaderboards[0].items[leaderboards[0].playerIndex].face = AvatarCollection.Get(face, gender, false, false);
+        leaderboards[0].items[leaderboards[0].playerIndex].data.nickname = nick;
+        leaderboards[0].items[leaderboards[0].playerIndex].Update(leaderboards[0].items[leaderboards[0].playerIndex].avatar, false);
+      }
+      if(leaderboards[1].playerIndex >= 0)
+      {
+        leaderboards[1].items[leaderboards[1].playerIndex].face = AvatarCollection.Get(face, gender, false, false);
+        leaderboards[1].items[leaderboards[1].playerIndex].data.nickname = nick;
+        leaderboards[1].items[leaderboards[1].playerIndex].Update(leaderboards[1].items[leaderboards[1].playerIndex].avatar, false);
+      }
     }
 
     if(currentIndexTab > -1)
