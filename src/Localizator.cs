@@ -115,7 +115,7 @@ public class Localizator : MonoBehaviour {
 		{
 			// Width 200 with a preferred width of 250 gives 0.8, so size 30 becomes 24 in Down or
 			// BothDirection mode.
-			float sizeRatio = rt.sizeDelta.x / textToLocalize.preferredWidth;
+			float sizeRatio = rt.rect.width / textToLocalize.preferredWidth;
 			if ((sizeRatio > 1 && fitMode != FitMode.Down)
 			    || (sizeRatio < 1 && fitMode != FitMode.Up))
 			{
