@@ -72,7 +72,7 @@ public class LocalizedStrings : SingletonMonoBehaviour<LocalizedStrings> {
 				}
 				
 				// add
-				locStrings[key].Add(lang, value);
+				locStrings[key][lang] = value;
 			});
 		});
 	}
