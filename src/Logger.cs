@@ -67,6 +67,8 @@ using System.IO;
         /// </summary>
         private SendResult sendResult;
         private string resultErrorMessage;
+        private bool isSavingFromHandler;
+        private Queue<Action> waitingReports = new Queue<Action>();
     
         /// <summary>
         /// Filled in Start, so SaveFiles and SendReport depend on Start having run first.
@@ -146,9 +148,16 @@ using System.IO;
         /// <summary>
         /// Builds a mail with device details and optional log attachments and sends it
         /// asynchronously; the result comes back through OnResult from Update, not from this call.
+        /// A call made while an earlier send is still running waits until that send has finished.
         /// </summary>
         public void SendReport(string playerNickname, string aboutSender, string report, SendReportContent content, SendReportSource sendReportSource, Action<bool, string> OnResult)
         {          
+            if (smtpClient != null)
+            {
+                waitingReports.Enqueue(() => SendReport(playerNickname, aboutSender, report, content, sendReportSource, OnResult));
+                return;
+            }
+
             OnSendResult = OnResult;
 
             // A mail from an earlier call may still be held; it is disposed before being replaced.
@@ -287,6 +296,10 @@ using System.IO;
                         }
                     }                                      
                 }               
+                if(smtpClient == null && waitingReports.Count > 0)
+                {
+                    waitingReports.Dequeue()();
+                }
             }
         }
 
@@ -366,9 +379,9 @@ using System.IO;
 
         void Start()
         {      
-            // Files go to a per-platform subfolder of persistentDataPath; the code never creates
-            // it here.
+            // Files go to a per-platform subfolder of persistentDataPath, created here if missing.
             string pathToDirectory = Path.Combine(Application.persistentDataPath, Application.platform.ToString());
+            Directory.CreateDirectory(pathToDirectory);
             for (int i = 0; i <= (int)FileType.Common; i++)
             {
                 FileType fileType = (FileType)i;
@@ -419,7 +432,18 @@ using System.IO;
                     { "Type", type },
                      { "Message", condition },
                 });
-                SaveFiles();
+                if (!isSavingFromHandler)
+                {
+                    isSavingFromHandler = true;
+                    try
+                    {
+                        SaveFiles();
+                    }
+                    finally
+                    {
+                        isSavingFromHandler = false;
+                    }
+                }
             }
         }
 
