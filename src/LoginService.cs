@@ -41,11 +41,14 @@ public class LoginService : WebService
 	}
 	
 	/// <summary>
-	/// Clears Instance even if this object was the rejected duplicate.
+	/// Clears Instance only if this object is the current instance.
 	/// </summary>
 	private void OnDestroy()
 	{
-		instance = null;
+		if(instance == this)
+		{
+			instance = null;
+		}
 	}
 	
 	#endregion
