@@ -508,7 +508,7 @@ public class MapPage : SingletonMonoBehaviour<MapPage>, IPage
 			// received type is used instead.
 			if (SceneBridge.RecievedChestSlot == 0)
 			{
-				SceneBridge.RecievedChestSlot = chestSlots.Find(cs =>
+				SceneBridge.RecievedChestSlot = chestSlots.Find(cs => cs.chest != null &&
 						cs.chest.type == SceneBridge.RecievedChestType && cs.chest.status == "locked")
 					.chest.slotId;
 			}
