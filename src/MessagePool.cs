@@ -50,7 +50,7 @@ public class MessagePool : Pool
 
 		// A backslash in the text becomes a line break, so single-line strings can carry several
 		// lines.
-		messageText = messageText.Replace('\\', '\n');
+		messageText = messageText != null ? messageText.Replace('\\', '\n') : null;
 
 		if (restartIfAlreadyActive) 
 		{
