@@ -479,8 +479,8 @@ public class MetaGame : SingletonMonoBehaviour<MetaGame>
 				window.cancelButton.gameObject.SetActive(false);
 			}
 
-			// Deck id 1 is sent here, not matchMakingDeckId.
-			GameService.Instance.Player_DeclareBattleAgainstBot(1, false, (HttpRequest httpReq, JObject jResponse1) =>
+			// The deck chosen for matchmaking is sent here.
+			GameService.Instance.Player_DeclareBattleAgainstBot(matchMakingDeckId, false, (HttpRequest httpReq, JObject jResponse1) =>
 			{
 				LoadBattle(httpReq, jResponse1);
 			}
