@@ -231,9 +231,9 @@ public class MetaGameUI : SingletonMonoBehaviour<MetaGameUI>
 		    }
         }
 
-        // This runs even when CardsPage does not exist or no card matched. In that case
-        // cardTutorial may be null and GoToAncoredPos fails.
-        GoToAncoredPos();
+        // The scroll moves only when CardsPage exists and a card matched.
+        if (cardTutorial != null && SingletonMonoBehaviour<CardsPage>.DoesInstanceExist())
+            GoToAncoredPos();
 	}
 	
 	void GoToAncoredPos()
@@ -345,7 +345,8 @@ public class MetaGameUI : SingletonMonoBehaviour<MetaGameUI>
 						}
 					}
 					// cardTutorial can still be null here when the lookups found no match.
-					HandClicking.Instance.transform.position = cardTutorial.transform.position;
+					if (cardTutorial != null)
+						HandClicking.Instance.transform.position = cardTutorial.transform.position;
                 }
             }
             else
