@@ -187,6 +187,8 @@ public class MyFuckingScroll : MonoBehaviour
 			prevTouchPosition = touch.position;
 			prevTouchTimeStamp = Time.realtimeSinceStartup;
 		}
+		else if (touch.phase == TouchPhase.Ended || touch.phase == TouchPhase.Canceled)
+			ApplyDeltaCommon(Vector2.zero, timeDelta);
 	}
 
 	void ApplyDeltaByScaledTime(Touch touch)
@@ -644,7 +646,7 @@ public class MyFuckingScroll : MonoBehaviour
 		Vector3 pos = feedRt.InverseTransformPoint(anchor.TransformPoint(Vector2.zero));
 		if (layout == Layout.Horizontal)
 		{
-			targetFeedPos = -pos.x;
+			targetFeedPos = Mathf.Clamp(-pos.x, MinX, 0);
 		}
 		else if (layout == Layout.Vertical)
 			targetFeedPos = Mathf.Clamp(Mathf.Abs(pos.y), 0, MaxY);
