@@ -73,10 +73,9 @@ public class NoInternetConnectionWindow : Window {
 		} else {
 			Debug.Log ("Add " + key);
 			httpRequestsToRepeat.Add(key, requestForRepeat);
+			SetState(State.Message);
 		}
 
-		// Clear for WebSocket.
-		ClearRepeatableWebSocketActions ();
 	}
 
 	public void RegisterActionForWebSocket(WebSocketPipe wsp, System.Action<WebSocketPipe> wspAction) {
@@ -99,7 +98,7 @@ public class NoInternetConnectionWindow : Window {
 		// window.
 		if (httpRequestsToRepeat.ContainsKey(key)) {
 			httpRequestsToRepeat.Remove(key);
-			if (httpRequestsToRepeat.Count == 0) {
+			if (httpRequestsToRepeat.Count == 0 && webSocketActionsToRepeat.Count == 0) {
 				SetState(State.Finished);	
 				Close ();
 			}
@@ -109,7 +108,7 @@ public class NoInternetConnectionWindow : Window {
 	public void CheckFinishedWebSocketAction (WebSocketPipe wsp) {
 		if (webSocketActionsToRepeat.ContainsKey (wsp)) {
 			webSocketActionsToRepeat.Remove (wsp);
-			if (webSocketActionsToRepeat.Count == 0) {
+			if (webSocketActionsToRepeat.Count == 0 && httpRequestsToRepeat.Count == 0) {
 				SetState(State.Finished);	
 				Close ();
 			}
@@ -135,7 +134,6 @@ public class NoInternetConnectionWindow : Window {
 					item.Value.Invoke (item.Key);
 				}
 			}
-			Close ();	
 		}
 	} 
 }
