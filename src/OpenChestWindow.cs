@@ -61,11 +61,12 @@ public class OpenChestWindow : Window
         finalPacksConfiguration.Clear();
         for (int i = 0; i < givenMoneyPacks.Count; i++)
         {
-            // Find returns null for a currency the player did not have before, and .value then
-            // throws.
-            if (Player.Instance.state.moneys.Find(m => m.currencyId == givenMoneyPacks[i].currencyId).value < givenMoneyPacks[i].value)
+            // Find returns null for a currency the player did not have before, so it counts as 0.
+            var previousMoney = Player.Instance.state.moneys.Find(m => m.currencyId == givenMoneyPacks[i].currencyId);
+            int previousValue = previousMoney != null ? previousMoney.value : 0;
+            if (previousValue < givenMoneyPacks[i].value)
             {
-                finalPacksConfiguration.Add(1000, (givenMoneyPacks[i].value - Player.Instance.state.moneys.Find(m => m.currencyId == givenMoneyPacks[i].currencyId).value));
+                finalPacksConfiguration.Add(1000, (givenMoneyPacks[i].value - previousValue));
             }
         }
 
