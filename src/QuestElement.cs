@@ -290,6 +290,7 @@ public class QuestElement : MonoBehaviour
         emptySlot.SetActive(true);
         backGround.sprite = emptyBack;
 
+        StopAllCoroutines();
         StartCoroutine(UpdateSlot());
     }
 
