@@ -196,9 +196,15 @@ public class QuestsWindow : Window
         // spinner.
         selectedElement.getRewardButton.interactable = false;
 
-        GameService.Instance.Quest_GetReward(slotId, OnSuccesfulGetReward, null, null, (httpReq) =>
+        QuestElement element = selectedElement;
+        GameService.Instance.Quest_GetReward(slotId, (req, resp) =>
         {
-            selectedElement.requestInProgressIndicator.gameObject.SetActive(false);
+            this.selectedSlotId = slotId;
+            this.selectedElement = element;
+            OnSuccesfulGetReward(req, resp);
+        }, null, null, (httpReq) =>
+        {
+            element.requestInProgressIndicator.gameObject.SetActive(false);
         });
     }
 
@@ -277,7 +283,12 @@ public class QuestsWindow : Window
         // is emptied by setting its id to null and hidden until the appearance time.
         if (quest.newQuestAppearance <= ServerTimer.Instance.CurrentTime)
         {
-            GameService.Instance.Player_GetQuests(OnSuccessfulGetQuests, null, null);
+            int rewardSlotId = selectedSlotId;
+            GameService.Instance.Player_GetQuests((req, resp) =>
+            {
+                this.selectedSlotId = rewardSlotId;
+                OnSuccessfulGetQuests(req, resp);
+            }, null, null);
         }
         else
         {
