@@ -211,6 +211,7 @@ public class RapidEffect : MonoBehaviour, IPooledObject
 	public void OnWillBeReturnedToPool(){
 
 		StopAllCoroutines();
+		activeSpecEventCoroutinesCount = 0;
 		TurnEmission(true);
 		foreach(var se in specEvents){
 			se.onEvent = null;
