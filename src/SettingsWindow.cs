@@ -175,7 +175,7 @@ public class SettingsWindow : Window
     }
 
     /// <summary>
-    /// Does nothing when already authenticated, so the callback then never fires.
+    /// When already authenticated, the callback fires at once with true.
     /// </summary>
     public void AuthenticateSocial(Action<bool> authenticateSocialFinish)
     {
@@ -186,6 +186,10 @@ public class SettingsWindow : Window
                 OnConnectSocial(result);
                 authenticateSocialFinish(result);
             });
+        }
+        else
+        {
+            authenticateSocialFinish(true);
         }
     }
 
