@@ -469,12 +469,16 @@ public class ShopPage : SingletonMonoBehaviour<ShopPage>, IPage
 
 	public void UpdatePage()
 	{
-		// Same tutorial gating as Init, but a finished tutorial only refreshes content and never
-		// calls UnlockShop here.
+		// Same tutorial gating as Init; a finished tutorial unlocks a still-locked shop before
+		// refreshing content.
 		if (SingletonMonoBehaviour<Balance>.Instance.IsTutorialActive)
 		{
 			if (SingletonMonoBehaviour<Player>.Instance.state.selfInfo.isTutorialFinished)
 			{
+				if (lockedShop.activeSelf)
+				{
+					UnlockShop();
+				}
 				DoUsualPageUpdate();
 			}
 			else
