@@ -68,7 +68,7 @@ public class TextSearcher : SingletonMonoBehaviour <TextSearcher>
 				texts[i].font = font.font;
 
 				UnityEngine.UI.Outline outline = texts[i].gameObject.GetComponent<UnityEngine.UI.Outline>();
-				Shadow shadow = texts[i].gameObject.GetComponent<Shadow>();
+				Shadow shadow = Array.Find(texts[i].gameObject.GetComponents<Shadow>(), s => s.GetType() == typeof(Shadow));
 				
 				if (outline == null) 
 				{
@@ -98,7 +98,7 @@ public class TextSearcher : SingletonMonoBehaviour <TextSearcher>
 					texts[i].font = font.font;
 
 					UnityEngine.UI.Outline outline = texts[i].gameObject.GetComponent<UnityEngine.UI.Outline>();
-					Shadow shadow = texts[i].gameObject.GetComponent<Shadow>();
+					Shadow shadow = Array.Find(texts[i].gameObject.GetComponents<Shadow>(), s => s.GetType() == typeof(Shadow));
 					
 					if (outline == null) 
 					{
@@ -122,7 +122,7 @@ public class TextSearcher : SingletonMonoBehaviour <TextSearcher>
 				texts[i].font = font.font;
 
 				UnityEngine.UI.Outline outline = texts[i].gameObject.GetComponent<UnityEngine.UI.Outline>();
-				Shadow shadow = texts[i].gameObject.GetComponent<Shadow>();
+				Shadow shadow = Array.Find(texts[i].gameObject.GetComponents<Shadow>(), s => s.GetType() == typeof(Shadow));
 				
 				if (outline == null) 
 				{
@@ -152,7 +152,7 @@ public class TextSearcher : SingletonMonoBehaviour <TextSearcher>
 		for (int i=0; i < texts.Length; i++) 
 		{
 			UnityEngine.UI.Outline outline = texts[i].gameObject.GetComponent<UnityEngine.UI.Outline>();
-			Shadow shadow = texts[i].gameObject.GetComponent<Shadow>();
+			Shadow shadow = Array.Find(texts[i].gameObject.GetComponents<Shadow>(), s => s.GetType() == typeof(Shadow));
 			
 			// A failure to add a component on one text is logged and the rest still get processed.
 			try 
