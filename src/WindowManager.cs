@@ -30,7 +30,7 @@ public class WindowManager : SingletonMonoBehaviour<WindowManager>
 		base.Awake();
 
 		// Both roots are optional; a window marked system goes under SystemWindowsRoot, the rest
-		// under WindowsRoot.
+		// under WindowsRoot, and a missing root is replaced by the other one.
 		canvasGo = GameObject.FindWithTag("UICanvas");
 
 		GameObject windowsRootGo = GameObject.FindWithTag("WindowsRoot");
@@ -53,6 +53,12 @@ public class WindowManager : SingletonMonoBehaviour<WindowManager>
 		}
 	}
 
+	private RectTransform GetParentFor(WindowPrefabBundle bundle) 
+	{
+		RectTransform parent = bundle.system ? systemWindowsParent : windowsParent;
+		return parent != null ? parent : (bundle.system ? windowsParent : systemWindowsParent);
+	}
+
 	private Window CreateWindow(string windowName) 
 	{
 		Window window = null;
@@ -63,7 +69,7 @@ public class WindowManager : SingletonMonoBehaviour<WindowManager>
 		{
 			GameObject windowGo = Instantiate(prefabBundle.prefab) as GameObject;
 			windowGo.name = windowName;
-			windowGo.transform.SetParent(prefabBundle.system ? systemWindowsParent : windowsParent, false);
+			windowGo.transform.SetParent(GetParentFor(prefabBundle), false);
 
 			window = windowGo.GetComponent<Window>();
 			window.windowName = windowName;
@@ -84,7 +90,7 @@ public class WindowManager : SingletonMonoBehaviour<WindowManager>
 		{
 			GameObject windowGo = Instantiate(prefabBundle.prefab) as GameObject;
 			windowGo.name = prefabBundle.name;
-			windowGo.transform.SetParent(prefabBundle.system ? systemWindowsParent : windowsParent, false);
+			windowGo.transform.SetParent(GetParentFor(prefabBundle), false);
 
 			window = windowGo.GetComponent<T>();
 			window.windowName = prefabBundle.name;
