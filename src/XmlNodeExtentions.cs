@@ -15,9 +15,8 @@ public static class XmlNodeExtentions
         if (!converted)
         {
             float nodeFloat = 0;
-            // Lets "2.7" give 2, truncated toward zero; this parse uses the current culture,
-            // unlike GetFloat.
-            converted = float.TryParse(xmlNode.Attributes[attrName].Value, out nodeFloat);
+            // Lets "2.7" give 2, truncated toward zero; invariant culture, as in GetFloat.
+            converted = float.TryParse(xmlNode.Attributes[attrName].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out nodeFloat);
 
             if (converted)
             {
@@ -60,9 +59,8 @@ public static class XmlNodeExtentions
     public static double GetTotalSeconds(this DateTime dt)
     {
         DateTime origin = new DateTime(2016, 1, 1, 0, 0, 0); // Берем за точку отсчета 1 января 2016 года
-        // Seconds since 1 January 2016 with no time zone handling; the float cast keeps only about
-        // 7 digits.
-        return (float)(dt - origin).TotalSeconds;
+        // Seconds since 1 January 2016 with no time zone handling.
+        return (dt - origin).TotalSeconds;
     }
     // ---------------------------------------------------------------------------
     public static bool GetBool(this XmlNode xmlNode, string attrName)
