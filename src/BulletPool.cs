@@ -22,11 +22,14 @@ public class BulletPool : Pool
 	}
 
 	/// <summary>
-	/// Clears the static reference even when this object is not the registered one.
+	/// Clears the static reference only when this object is the registered one.
 	/// </summary>
 	private void OnDestroy()
 	{
-		instance = null;
+		if (instance == this)
+		{
+			instance = null;
+		}
 	}
 
 	/// <summary>

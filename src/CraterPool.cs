@@ -29,7 +29,10 @@ public class CraterPool : Pool
 
 	private void OnDestroy()
 	{
-		instance = null;
+		if (instance == this)
+		{
+			instance = null;
+		}
 	}
 
 	public Crater GetCrater(string craterName, Vector3 position, int roundsRest)

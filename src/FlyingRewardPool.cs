@@ -23,7 +23,10 @@ public class FlyingRewardPool : Pool
 
     private void OnDestroy()
     {
-        instance = null;
+        if (instance == this)
+        {
+            instance = null;
+        }
     }
 
     public FlyingReward GetFlyingReward(string flyingRewardName, Vector3 position)

@@ -22,7 +22,7 @@ public class GameService : WebService
     void Awake()
     {
         // Only the first GameService becomes the instance. A second one logs an error but stays
-        // alive, and destroying it still clears the shared instance in OnDestroy.
+        // alive, and destroying it leaves the first one as the instance.
         if (GameService.instance != null)
         {
             Debug.LogError("More than one instance of GameService");
@@ -33,9 +33,11 @@ public class GameService : WebService
 
     void OnDestroy()
     {
-        // This clears the static reference whichever object is destroyed, so losing a duplicate
-        // also drops the real instance.
-        instance = null;
+        // A duplicate being destroyed leaves the real instance in place.
+        if (instance == this)
+        {
+            instance = null;
+        }
     }
 
     void Update()

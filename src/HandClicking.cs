@@ -43,7 +43,10 @@ public class HandClicking:MonoBehaviour
 
 	void OnDestroy()
 	{
-		instance = null;
+		if (instance == this)
+		{
+			instance = null;
+		}
 	}
 
 	public void Follow( GameObject followedGameObject)

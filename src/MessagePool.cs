@@ -36,7 +36,10 @@ public class MessagePool : Pool
 
 	void OnDestroy() 
 	{
-		instance = null;
+		if (instance == this)
+		{
+			instance = null;
+		}
 	}
 
 	void OnLevelWasLoaded(int level) 

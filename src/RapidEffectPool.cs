@@ -30,7 +30,10 @@ public class RapidEffectPool : Pool
 
 	void OnDestroy() 
 	{
-		instance = null;
+		if (instance == this)
+		{
+			instance = null;
+		}
 	}
 
 	public RapidEffect GetEffect(string effectName, Vector3 position, Transform parentTransform = null) 
