@@ -309,13 +309,14 @@ public class Player : SingletonMonoBehaviour<Player>
     }
 
     /// <summary>
-    /// Throws if the platform folder does not exist; LoadCache must have run so that cache is not
+    /// Creates the platform folder if it is missing; LoadCache must have run so that cache is not
     /// null.
     /// </summary>
     public void SaveCache()
     {
         string json = JsonConvert.SerializeObject(cache);
         string filePath = GetCacheFilePath();
+        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
         File.WriteAllText(filePath, json);
     }
 
