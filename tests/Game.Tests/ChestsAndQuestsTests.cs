@@ -21,6 +21,23 @@ public class ChestsAndQuestsTests
 		return run;
 	}
 
+	// Quests: slot 1 "Use Fireball 3 times" at firstValue of 3, slot 2 far from done, slot 3 "Win 2 battles" done.
+	static GameRun WithQuests(int firstValue)
+	{
+		var run = new GameRun();
+		run.ChangePlayer(p =>
+		{
+			var appeared = p["Quests"]["1"]["Appeared"];
+			p["Quests"] = new JObject
+			{
+				["1"] = JObject.FromObject(new { Id = 2, Difficulty = 2, Value = firstValue, Need = 3, Reward = 1, Appeared = appeared }),
+				["2"] = JObject.FromObject(new { Id = 3, Difficulty = 2, Value = 0, Need = 50, Reward = 1, Appeared = appeared }),
+				["3"] = JObject.FromObject(new { Id = 4, Difficulty = 1, Value = 2, Need = 2, Reward = 1, Appeared = appeared }),
+			};
+		});
+		return run;
+	}
+
 	[Fact]
 	public void ANewPlayersChestUnlocksInItsSlotAndOpensWhenReady()
 	{
@@ -120,19 +137,8 @@ public class ChestsAndQuestsTests
 	[Fact]
 	public void AFinishedQuestGivesItsRewardAndItsSlotWaitsForTheNextQuest()
 	{
-		using (var run = new GameRun())
+		using (var run = WithQuests(0))
 		{
-			run.ChangePlayer(p =>
-			{
-				var appeared = p["Quests"]["1"]["Appeared"];
-				p["Quests"] = new JObject
-				{
-					["1"] = JObject.FromObject(new { Id = 2, Difficulty = 2, Value = 0, Need = 3, Reward = 1, Appeared = appeared }),
-					["2"] = JObject.FromObject(new { Id = 3, Difficulty = 2, Value = 0, Need = 50, Reward = 1, Appeared = appeared }),
-					["3"] = JObject.FromObject(new { Id = 4, Difficulty = 1, Value = 2, Need = 2, Reward = 1, Appeared = appeared }),
-				};
-			});
-
 			string output = run.Play("until QuestButtonNormal 40", "click QuestButtonNormal", "until GetRewardText 5", "screen", "click buttonImage", "until emptySlot 10", "wait 2", "screen");
 
 			Assert.Contains("questComplete \"Complete\"", Screen(output, 1));
@@ -144,6 +150,20 @@ public class ChestsAndQuestsTests
 			Assert.Equal(540, (int)player["Money"]["1"]);
 			Assert.Equal(10, (int)player["Exp"]);
 			Assert.Equal(JTokenType.Null, player["Quests"]["3"]["Id"].Type);
+		}
+	}
+
+	[Fact]
+	public void TwoFinishedQuestsTakenOneRightAfterTheOtherEachEmptyTheirOwnSlot()
+	{
+		using (var run = WithQuests(3))
+		{
+			string output = run.Play("until QuestButtonNormal 40", "click QuestButtonNormal", "until GetRewardText 5", "wait 3", "click buttonImage#1", "click buttonImage#3",
+				"until emptySlot 10", "wait 2", "screen");
+
+			Assert.Equal(2, Count(Screen(output), "emptySlot \"A new quest comes in\""));
+			// Each reply is taken for the slot it was asked for, not for the slot tapped last.
+			Assert.Contains("You got 80 gold", output);
 		}
 	}
 
