@@ -36,7 +36,10 @@ public class MessagePool : Pool
 
 	void OnDestroy() 
 	{
-		instance = null;
+		if (instance == this)
+		{
+			instance = null;
+		}
 	}
 
 	void OnLevelWasLoaded(int level) 
@@ -50,7 +53,7 @@ public class MessagePool : Pool
 
 		// A backslash in the text becomes a line break, so single-line strings can carry several
 		// lines.
-		messageText = messageText.Replace('\\', '\n');
+		messageText = messageText != null ? messageText.Replace('\\', '\n') : null;
 
 		if (restartIfAlreadyActive) 
 		{
