@@ -266,7 +266,7 @@ public class App : SingletonMonoBehaviour<App> {
 
             LoginService.Instance.LoginPlayer(Social.localUser.id, Cache.Instance.state.accessType, OnLogin, OnErrorLoginInCaseOfSocial);
         } else {
-            PlayGamesPlatform playGames = ((PlayGamesPlatform)PlayGamesPlatform.Instance);
+            PlayGamesPlatform playGames = PlayGamesPlatform.Instance;
             playGames.SignOut();
 
             Analytics.Instance.LogEvent(

@@ -443,7 +443,7 @@ public class Balance : SingletonMonoBehaviour<Balance> {
 		CardRarity cardRarity = (CardRarity)cardNode.GetInt ("rarity");
 
 		// A rarity of 0 or a missing attribute is treated as Common.
-		if (cardRarity == (CardRarity)0) {
+		if (cardRarity == CardRarity.Undefined) {
 			cardRarity = CardRarity.Common;
 		}
 

@@ -344,7 +344,7 @@ public class BattleMenu: MonoBehaviour
         int iDamage = 0;
         if (level > 0)
         {
-            iDamage = Mathf.RoundToInt(damage * 2.0f * Mathf.Pow(1.1f, (float)(level - 1)));
+            iDamage = Mathf.RoundToInt(damage * 2.0f * Mathf.Pow(1.1f, level - 1));
         }
         else
         {

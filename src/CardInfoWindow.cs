@@ -443,7 +443,7 @@ public class CardInfoWindow : Window
 	private void InitInfoBlocks(int level)
 	{
 		string inPath = string.Format("row[@id=\"{0}\"]", titleCard.state.id);
-		XmlNode xn = ((XmlNode)Balance.Instance.Docs["CardParams"]).SelectSingleNode(inPath);
+		XmlNode xn = Balance.Instance.Docs["CardParams"].SelectSingleNode(inPath);
 		if(xn != null)
 		{
 			int extraCardId = xn.GetInt("extra_ids");
@@ -458,7 +458,7 @@ public class CardInfoWindow : Window
 			else
 			{
 				inPath = string.Format("row[@id=\"{0}\"]", extraCardId);
-				XmlNode extraXN = ((XmlNode)Balance.Instance.Docs["CardParams"]).SelectSingleNode(inPath);
+				XmlNode extraXN = Balance.Instance.Docs["CardParams"].SelectSingleNode(inPath);
 
 				LeftInfoBlock.Show(true);
 				LeftInfoBlock.Init(xn, titleCard.state.id, enoughtCards, level);

@@ -63,19 +63,19 @@ public class CardUpgrade : MonoBehaviour {
     this.CardLevelBack.sprite = this.referenceCard.cardLevelBack.GetComponent<Image>().sprite;
     this.cardLevel = SingletonMonoBehaviour<Player>.Instance.foundCards[cardId].level;
     this.CardLevelText.GetComponent<Localizator>().key = "chest_level";
-    this.CardLevelText.GetComponent<Localizator>().Localize((object) this.cardLevel);
+    this.CardLevelText.GetComponent<Localizator>().Localize(this.cardLevel);
     // The label shows the level the card is about to reach, one above the stored level.
     this.CardLevel.text = (this.cardLevel + 1).ToString();
     this.CardName.text = this.referenceCard.cardName.text;
     this.cardsMaxValue = this.referenceCard.maxValue;
     // Starts full, e.g. "20/20", so the countdown in Update has the whole requirement to drain.
-    this.CardsValue.text = this.cardsMaxValue.ToString() + "/" + (object) this.cardsMaxValue;
+    this.CardsValue.text = this.cardsMaxValue.ToString() + "/" + this.cardsMaxValue;
     this.CardsValue.GetComponent<Localizator>().FitText();
   }
 
   public void ChangeLevelText()
   {
-    this.CardLevelText.GetComponent<Localizator>().Localize((object) (this.cardLevel + 1));
+    this.CardLevelText.GetComponent<Localizator>().Localize(this.cardLevel + 1);
     this.startCountdown = false;
     // Looks up the requirement two levels above the stored one, the level after the one just
     // reached; a null node means there is no further level, so the card is shown as maxed.
@@ -91,7 +91,7 @@ public class CardUpgrade : MonoBehaviour {
     {
       this.cardsMaxValue = cardUpgradeNode.GetInt("need_amount");
       // The new level starts with no cards collected, e.g. "0/50".
-      this.CardsValue.text = "0/" + (object) this.cardsMaxValue;
+      this.CardsValue.text = "0/" + this.cardsMaxValue;
       this.CardsValue.GetComponent<Localizator>().FitText();
     }
   }
@@ -121,8 +121,8 @@ public class CardUpgrade : MonoBehaviour {
     // Counts from cardsMaxValue down to 0; the Lerp clamps past timerTime, so the text holds at 0.
     // Example: max 20, timerTime 2, after 0.5 s ceil(15) = 15. A timerTime of 0 makes the ratio
     // infinite or NaN.
-    int num = Mathf.CeilToInt(Mathf.Lerp((float) this.cardsMaxValue, 0.0f, this.time / this.timerTime));
-    this.CardsValue.text = num.ToString() + "/" + (object) this.cardsMaxValue;
+    int num = Mathf.CeilToInt(Mathf.Lerp(this.cardsMaxValue, 0.0f, this.time / this.timerTime));
+    this.CardsValue.text = num.ToString() + "/" + this.cardsMaxValue;
     this.CardsValue.GetComponent<Localizator>().FitText();
   }
 

@@ -26,7 +26,7 @@ public class CardsFlyingPrefab : MonoBehaviour {
     int index = 0;
     // Shuffles the packs by sorting on a random key per entry, so cards land in containers in a
     // random order each time.
-    cardPacksValues = Enumerable.ToDictionary<KeyValuePair<int, int>, int, int>((IEnumerable<KeyValuePair<int, int>>) Enumerable.OrderBy<KeyValuePair<int, int>, int>((IEnumerable<KeyValuePair<int, int>>) cardPacksValues, (Func<KeyValuePair<int, int>, int>) (x => Mathf.FloorToInt((float) UnityEngine.Random.Range(0, int.MaxValue)))), (Func<KeyValuePair<int, int>, int>) (item => item.Key), (Func<KeyValuePair<int, int>, int>) (item => item.Value));
+    cardPacksValues = Enumerable.ToDictionary<KeyValuePair<int, int>, int, int>(cardPacksValues.OrderBy<KeyValuePair<int, int>, int>(x => Mathf.FloorToInt(UnityEngine.Random.Range(0, int.MaxValue))), item => item.Key, item => item.Value);
     for (int index1 = 0; index1 < cardPacksValues.Count; ++index1)
     {
       GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.cardPrefab);
@@ -47,7 +47,7 @@ public class CardsFlyingPrefab : MonoBehaviour {
   private void InitWearponCard(KeyValuePair<int, int> cardsPack, ref ChestCards chestCard)
   {
     Card card = SingletonMonoBehaviour<CardsPage>.Instance.allCards[cardsPack.Key];
-    chestCard.cardAmountRecieved.text = "x" + (object) 1;
+    chestCard.cardAmountRecieved.text = "x" + 1;
     chestCard.cardIcon.sprite = card.icon.sprite;
     chestCard.cardLevel.text = card.cardLevel.text;
     chestCard.cardLevel.color = card.cardLevelTextColors[(int) card.state.rarity - 1];
@@ -87,8 +87,8 @@ public class CardsFlyingPrefab : MonoBehaviour {
   private void InitResourceCard(KeyValuePair<int, int> cardsPack, ref ChestCards chestCard)
   {
     chestCard.cardIcon.sprite = SingletonMonoBehaviour<SpriteCollection>.Instance.GetSprite("Card_Gold");
-    chestCard.cardAmountRecieved.text = "+" + (object) 1;
-    chestCard.cardProgressValue.text = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find((Predicate<Player.Money>) (m => m.currencyId == 1)).value.ToString();
+    chestCard.cardAmountRecieved.text = "+" + 1;
+    chestCard.cardProgressValue.text = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 1).value.ToString();
     chestCard.cardProgressArrow.sprite = SingletonMonoBehaviour<SpriteCollection>.Instance.GetSprite("Gold_Icon");
     chestCard.resourceCard = true;
     chestCard.cardName.GetComponent<Localizator>().key = "gold";
@@ -100,11 +100,11 @@ public class CardsFlyingPrefab : MonoBehaviour {
     chestCard.maxValue = 0;
     // oldValue must be read before the balance is credited below, or the shown amount would count
     // the reward twice.
-    chestCard.oldValue = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find((Predicate<Player.Money>) (m => m.currencyId == 1)).value;
+    chestCard.oldValue = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 1).value;
     chestCard.newValue = chestCard.oldValue + cardsPack.Value;
     chestCard.cardProgress.color = new Color(1f, 1f, 1f, 0.0f);
     // Credits the gold here during setup, not when the card is opened.
-    SingletonMonoBehaviour<Player>.Instance.state.moneys.Find((Predicate<Player.Money>) (m => m.currencyId == 1)).value += cardsPack.Value;
+    SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 1).value += cardsPack.Value;
   }
 
   public void PlayFlyAnimation()

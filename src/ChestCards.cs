@@ -131,7 +131,7 @@ public class ChestCards : MonoBehaviour {
       // Starts at oldValue + 1 so the first frame already shows one card gained. Example: old 3,
       // new 8, timeToProgress 0.5: after 0.25 s the value is 6.5 and 6 is shown. A newValue equal
       // to oldValue skips the loop.
-      this.currValue = Mathf.Lerp((float) (this.oldValue + 1), (float) this.newValue, this.timePassed / this.timeToProgress);
+      this.currValue = Mathf.Lerp(this.oldValue + 1, this.newValue, this.timePassed / this.timeToProgress);
       this.currentValue = Mathf.FloorToInt(this.currValue);
       // maxValue 0 marks a gold card, which shows totals only.
       if (this.maxValue > 0)

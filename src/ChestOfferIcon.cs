@@ -26,8 +26,8 @@ public class ChestOfferIcon : OfferIcon {
 
   public void InitTutorial(int chestType)
   {
-    string xpath = string.Format("row[@chest_type={0}]", (object) chestType);
-    XmlNode xmlNode = ((XmlNode) SingletonMonoBehaviour<Balance>.Instance.Docs["TutorialChestRewards"]).SelectSingleNode(xpath);
+    string xpath = string.Format("row[@chest_type={0}]", chestType);
+    XmlNode xmlNode = SingletonMonoBehaviour<Balance>.Instance.Docs["TutorialChestRewards"].SelectSingleNode(xpath);
     this.chestType = SingletonMonoBehaviour<Player>.Instance.GetChestIconType(chestType);
     this.InitIcon(this.chestType);
     xpath = "subrow";
@@ -51,15 +51,15 @@ public class ChestOfferIcon : OfferIcon {
     }
     int num1 = 0;
     this.commonCardsAmountObject.gameObject.SetActive(dictionary[CardRarity.Common] > 0);
-    this.commonCardsAmountObject.Amount.text = string.Concat((object) dictionary[CardRarity.Common]);
+    this.commonCardsAmountObject.Amount.text = string.Concat(dictionary[CardRarity.Common]);
     if (dictionary[CardRarity.Common] > 0)
       ++num1;
     this.rareCardsAmountObject.gameObject.SetActive(dictionary[CardRarity.Rare] > 0);
-    this.rareCardsAmountObject.Amount.text = string.Concat((object) dictionary[CardRarity.Rare]);
+    this.rareCardsAmountObject.Amount.text = string.Concat(dictionary[CardRarity.Rare]);
     if (dictionary[CardRarity.Rare] > 0)
       ++num1;
     this.epicCardsAmountObject.gameObject.SetActive(dictionary[CardRarity.Epic] > 0);
-    this.epicCardsAmountObject.Amount.text = string.Concat((object) dictionary[CardRarity.Epic]);
+    this.epicCardsAmountObject.Amount.text = string.Concat(dictionary[CardRarity.Epic]);
     if (dictionary[CardRarity.Epic] > 0)
       ++num1;
     // One grid column per rarity with cards, and the card-back art picked by that count; with zero
@@ -87,13 +87,13 @@ public class ChestOfferIcon : OfferIcon {
     switch (state)
     {
       case SphereState.Locked:
-        str = "SphereLocked_" + (object) this.chestType;
+        str = "SphereLocked_" + this.chestType;
         break;
       case SphereState.Unlocking:
-        str = "SphereUnlocking_" + (object) this.chestType;
+        str = "SphereUnlocking_" + this.chestType;
         break;
       case SphereState.Opened:
-        str = "SphereUnlocked_" + (object) this.chestType;
+        str = "SphereUnlocked_" + this.chestType;
         break;
     }
     this.Icon.GetComponent<Animator>().SetTrigger(str);
@@ -101,17 +101,17 @@ public class ChestOfferIcon : OfferIcon {
 
   private void InitIcon(int chestType)
   {
-    this.ChestName.GetComponent<Localizator>().key = "chest_offer_" + (object) chestType;
+    this.ChestName.GetComponent<Localizator>().key = "chest_offer_" + chestType;
     this.ChestName.GetComponent<Localizator>().Localize();
   }
 
   private void SetCardAmounts()
   {
-    string xpath1 = string.Format("row[@type=\"{0}\"]", (object) this.chestType);
-    XmlNode xmlNode1 = ((XmlNode) SingletonMonoBehaviour<Balance>.Instance.Docs["Chests"]).SelectSingleNode(xpath1);
+    string xpath1 = string.Format("row[@type=\"{0}\"]", this.chestType);
+    XmlNode xmlNode1 = SingletonMonoBehaviour<Balance>.Instance.Docs["Chests"].SelectSingleNode(xpath1);
     // Card counts depend on the player's level; the balance data needs a subrow for every level,
     // or the node is null.
-    string xpath2 = string.Format("subrow[@level=\"{0}\"]", (object) SingletonMonoBehaviour<Player>.Instance.state.selfInfo.level);
+    string xpath2 = string.Format("subrow[@level=\"{0}\"]", SingletonMonoBehaviour<Player>.Instance.state.selfInfo.level);
     XmlNode xmlNode2 = xmlNode1.SelectSingleNode(xpath2);
     int num1 = 0;
     float floatValue1 = xmlNode2.GetFloat("common");

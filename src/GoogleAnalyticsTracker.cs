@@ -128,7 +128,7 @@ public class GoogleAnalyticsTracker : IAnalytics
                     decimal localizedPrice = (decimal)dict["LocalizedPrice"];
                     // Truncates, not rounds, to hundredths of the price, for example 4.99 gives
                     // 499 and 0.999 gives 99. The result is the event value, not a gem count.
-                    int pp = (int)(localizedPrice*(decimal)100);
+                    int pp = (int)(localizedPrice*100);
                     premiumCurrencyCount = pp;
                     string currencyIsoCode = (string)dict["IsoCurrencyCode"];
                     customDimentions.Add(22, currencyIsoCode); //currency

@@ -25,7 +25,7 @@ public class GridBuilder : MonoBehaviour
         // The names are swapped: rowCount holds items per row and colCount the number of rows,
         // rounded up; 7 items with 3 per row give 3 rows.
         int rowCount = this.colCount;
-        int colCount = (int)(childCount / this.colCount + (childCount % this.colCount == 0 ? 0 : 1));
+        int colCount = childCount / this.colCount + (childCount % this.colCount == 0 ? 0 : 1);
         // Spacing appears between cells only: 3 cells of 100 with spacing 10 give 3 * 110 - 10 =
         // 320.
         float width = rowCount * (cellSize.x + cellSpacing.x) - cellSpacing.x;

@@ -158,7 +158,7 @@ public class HttpRequest
 		// downloaded = length = 512 on the first call.
 		bool notNeedToLog = (downloaded == length && bytesDownloaded == 0);
 		if (!notNeedToLog) {
-			float progressPercent = (float)downloaded / (float)length * 100F;
+			float progressPercent = downloaded / (float)length * 100F;
 			string url = NetOperationsLoggerTools.CutUrl(request.Uri.OriginalString);
 			Debug.Log(string.Format("⊐ {0} downloaded: {1,4:0}%", url, progressPercent));
 			

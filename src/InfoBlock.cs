@@ -139,7 +139,7 @@ public class InfoBlock : MonoBehaviour
 
         // Damage per turn is total power split across the duration, rounded down; power 25 over 3
         // turns shows 8. A duration of zero gives float infinity before the int cast.
-        currentDoTValue = (int)Mathf.FloorToInt((float)currentDamageValue  / duration);
+        currentDoTValue = Mathf.FloorToInt((float)currentDamageValue / duration);
 
         infoFields[(int)InfoFieldType.DoT].Value.text = currentDoTValue.ToString();
     }
@@ -251,7 +251,7 @@ public class InfoBlock : MonoBehaviour
     private void InitCardPower()
     {
         int cardId = XmlNodeExtentions.GetInt(cardEffectNode, "id");
-        currentDamageValue = (int)SingletonMonoBehaviour<Balance>.Instance.GetCardPower(cardId, cardLevel);
+        currentDamageValue = SingletonMonoBehaviour<Balance>.Instance.GetCardPower(cardId, cardLevel);
         infoFields[(int)InfoFieldType.Power].Value.text = currentDamageValue.ToString();
     }
 
@@ -284,7 +284,7 @@ public class InfoBlock : MonoBehaviour
         int cardId = XmlNodeExtentions.GetInt(cardEffectNode, "id");
         int value = SingletonMonoBehaviour<Balance>.Instance.GetCardPower(cardId, (cardLevel + 1));
         int duration = XmlNodeExtentions.GetInt(cardEffectNode, "duration");
-        int nextUpgradeValue = (int)Mathf.FloorToInt((float)value / duration);
+        int nextUpgradeValue = Mathf.FloorToInt((float)value / duration);
         // Shows only the change in per-turn damage, and skips the row when rounding leaves it
         // unchanged.
         additionalDoTValue = nextUpgradeValue - currentDoTValue;

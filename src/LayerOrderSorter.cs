@@ -185,7 +185,7 @@ public class LayerOrderSorter : MonoBehaviour {
 				bool isFlipped = SingletonMonoBehaviour<Field>.Instance.IsFlipped;
 				// Row 3 with the default 100 per cell gives 300; when the field is flipped the row
 				// counts from Height, so Height 10 and row 3 give 700.
-				calcOrder = (isFlipped ? SingletonMonoBehaviour<Field>.Instance.Height - cellXY.y : (int)cellXY.y) * orderDeltaPerCell;
+				calcOrder = (isFlipped ? SingletonMonoBehaviour<Field>.Instance.Height - cellXY.y : cellXY.y) * orderDeltaPerCell;
 				if (isRapidEffect) {
 					// The extra 1 puts a rapid effect just above anything else in the same row.
 					++calcOrder;

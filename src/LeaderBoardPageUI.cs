@@ -420,7 +420,7 @@ public class LeaderBoardPageUI : SingletonMonoBehaviour<LeaderBoardPageUI>, IPag
 
   private LeaderBoardItemUI CreateItem(Transform parent)
   {
-    var inst = Instantiate(itemPrefab) as GameObject;
+    var inst = Instantiate(itemPrefab);
     inst.SetActive(false);
     inst.transform.SetParent(parent, false);
     

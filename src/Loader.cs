@@ -184,7 +184,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 			yield return null;
 		}
 		if (!isConstScene) {
-			realProgress += (float)sceneConfig.unloadOldSceneDepositWeight / summaryDepositWeight;
+			realProgress += sceneConfig.unloadOldSceneDepositWeight / summaryDepositWeight;
 			intendedProgress += realProgress * (showProgressTo - showProgressFrom);
 		}
 
@@ -484,7 +484,7 @@ public class Loader : SingletonMonoBehaviour<Loader> {
 	private void ComputeRealAndIntendedProgressByUrl (float depositWeight, float summaryDepositWeight, ref float realProgress, ref float intendedProgress) {
 		float hBit = (float)depositWeight / (float)summaryDepositWeight;
 		realProgress += hBit;
-		intendedProgress =  (float)showProgressFrom + ((float)showProgressTo - (float)showProgressFrom) * realProgress;
+		intendedProgress = showProgressFrom + (showProgressTo - showProgressFrom) * realProgress;
 		int realProgres100 = Mathf.RoundToInt(realProgress * 100);
 		int intendedProgress100 = Mathf.RoundToInt(intendedProgress * 100);
 		LoadingWindow loadWindow = SingletonMonoBehaviour<LoadingWindow>.Instance;

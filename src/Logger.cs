@@ -245,13 +245,13 @@ using System.IO;
     
             smtpClient = new SmtpClient(mailHost);
             smtpClient.Port = mailPort;
-            smtpClient.Credentials = new NetworkCredential(senderAddress, senderPassword) as ICredentialsByHost;
+            smtpClient.Credentials = new NetworkCredential(senderAddress, senderPassword);
             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
             smtpClient.EnableSsl = true;
      
             // This callback is process-wide, so it affects every TLS connection the app makes, not
             // only this mail.
-            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((s, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
+            ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
             
             // Reset before starting so Update does not see a result left over from a previous
             // send.

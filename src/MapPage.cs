@@ -647,7 +647,7 @@ public class MapPage : SingletonMonoBehaviour<MapPage>, IPage
 		TrainingPage.SetActive(true);
 		
 		string xPath = "row";
-	    XmlNodeList nodeList = ((XmlNode)SingletonMonoBehaviour<Balance>.Instance.Docs["TutorialBattleArenas"]).SelectNodes(xPath);
+	    XmlNodeList nodeList = SingletonMonoBehaviour<Balance>.Instance.Docs["TutorialBattleArenas"].SelectNodes(xPath);
 		int finishedTutorialMissions = SingletonMonoBehaviour<Player>.Instance.state.selfInfo.finishedTutorMissions.Count;
 		// Progress shows finished missions out of the number of arena rows. For example, 2 of 5
 		// rows gives "2/5" and a fill of 0.4.

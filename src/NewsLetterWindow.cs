@@ -42,7 +42,7 @@ public class NewsLetterWindow : Window
 
                 for (int i = toggles.Count; i < recievedNews.Count; i++)
                 {
-                    GameObject go = Instantiate(newsTogglePrefab) as GameObject;
+                    GameObject go = Instantiate(newsTogglePrefab);
                     go.transform.SetParent(toggleGridBuilder.transform, false);
                     NewsToggle nt = go.GetComponent<NewsToggle>();
                     nt.onClick = OnToggleClick;

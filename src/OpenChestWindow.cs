@@ -106,7 +106,7 @@ public class OpenChestWindow : Window
 
         // A layout prefab is picked by the number of distinct rewards, so with three entries index
         // 2 is used. There must be at least one reward and enough prefabs to cover the count.
-        flyingCardsPrefab = Instantiate(cardsAnimationsPrefabs[finalPacksConfiguration.Count - 1]) as GameObject;
+        flyingCardsPrefab = Instantiate(cardsAnimationsPrefabs[finalPacksConfiguration.Count - 1]);
         flyingCardsPrefab.transform.SetParent(flyingPrefabRoot, false);
         flyingCardsPrefab.transform.SetAsFirstSibling();
         cardsFlyingAnimator = flyingCardsPrefab.GetComponent<CardsFlyingPrefab>();

@@ -43,7 +43,7 @@ public class Pool : MonoBehaviour
 
 	GameObject CreateObjectInPool(ObjectPrefab objPrefab) 
 	{
-		GameObject go = Instantiate(objPrefab.prefab) as GameObject;
+		GameObject go = Instantiate(objPrefab.prefab);
 		go.transform.SetParent(innerRoots[objPrefab.name], false);
 		// The object takes the pool name, which ReturnObjectToPool later uses to find its root, so
 		// it must not be renamed while out.

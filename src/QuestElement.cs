@@ -129,7 +129,7 @@ public class QuestElement : MonoBehaviour
 
         progress.gameObject.SetActive(true);
         // For example, 3 of 10 already done starts the bar at 0.3 before any animation.
-        progress.fillAmount = (float)oldProgressValue / (float)quest.neededValue;
+        progress.fillAmount = oldProgressValue / (float)quest.neededValue;
 
         state = QuestSlotState.Quest;
         backGround.sprite = questBack;
@@ -309,7 +309,7 @@ public class QuestElement : MonoBehaviour
                 // The eased lerp runs from old to new value. A tick sound plays each time the
                 // floored value crosses a whole number.
                 float timeProgress = Mathf.Lerp(oldProgressValue, newProgressValue, Utils.GetAcceleratedValue(deltaTime, progressTime));
-                progress.fillAmount = timeProgress / (float)quest.neededValue;
+                progress.fillAmount = timeProgress / quest.neededValue;
                 int anim = Mathf.FloorToInt(timeProgress);
                 questIcon.questProgress.text = anim + "/" + quest.neededValue;
 
@@ -325,7 +325,7 @@ public class QuestElement : MonoBehaviour
                 // stop short of it.
                 refreshButton.GetComponent<TouchButton>().Interactable = true;
                 oldProgressValue = newProgressValue;
-                progress.fillAmount = (float)quest.currentValue / (float)quest.neededValue;
+                progress.fillAmount = quest.currentValue / (float)quest.neededValue;
 
                 if (quest.currentValue < quest.neededValue)
                 {

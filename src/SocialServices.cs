@@ -66,7 +66,7 @@ public class SocialServices : SingletonMonoBehaviour<SocialServices>
 			this.wasGetSocialInfo = true;
 			
 			// Throws if the cached response has no success object or no social_info field.
-			this.socials = ((JObject)jSocialInfosSuccess)["social_info"].ToObject<List<SocialInfo>>();
+			this.socials = jSocialInfosSuccess["social_info"].ToObject<List<SocialInfo>>();
 			IsBindFacebook = this.socials != null && this.socials.Find(info => info.networkType == "facebook") != null;
 			if(!IsBindFacebook)
 			{
@@ -126,7 +126,7 @@ public class SocialServices : SingletonMonoBehaviour<SocialServices>
 				},
 					(HttpRequest httpReq, JObject error) => 
 				{
-					Debug.LogError("[SOCIAL SERVICES] Player_UpdateInfo: " + ((JToken)error).ToString());
+					Debug.LogError("[SOCIAL SERVICES] Player_UpdateInfo: " + error.ToString());
 					// Returning false lets the default error window show.
 					return false;
 				});
@@ -148,7 +148,7 @@ public class SocialServices : SingletonMonoBehaviour<SocialServices>
 				},
 				(HttpRequest httpReq, JObject error) => 
 				{
-					Debug.LogError("[SOCIAL SERVICES] Player_UpdateInfo: " + ((JToken)error).ToString());
+					Debug.LogError("[SOCIAL SERVICES] Player_UpdateInfo: " + error.ToString());
 					return false;
 				});
 		}

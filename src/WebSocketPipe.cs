@@ -195,14 +195,14 @@ public class WebSocketPipe
 
     public void Send( JObject jRequest )
     {
-        string text = ((JToken)jRequest).ToString();
-        string loggingText = ((JToken)jRequest).ToString(Newtonsoft.Json.Formatting.Indented, new Newtonsoft.Json.JsonConverter[0]);
+        string text = jRequest.ToString();
+        string loggingText = jRequest.ToString(Newtonsoft.Json.Formatting.Indented, new Newtonsoft.Json.JsonConverter[0]);
         // Throws if the socket was destroyed; a socket that is only closed still gets the call and
         // is just logged below.
         webSocket.Send(text);
         // The log key is the action_id when present, so requests and replies can be matched in the
         // logs.
-        string key = (jRequest["action_id"] != null) ? ((JToken)jRequest["action_id"]).Value<string>() : webSocket.InternalRequest.Uri.OriginalString;
+        string key = (jRequest["action_id"] != null) ? jRequest["action_id"].Value<string>() : webSocket.InternalRequest.Uri.OriginalString;
 
         NetOperationsLoggerTools.FormattedLog(key, loggingText, NetOperationsLoggerTools.DataDirection.Outcoming);
 
@@ -266,8 +266,8 @@ public class WebSocketPipe
 
         JObject jSource = JObject.Parse(message);
 
-        string key = (jSource["action_id"] != null) ? ((JToken)jSource["action_id"]).Value<string>() : webSocket.InternalRequest.Uri.OriginalString;
-        NetOperationsLoggerTools.FormattedLog(key, ((JToken)jSource).ToString(Newtonsoft.Json.Formatting.Indented, new Newtonsoft.Json.JsonConverter[0]), NetOperationsLoggerTools.DataDirection.Incoming);
+        string key = (jSource["action_id"] != null) ? jSource["action_id"].Value<string>() : webSocket.InternalRequest.Uri.OriginalString;
+        NetOperationsLoggerTools.FormattedLog(key, jSource.ToString(Newtonsoft.Json.Formatting.Indented, new Newtonsoft.Json.JsonConverter[0]), NetOperationsLoggerTools.DataDirection.Incoming);
 
         if (SingletonMonoBehaviour<DevMonitor>.DoesInstanceExist())
             SingletonMonoBehaviour<DevMonitor>.Instance.Pong(key, null, true);
@@ -425,7 +425,7 @@ public class WebSocketPipe
             SingletonMonoBehaviour<DevMonitor>.Instance.Pong(key, null, false);
 
         if (OnClose != null)
-            OnClose(this, (int)code, message);
+            OnClose(this, code, message);
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ public class WindowManager : SingletonMonoBehaviour<WindowManager>
 
 		if (prefabBundle != null) 
 		{
-			GameObject windowGo = Instantiate(prefabBundle.prefab) as GameObject;
+			GameObject windowGo = Instantiate(prefabBundle.prefab);
 			windowGo.name = windowName;
 			windowGo.transform.SetParent(GetParentFor(prefabBundle), false);
 
@@ -88,7 +88,7 @@ public class WindowManager : SingletonMonoBehaviour<WindowManager>
 
 		if (prefabBundle != null) 
 		{
-			GameObject windowGo = Instantiate(prefabBundle.prefab) as GameObject;
+			GameObject windowGo = Instantiate(prefabBundle.prefab);
 			windowGo.name = prefabBundle.name;
 			windowGo.transform.SetParent(GetParentFor(prefabBundle), false);
 
