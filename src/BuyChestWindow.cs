@@ -52,7 +52,7 @@ public class BuyChestWindow : Window {
 	public void OnBuy()
 	{
 		// Always checks gems, whatever currency the offer reports.
-		if(currentOffer.offerInfo.price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+		if(currentOffer.offerInfo.price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
 		{
 			requestInProgressIndicator.gameObject.SetActive(true);
 			requestInProgressIndicator.Play("PlayFrames", 0, 0);
@@ -83,7 +83,7 @@ public class BuyChestWindow : Window {
 
     public void OnSuccessfulBuychest(HttpRequest httpRequest, JObject jResponse)
     {
-        Player.Money oldMoney = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 2);
+        Player.Money oldMoney = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems);
         // Gems are deducted locally, because this response is not read for money.
         oldMoney.value -= currentOffer.offerInfo.price;
 

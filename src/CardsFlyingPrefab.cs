@@ -88,7 +88,7 @@ public class CardsFlyingPrefab : MonoBehaviour {
   {
     chestCard.cardIcon.sprite = SingletonMonoBehaviour<SpriteCollection>.Instance.GetSprite("Card_Gold");
     chestCard.cardAmountRecieved.text = "+" + 1;
-    chestCard.cardProgressValue.text = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 1).value.ToString();
+    chestCard.cardProgressValue.text = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gold).value.ToString();
     chestCard.cardProgressArrow.sprite = SingletonMonoBehaviour<SpriteCollection>.Instance.GetSprite("Gold_Icon");
     chestCard.resourceCard = true;
     chestCard.cardName.GetComponent<Localizator>().key = "gold";
@@ -100,11 +100,11 @@ public class CardsFlyingPrefab : MonoBehaviour {
     chestCard.maxValue = 0;
     // oldValue must be read before the balance is credited below, or the shown amount would count
     // the reward twice.
-    chestCard.oldValue = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 1).value;
+    chestCard.oldValue = SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gold).value;
     chestCard.newValue = chestCard.oldValue + cardsPack.Value;
     chestCard.cardProgress.color = new Color(1f, 1f, 1f, 0.0f);
     // Credits the gold here during setup, not when the card is opened.
-    SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 1).value += cardsPack.Value;
+    SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gold).value += cardsPack.Value;
   }
 
   public void PlayFlyAnimation()

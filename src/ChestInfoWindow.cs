@@ -179,9 +179,8 @@ public class ChestInfoWindow : Window
         // gems per second gives 36 gems.
         int gemsToOpenChest = Mathf.CeilToInt(time * Balance.Instance.GetSecToGemsConst());
         openNowPrice.priceText.text = gemsToOpenChest.ToString();
-        // Currency id 2 is the gem balance. The price is greyed out when the player can't afford
-        // it.
-        if (gemsToOpenChest <= Player.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+        // The price is greyed out when the player can't afford it.
+        if (gemsToOpenChest <= Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
             openNowPrice.Format(true);
         else
             openNowPrice.Format(false);
@@ -221,7 +220,7 @@ public class ChestInfoWindow : Window
         int gemsToOpenChest = Mathf.CeilToInt((float)deltaTime.TotalSeconds * Balance.Instance.GetSecToGemsConst());
         openNowPrice.gameObject.SetActive(true);
         openNowPrice.priceText.text = gemsToOpenChest.ToString();
-        if (gemsToOpenChest <= Player.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+        if (gemsToOpenChest <= Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
             openNowPrice.Format(true);
         else
             openNowPrice.Format(false);
@@ -245,7 +244,7 @@ public class ChestInfoWindow : Window
 
                 int price = Mathf.CeilToInt((float)deltaTime.TotalSeconds * Balance.Instance.GetSecToGemsConst());
                 openNowPrice.priceText.text = price.ToString();
-                if (price <= Player.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+                if (price <= Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
                     openNowPrice.Format(true);
                 else
                     openNowPrice.Format(false);

@@ -101,9 +101,8 @@ public class ChestSlot : MonoBehaviour
 
                 int price = Mathf.CeilToInt((float)deltaTime.TotalSeconds * (float) Balance.Instance.GetSecToGemsConst());
                 unlockPrice.priceText.text = price.ToString();
-                // Currency id 2 is the gem balance used for the price; if the player has no entry
-                // with that id, Find returns null and the .value access throws.
-                if (price <= Player.Instance.state.moneys.Find(m=>m.currencyId == 2).value)
+                // If the player has no gem entry, Find returns null and the .value access throws.
+                if (price <= Player.Instance.state.moneys.Find(m=>m.currencyId == (int)CurrencyId.Gems).value)
                     unlockPrice.Format();
                 else
                     unlockPrice.Format(false);
@@ -156,7 +155,7 @@ public class ChestSlot : MonoBehaviour
         buttonUnlockNow.SetActive(true);
         int price = Mathf.CeilToInt((float)deltaTime.TotalSeconds * (float)Balance.Instance.GetSecToGemsConst());
         unlockPrice.priceText.text = price.ToString();
-        if (price <= Player.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+        if (price <= Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
             unlockPrice.Format();
         else
             unlockPrice.Format(false);

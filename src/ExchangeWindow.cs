@@ -46,7 +46,7 @@ public class ExchangeWindow : Window
         // of 1000 for 20 gems gives ceil(5.0) = 5.
         exchangeValue = Mathf.CeilToInt((float)value * price / amount);
         exchangeAmount.priceText.text = exchangeValue.ToString();
-        exchangeAmount.Format(exchangeValue <= Player.Instance.state.moneys.Find(m => m.currencyId == 2).value);
+        exchangeAmount.Format(exchangeValue <= Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value);
         exhangeButton.interactable = true;
         requestInProgressIndicator.gameObject.SetActive(false);
     }
@@ -54,7 +54,7 @@ public class ExchangeWindow : Window
     public void OnExchangeClick()
     {
         // The balance is checked again here because it may have changed since Init.
-        if (exchangeValue <= Player.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+        if (exchangeValue <= Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
         {
             requestInProgressIndicator.gameObject.SetActive(true);
             requestInProgressIndicator.Play("PlayFrames", 0, 0);

@@ -42,8 +42,8 @@ public class GoogleAnalyticsTracker : IAnalytics
             Player.Instance.state != null)
         {
             int currentLevel = Player.Instance.state.selfInfo.level;
-            int crystalsCount = Player.Instance.state.moneys.Find(m => m.currencyId == 2).value;
-            int coinsCount = Player.Instance.state.moneys.Find(m => m.currencyId == 1).value;
+            int crystalsCount = Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value;
+            int coinsCount = Player.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gold).value;
 
             // Dimensions 5 and 6 both start at the current level. Only PlayerLevelUp changes 6, so
             // for every other event level_from and level_to match.

@@ -51,8 +51,8 @@ public class MetaGameUI : SingletonMonoBehaviour<MetaGameUI>
 		// Find returns null when the player has no money entry with this currency id. Reading
 		// .value then throws, so currency 1 (gold) and currency 2 (gems) must both be present in
 		// the state.
-		Gold.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == 1).value, true);
-		Gems.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == 2).value, true);
+		Gold.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == (int)CurrencyId.Gold).value, true);
+		Gems.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == (int)CurrencyId.Gems).value, true);
 
         #region EXP
         int playerExp = SingletonMonoBehaviour<Player>.Instance.state.selfInfo.exp;
@@ -76,8 +76,8 @@ public class MetaGameUI : SingletonMonoBehaviour<MetaGameUI>
 	}
 	public void SetValues()
 	{
-		Gold.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == 1).value, false);
-		Gems.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == 2).value, false);
+		Gold.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == (int)CurrencyId.Gold).value, false);
+		Gems.GetComponent<SmoothScore>().SetValue(SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(x => x.currencyId == (int)CurrencyId.Gems).value, false);
 
         #region EXP
         int playerExp = SingletonMonoBehaviour<Player>.Instance.state.selfInfo.exp;

@@ -237,7 +237,7 @@ public class QuestsWindow : Window
         {
             int moneyValue = this.selectedElement.moneyRewards[i].value;
 
-            if (this.selectedElement.moneyRewards[i].currencyId == 1 && moneyValue > 0)
+            if (this.selectedElement.moneyRewards[i].currencyId == (int)CurrencyId.Gold && moneyValue > 0)
             {
                 SingletonMonoBehaviour<Analytics>.Instance.LogEvent(AnalyticsEvent.CoinsChanged,
                     new Dictionary<string, object>()
@@ -250,7 +250,7 @@ public class QuestsWindow : Window
                 // overlap. The experience message below uses a fixed 2-second delay.
                 StartCoroutine(ShowSystemMessage("you_got_gold", moneyValue, i * 1.0f));
             }
-            else if (this.selectedElement.moneyRewards[i].currencyId == 2 && moneyValue > 0)
+            else if (this.selectedElement.moneyRewards[i].currencyId == (int)CurrencyId.Gems && moneyValue > 0)
             {
                 SingletonMonoBehaviour<Analytics>.Instance.LogEvent(AnalyticsEvent.HardCurrencyChanged,
                     new Dictionary<string, object>()
@@ -435,9 +435,9 @@ public class QuestsWindow : Window
             {
                 // Without enough funds, the window closes and the matching top-up flow opens:
                 // currency 1 for gold, 2 for gems.
-                if (changeCost.currencyId == 1)
+                if (changeCost.currencyId == (int)CurrencyId.Gold)
                     MetaGameUI.Instance.AddGold();
-                else if (changeCost.currencyId == 2)
+                else if (changeCost.currencyId == (int)CurrencyId.Gems)
                     MetaGameUI.Instance.AddGems();
 
                 Close();

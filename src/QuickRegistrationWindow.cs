@@ -196,7 +196,7 @@ public class QuickRegistrationWindow : Window
 			}
 			else
 			{
-				if(cost.currencyId == 2)
+				if(cost.currencyId == (int)CurrencyId.Gems)
 				{
 					SingletonMonoBehaviour<MetaGameUI>.Instance.AddGems();
 				}

@@ -49,9 +49,9 @@ public class UnlockChestWindow : Window
             price = (int) Mathf.Ceil(time * SingletonMonoBehaviour<Balance>.Instance.GetSecToGemsConst());
 
             unlockPrice.priceText.text = price.ToString();
-            // Currency id 2 is read as the gem balance here and in Update and OnClick; the price
-            // shows as affordable when it is not above it.
-            unlockPrice.Format(price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 2).value);
+            // The gem balance is read here and in Update and OnClick; the price shows as
+            // affordable when it is not above it.
+            unlockPrice.Format(price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value);
         }
     }
 
@@ -71,7 +71,7 @@ public class UnlockChestWindow : Window
                 price = (int)Mathf.Ceil(seconds * SingletonMonoBehaviour<Balance>.Instance.GetSecToGemsConst());
 
                 unlockPrice.priceText.text = price.ToString();
-                unlockPrice.Format(price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 2).value);
+                unlockPrice.Format(price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value);
             }
             else
                 Close();
@@ -82,7 +82,7 @@ public class UnlockChestWindow : Window
     {
         // Checks the balance again on click; if short, every window closes and the gem purchase
         // flow opens.
-        if (price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == 2).value)
+        if (price <= SingletonMonoBehaviour<Player>.Instance.state.moneys.Find(m => m.currencyId == (int)CurrencyId.Gems).value)
         {
             if (OnUnlock != null)
                 OnUnlock(slotId);
