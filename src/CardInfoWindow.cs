@@ -304,9 +304,9 @@ public class CardInfoWindow : Window
 
 		HandClicking.Instance.Hide();
 
-		// Tutorial step completion tied to card id 9. The check uses the title card's level as
-		// held in this window.
-		if (titleCard.state.id == 9 && titleCard.state.level == 1) {
+		// Tutorial step completion tied to the blizzard card. The check uses the title card's level
+		// as held in this window.
+		if (titleCard.state.id == (int)BattleItem.BLIZZARD && titleCard.state.level == 1) {
 			Analytics.Instance.LogEvent(AnalyticsEvent.TutorialStepComplete, new System.Collections.Generic.Dictionary<string, object>{
 				{"MainStepId", 5}
 			});

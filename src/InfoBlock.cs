@@ -147,8 +147,8 @@ public class InfoBlock : MonoBehaviour
     private void InitCardDPH()
     {
         int cardId = XmlNodeExtentions.GetInt(cardEffectNode, "id");
-        // The percent-of-health field appears only for the card with id 15.
-        if (cardId != 15)
+        // The percent-of-health field appears only for the dragon breath card.
+        if (cardId != (int)BattleItem.DRAGON_BREATH)
         {
             infoFields[(int)InfoFieldType.DPH].gameObject.SetActive(false);
             return;
