@@ -121,8 +121,8 @@ public class CardUpgrade : MonoBehaviour {
     // Counts from cardsMaxValue down to 0; the Lerp clamps past timerTime, so the text holds at 0.
     // Example: max 20, timerTime 2, after 0.5 s ceil(15) = 15. A timerTime of 0 makes the ratio
     // infinite or NaN.
-    int num = Mathf.CeilToInt(Mathf.Lerp(this.cardsMaxValue, 0.0f, this.time / this.timerTime));
-    this.CardsValue.text = num.ToString() + "/" + this.cardsMaxValue;
+    int cardsLeft = Mathf.CeilToInt(Mathf.Lerp(this.cardsMaxValue, 0.0f, this.time / this.timerTime));
+    this.CardsValue.text = cardsLeft.ToString() + "/" + this.cardsMaxValue;
     this.CardsValue.GetComponent<Localizator>().FitText();
   }
 

@@ -23,23 +23,23 @@ public class CardsFlyingPrefab : MonoBehaviour {
   public void InitChilds(Dictionary<int, int> cardPacksValues)
   {
     this.chestCardsPrefabs.Clear();
-    int index = 0;
+    int containerIndex = 0;
     // Shuffles the packs by sorting on a random key per entry, so cards land in containers in a
     // random order each time.
     cardPacksValues = Enumerable.ToDictionary<KeyValuePair<int, int>, int, int>(cardPacksValues.OrderBy<KeyValuePair<int, int>, int>(x => Mathf.FloorToInt(UnityEngine.Random.Range(0, int.MaxValue))), item => item.Key, item => item.Value);
-    for (int index1 = 0; index1 < cardPacksValues.Count; ++index1)
+    for (int packIndex = 0; packIndex < cardPacksValues.Count; ++packIndex)
     {
-      GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.cardPrefab);
+      GameObject cardObject = UnityEngine.Object.Instantiate<GameObject>(this.cardPrefab);
       // Needs at least as many cardsContainers as packs, or the index runs past the list.
-      gameObject.transform.SetParent(this.cardsContainers[index].transform, false);
-      ChestCards component = gameObject.GetComponent<ChestCards>();
+      cardObject.transform.SetParent(this.cardsContainers[containerIndex].transform, false);
+      ChestCards chestCard = cardObject.GetComponent<ChestCards>();
       // Keys that match a known card become card rewards; any other key is treated as gold.
-      if (SingletonMonoBehaviour<CardsPage>.Instance.allCards.ContainsKey(cardPacksValues.ElementAt<KeyValuePair<int, int>>(index1).Key))
-        this.InitWearponCard(cardPacksValues.ElementAt<KeyValuePair<int, int>>(index1), ref component);
+      if (SingletonMonoBehaviour<CardsPage>.Instance.allCards.ContainsKey(cardPacksValues.ElementAt<KeyValuePair<int, int>>(packIndex).Key))
+        this.InitWearponCard(cardPacksValues.ElementAt<KeyValuePair<int, int>>(packIndex), ref chestCard);
       else
-        this.InitResourceCard(cardPacksValues.ElementAt<KeyValuePair<int, int>>(index1), ref component);
-      this.chestCardsPrefabs.Add(component);
-      ++index;
+        this.InitResourceCard(cardPacksValues.ElementAt<KeyValuePair<int, int>>(packIndex), ref chestCard);
+      this.chestCardsPrefabs.Add(chestCard);
+      ++containerIndex;
     }
     this.gameObject.SetActive(false);
   }

@@ -35,39 +35,39 @@ public class ChestOfferIcon : OfferIcon {
     // Each rarity appears in the tutorial data as "id,count" pairs split by ';'; a later pair of
     // the same rarity replaces the earlier count.
     Dictionary<CardRarity, int> dictionary = new Dictionary<CardRarity, int>() { { CardRarity.Common, 0 }, { CardRarity.Rare, 0 }, { CardRarity.Epic, 0 } };
-    for (int index3 = 0; index3 < xmlNodeList.Count; ++index3)
+    for (int index = 0; index < xmlNodeList.Count; ++index)
     {
-      string str3 = xmlNodeList[index3].GetStr("cards");
+      string cards = xmlNodeList[index].GetStr("cards");
       char[] chArray = new char[1] { ';' };
-      foreach (string text in str3.Split(chArray))
+      foreach (string pair in cards.Split(chArray))
       {
         char[] separator = new char[1] { ',' };
-        string[] strArray = text.Split(separator);
-        int key = int.Parse(strArray[0]);
-        int num = int.Parse(strArray[1]);
-        CardRarity cardRarity = SingletonMonoBehaviour<Balance>.Instance.GetCardRarity(key);
-        dictionary[cardRarity] = num;
+        string[] strArray = pair.Split(separator);
+        int cardId = int.Parse(strArray[0]);
+        int count = int.Parse(strArray[1]);
+        CardRarity cardRarity = SingletonMonoBehaviour<Balance>.Instance.GetCardRarity(cardId);
+        dictionary[cardRarity] = count;
       }
     }
-    int num1 = 0;
+    int raritiesWithCards = 0;
     this.commonCardsAmountObject.gameObject.SetActive(dictionary[CardRarity.Common] > 0);
     this.commonCardsAmountObject.Amount.text = string.Concat(dictionary[CardRarity.Common]);
     if (dictionary[CardRarity.Common] > 0)
-      ++num1;
+      ++raritiesWithCards;
     this.rareCardsAmountObject.gameObject.SetActive(dictionary[CardRarity.Rare] > 0);
     this.rareCardsAmountObject.Amount.text = string.Concat(dictionary[CardRarity.Rare]);
     if (dictionary[CardRarity.Rare] > 0)
-      ++num1;
+      ++raritiesWithCards;
     this.epicCardsAmountObject.gameObject.SetActive(dictionary[CardRarity.Epic] > 0);
     this.epicCardsAmountObject.Amount.text = string.Concat(dictionary[CardRarity.Epic]);
     if (dictionary[CardRarity.Epic] > 0)
-      ++num1;
+      ++raritiesWithCards;
     // One grid column per rarity with cards, and the card-back art picked by that count; with zero
     // rarities no back is shown.
-    this.CardAmountGrid.colCount = num1;
+    this.CardAmountGrid.colCount = raritiesWithCards;
     this.CardAmountGrid.Build();
-    for (int index3 = 0; index3 < this.cardBacks.Length; ++index3)
-      this.cardBacks[index3].SetActive(index3 == num1 - 1);
+    for (int index = 0; index < this.cardBacks.Length; ++index)
+      this.cardBacks[index].SetActive(index == raritiesWithCards - 1);
   }
 
   public void Init(int index)
@@ -83,20 +83,20 @@ public class ChestOfferIcon : OfferIcon {
   /// </summary>
   public void SetLocked(SphereState state)
   {
-    string str = string.Empty;
+    string trigger = string.Empty;
     switch (state)
     {
       case SphereState.Locked:
-        str = "SphereLocked_" + this.chestType;
+        trigger = "SphereLocked_" + this.chestType;
         break;
       case SphereState.Unlocking:
-        str = "SphereUnlocking_" + this.chestType;
+        trigger = "SphereUnlocking_" + this.chestType;
         break;
       case SphereState.Opened:
-        str = "SphereUnlocked_" + this.chestType;
+        trigger = "SphereUnlocked_" + this.chestType;
         break;
     }
-    this.Icon.GetComponent<Animator>().SetTrigger(str);
+    this.Icon.GetComponent<Animator>().SetTrigger(trigger);
   }
 
   private void InitIcon(int chestType)
@@ -107,38 +107,38 @@ public class ChestOfferIcon : OfferIcon {
 
   private void SetCardAmounts()
   {
-    string xpath1 = string.Format("row[@type=\"{0}\"]", this.chestType);
-    XmlNode xmlNode1 = SingletonMonoBehaviour<Balance>.Instance.Docs["Chests"].SelectSingleNode(xpath1);
+    string chestXPath = string.Format("row[@type=\"{0}\"]", this.chestType);
+    XmlNode chestNode = SingletonMonoBehaviour<Balance>.Instance.Docs["Chests"].SelectSingleNode(chestXPath);
     // Card counts depend on the player's level; the balance data needs a subrow for every level,
     // or the node is null.
-    string xpath2 = string.Format("subrow[@level=\"{0}\"]", SingletonMonoBehaviour<Player>.Instance.state.selfInfo.level);
-    XmlNode xmlNode2 = xmlNode1.SelectSingleNode(xpath2);
-    int num1 = 0;
-    float floatValue1 = xmlNode2.GetFloat("common");
+    string levelXPath = string.Format("subrow[@level=\"{0}\"]", SingletonMonoBehaviour<Player>.Instance.state.selfInfo.level);
+    XmlNode levelNode = chestNode.SelectSingleNode(levelXPath);
+    int raritiesWithCards = 0;
+    float commonValue = levelNode.GetFloat("common");
     // Fractional balance values are floored, so 0.7 shows the row as hidden.
-    int num2 = Mathf.FloorToInt(floatValue1);
-    int num3 = num2 > 0 ? 1 : 0;
-    if (num3 != 0)
-      ++num1;
-    this.commonCardsAmountObject.gameObject.SetActive(num3 != 0);
-    this.commonCardsAmountObject.Amount.text = num2.ToString();
-    float floatValue2 = xmlNode2.GetFloat("rare");
-    int num4 = Mathf.FloorToInt(floatValue2);
-    int num5 = num4 > 0 ? 1 : 0;
-    if (num5 != 0)
-      ++num1;
-    this.rareCardsAmountObject.gameObject.SetActive(num5 != 0);
-    this.rareCardsAmountObject.Amount.text = num4.ToString();
-    float floatValue3 = xmlNode2.GetFloat("epic");
-    int num6 = Mathf.FloorToInt(floatValue3);
-    int num7 = num6 > 0 ? 1 : 0;
-    if (num7 != 0)
-      ++num1;
-    this.epicCardsAmountObject.gameObject.SetActive(num7 != 0);
-    this.epicCardsAmountObject.Amount.text = num6.ToString();
-    this.CardAmountGrid.colCount = num1;
+    int commonCount = Mathf.FloorToInt(commonValue);
+    int commonShown = commonCount > 0 ? 1 : 0;
+    if (commonShown != 0)
+      ++raritiesWithCards;
+    this.commonCardsAmountObject.gameObject.SetActive(commonShown != 0);
+    this.commonCardsAmountObject.Amount.text = commonCount.ToString();
+    float rareValue = levelNode.GetFloat("rare");
+    int rareCount = Mathf.FloorToInt(rareValue);
+    int rareShown = rareCount > 0 ? 1 : 0;
+    if (rareShown != 0)
+      ++raritiesWithCards;
+    this.rareCardsAmountObject.gameObject.SetActive(rareShown != 0);
+    this.rareCardsAmountObject.Amount.text = rareCount.ToString();
+    float epicValue = levelNode.GetFloat("epic");
+    int epicCount = Mathf.FloorToInt(epicValue);
+    int epicShown = epicCount > 0 ? 1 : 0;
+    if (epicShown != 0)
+      ++raritiesWithCards;
+    this.epicCardsAmountObject.gameObject.SetActive(epicShown != 0);
+    this.epicCardsAmountObject.Amount.text = epicCount.ToString();
+    this.CardAmountGrid.colCount = raritiesWithCards;
     this.CardAmountGrid.Build();
     for (int index = 0; index < this.cardBacks.Length; ++index)
-      this.cardBacks[index].SetActive(index == num1 - 1);
+      this.cardBacks[index].SetActive(index == raritiesWithCards - 1);
   }
 }

@@ -540,21 +540,21 @@ public class GoogleAnalyticsTracker : IAnalytics
         googleClient.SetEventLabel(eventLabel);
         googleClient.SetEventValue(eventValue);
 
-        string str = string.Empty;
+        string dimensions = string.Empty;
         // Dimensions go out in dictionary enumeration order. Each index is set at most once,
         // because Add would already have thrown on a duplicate key.
         foreach (KeyValuePair<int, string> kvp in customDimentions)
         {
             googleClient.SetCustomDimension(kvp.Key, kvp.Value);
-            str += string.Format("[{0}]={1}", kvp.Key, kvp.Value);
-            str += " ";
+            dimensions += string.Format("[{0}]={1}", kvp.Key, kvp.Value);
+            dimensions += " ";
         }
 
         // CALV lists category, action, label and value in that order, for example
         // "Shop-Finish-pack1-499".
-        string result3 = string.Format("ANALYTICS EVENT, Name : {0}, CALV : {1}-{2}-{3}-{4}, Params : {5} ",
-            analyticsEvent, eventCategory, eventAction, eventLabel, eventValue, str);
-        UnityEngine.Debug.Log(result3);
+        string logLine = string.Format("ANALYTICS EVENT, Name : {0}, CALV : {1}-{2}-{3}-{4}, Params : {5} ",
+            analyticsEvent, eventCategory, eventAction, eventLabel, eventValue, dimensions);
+        UnityEngine.Debug.Log(logLine);
 
         // Sent after logging, so the console line appears even if Send fails.
         googleClient.Send();
