@@ -433,12 +433,6 @@ public partial class Battle : SingletonMonoBehaviour <Battle>
 				re.FollowSpecEvent("DamageMoment", influenceEpicenter, delegate (RapidEffect re_, object data)
 				{
 					InfluenceEpicenter ies = (InfluenceEpicenter)data;
-					foreach (JObject jTarget in ies.jTargets)
-					{
-						string token = (jTarget["token"]).Value<string>();
-					}
-					// As with the trap, the targets are handled once after the loop over
-					// jTargets.
 					HandleTargets(ies.jTargets, influenceEpicenter);
 				});
 			}
