@@ -48,20 +48,17 @@ public class AdvancedJsonConverter : JsonConverter
         {
             writer.Formatting = Formatting.None;
             serializer.Formatting = Formatting.None;
-            WriteItems(writer, (IEnumerable)value, serializer);
         }
         else
         {
             writer.Formatting = Formatting.Indented;
             serializer.Formatting = Formatting.Indented;
-            WriteItems(writer, (IEnumerable)value, serializer);
         }
-    }
 
-    private static void WriteItems(JsonWriter writer, IEnumerable list, JsonSerializer serializer)
-    {
+        // The items are written one by one, since serializing the list itself would come back to
+        // this converter.
         writer.WriteStartArray();
-        foreach (object item in list)
+        foreach (object item in (IEnumerable)value)
         {
             serializer.Serialize(writer, item);
         }
