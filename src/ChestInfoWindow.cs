@@ -24,7 +24,6 @@ public class ChestInfoWindow : Window
     public Transform container;
 
     ChestOfferIcon chestIcon;
-    Coroutine updateSlotRoutine;
 
     int slotId = 0;
 
@@ -81,11 +80,8 @@ public class ChestInfoWindow : Window
         if (chestIcon == null)
             PreInit();
         ResetComponents();
-        if (updateSlotRoutine != null)
-        {
-            StopCoroutine(updateSlotRoutine);
-            updateSlotRoutine = null;
-        }
+        // Stops the countdown left running by an earlier Init.
+        StopAllCoroutines();
 
         // A negative chest type marks a tutorial chest, which the icon sets up through its own
         // path.
@@ -224,7 +220,7 @@ public class ChestInfoWindow : Window
             openNowPrice.Format(true);
         else
             openNowPrice.Format(false);
-        updateSlotRoutine = StartCoroutine(UpdateSlot());
+        StartCoroutine(UpdateSlot());
     }
 
     /// <summary>
