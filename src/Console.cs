@@ -39,10 +39,7 @@ public class Console : Window {
 		selfRt = GetComponent<RectTransform> ();
 
 		// Заполняем начальными данными
-		for (int i = 0; i < SingletonMonoBehaviour<Logger>.Instance.GetMessagesCount(); i++) {
-			LogMessage message = SingletonMonoBehaviour<Logger>.Instance.GetMessage(i);
-			CreateRightSizedMessageBlock (message);
-		}
+		CreateMissingMessageBlocks ();
 
 		foreach (var item in feedConfigs) {
 			item.feedBuilder.Build ();
@@ -154,22 +151,28 @@ public class Console : Window {
 		// messages; messages logged while hidden get their blocks here when the console is shown
 		// again.
 		SingletonMonoBehaviour<Logger>.Instance.onMessageAdded += OnMessageAddedToLogger;
-		if (selfRt != null) {
-			int blockCount = 0;
+		if (selfRt != null && CreateMissingMessageBlocks ()) {
 			foreach (var item in feedConfigs) {
-				blockCount += item.textBlocks.Count;
+				item.feedBuilder.Build ();
 			}
-			int messagesCount = SingletonMonoBehaviour<Logger>.Instance.GetMessagesCount ();
-			if (blockCount < messagesCount) {
-				for (int i = blockCount; i < messagesCount; i++) {
-					CreateRightSizedMessageBlock (SingletonMonoBehaviour<Logger>.Instance.GetMessage (i));
-				}
-				foreach (var item in feedConfigs) {
-					item.feedBuilder.Build ();
-				}
-				CalculateTextVisibility ();
-			}
+			CalculateTextVisibility ();
 		}
+	}
+
+	/// <summary>
+	/// The feeds' blocks together stand for the logger's messages in order, so each message past
+	/// their count gets a block here. Returns whether any block was made.
+	/// </summary>
+	private bool CreateMissingMessageBlocks () {
+		int blockCount = 0;
+		foreach (var item in feedConfigs) {
+			blockCount += item.textBlocks.Count;
+		}
+		int messagesCount = SingletonMonoBehaviour<Logger>.Instance.GetMessagesCount ();
+		for (int i = blockCount; i < messagesCount; i++) {
+			CreateRightSizedMessageBlock (SingletonMonoBehaviour<Logger>.Instance.GetMessage (i));
+		}
+		return blockCount < messagesCount;
 	}
 
 	void OnDisable () {
