@@ -68,14 +68,13 @@ public class NoInternetConnectionWindow : Window {
 		if (httpRequestsToRepeat.ContainsKey(key)) {
 			Debug.Log ("Replace " + key);
 			httpRequestsToRepeat[key] = requestForRepeat;
-			// Return button 'TryAgain' if window is active.
-			SetState(State.Message);
 		} else {
 			Debug.Log ("Add " + key);
 			httpRequestsToRepeat.Add(key, requestForRepeat);
-			SetState(State.Message);
 		}
 
+		// Return button 'TryAgain' if window is active.
+		SetState(State.Message);
 	}
 
 	public void RegisterActionForWebSocket(WebSocketPipe wsp, System.Action<WebSocketPipe> wspAction) {
