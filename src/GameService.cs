@@ -70,12 +70,10 @@ public class GameService : WebService
             // This assumes the response always has a balance_crc_map object; a missing key leaves
             // it null, and a different token type makes the cast throw.
             JObject jServerBalanceCrcMap = (JObject)jResponse["balance_crc_map"];
-            Balance.Instance.SaveCrcMap(jServerBalanceCrcMap);
 
             // A missing local CRC map always forces a download; otherwise any difference from the
-            // server map, compared as whole JSON trees, does. The server map is saved before the
-            // download finishes, so if the download or unpack fails the stored map already matches
-            // the server and the next run will skip downloading.
+            // server map, compared as whole JSON trees, does. The server map is saved only once the
+            // files are unpacked, so a failed download or unpack is tried again on the next run.
             if (jLocalBalanceCrcMap == null || jLocalBalanceCrcMap != null && !JToken.DeepEquals(jLocalBalanceCrcMap, jServerBalanceCrcMap))
             {
                 // No HTTP error handler is passed, so a failed download never reaches the unpack
@@ -89,6 +87,7 @@ public class GameService : WebService
                     // The whole response body is handed over as one archive; unpacking must finish
                     // before the reload reads the files.
                     Balance.Instance.UnpackFiles(httpBytes);
+                    Balance.Instance.SaveCrcMap(jServerBalanceCrcMap);
 
                     if (onBalanceUnpacked != null)
                         onBalanceUnpacked();

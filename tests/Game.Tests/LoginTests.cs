@@ -40,7 +40,7 @@ public class LoginTests
 	}
 
 	[Fact]
-	public void TheBalanceIsDownloadedOnlyWhenTheServersCrcMapDiffersFromTheSavedOne()
+	public void TheBalanceIsDownloadedWhenTheServersCrcMapDiffersFromTheOneSavedAfterTheLastUnpack()
 	{
 		using (var run = new GameRun())
 		{
@@ -56,7 +56,15 @@ public class LoginTests
 			var crc = JObject.Parse(File.ReadAllText(Balance(run, "BALANCE_CRC.json")));
 			crc["GameSettings"] = 1;
 			File.WriteAllText(Balance(run, "BALANCE_CRC.json"), crc.ToString());
+			// A folder where the file goes makes the unpack fail; the next start downloads again.
+			File.Delete(Balance(run, "GameSettings.xml"));
+			Directory.CreateDirectory(Balance(run, "GameSettings.xml"));
+			string failed = run.Play("wait 10");
+			Directory.Delete(Balance(run, "GameSettings.xml"));
 			File.WriteAllText(Balance(run, "GameSettings.xml"), "<rows/>");
+
+			Assert.Contains("← balance/download", failed);
+			Assert.DoesNotContain("Scene MetaGame loaded", failed);
 
 			string changed = run.Play("until MapPage 60");
 
