@@ -250,7 +250,7 @@ public class MapPage : SingletonMonoBehaviour<MapPage>, IPage
 
 	private void StartBattle()
 	{
-		var battleType = pvpModeToggle.isOn ? BattleType.PvpWithBots : BattleType.Pvp;
+		var battleType = pvpModeToggle.isOn ? BattleType.Pvp : BattleType.PvpWithBots;
         SingletonMonoBehaviour<MetaGame>.Instance.StartMatchMaking(1, battleType, ()=>{});
 	}
 	

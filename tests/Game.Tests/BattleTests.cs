@@ -27,7 +27,7 @@ public class BattleTests
 			if (!started && line.StartsWith("Scene MetaGame loaded"))
 			{
 				started = true;
-				return new[] { "until MapPage/arenaButton 30", "wait 2", "click arenaButton" };
+				return new[] { "until MapPage/arenaButton 30", "wait 2", "click pvpModeToggle", "click arenaButton" };
 			}
 			if (line.StartsWith("← ") || line.StartsWith("→ "))
 				frame = new StringBuilder();
@@ -118,10 +118,10 @@ public class BattleTests
 	{
 		using (var run = new GameRun())
 		{
-			string output = run.Play("until MapPage/arenaButton 30", "wait 2", "click pvpModeToggle", "click arenaButton",
+			string output = run.Play("until MapPage/arenaButton 30", "wait 2", "click arenaButton",
 				"until nextRoundMessageRoot/NextRound 60", "wait 20", "screen",
 				"click pvpQuitPanel", "click okButton", "until EndBattle 30", "screen", "click okButton",
-				"until MapPage/arenaButton 40", "wait 3", "click pvpModeToggle", "click arenaButton", "wait 1", "screen", "click cancelButton", "wait 7", "screen",
+				"until MapPage/arenaButton 40", "wait 3", "click arenaButton", "wait 1", "screen", "click cancelButton", "wait 7", "screen",
 				"click arenaButton", "until nextRoundMessageRoot/NextRound 60", "screen");
 
 			string novice = output.Substring(output.IndexOf("> click arenaButton"));
